@@ -193,6 +193,13 @@ public partial class EventsDbContext : DbContext
                 {
                     property.SetValueConverter(emptyStringConverter);
                 }
+
+                // The seeding SQL inserts rows without sync fields, so the database fills them:
+                // a new upper-case Guid (the form Microsoft.Data.Sqlite writes) and the time.
+                if (property.Name == "SyncId")
+                    property.SetDefaultValueSql("(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-' || hex(randomblob(2)) || '-' || hex(randomblob(2)) || '-' || hex(randomblob(6)))");
+                else if (property.Name == "LastModifiedUtc")
+                    property.SetDefaultValueSql("CURRENT_TIMESTAMP");
             }
         }
 

@@ -36,6 +36,8 @@ public static class AppPaths
     public static string GoogleTokensFolder { get; } = Path.Combine(DataFolder, "google-tokens");
     public static string BrandingFolder { get; } = Path.Combine(DataFolder, "Branding");
     public static string DatabasePath { get; } = Path.Combine(DataFolder, "events.db");
+    public static string DatabaseFolder => DataFolder;
+    public static string PendingRestorePath { get; } = Path.Combine(DataFolder, "restore_pending.txt");
     public static string SmtpConfigPath { get; } = Path.Combine(DataFolder, "smtp.cfg");
     public static string ThemeConfigPath { get; } = Path.Combine(DataFolder, "theme.cfg");
     public static string GoogleConfigPath { get; } = Path.Combine(DataFolder, "google.cfg");
@@ -53,6 +55,8 @@ public static class AppPaths
 
     /// <summary>Root OneDrive folder (e.g. C:\Users\...\OneDrive). Null if OneDrive is not installed. Mutable at runtime.</summary>
     public static string? OneDriveFolder { get; private set; } = DetectOneDriveFolder();
+
+    public const string OneDriveUnavailableMessage = "OneDrive folder not detected.";
 
     /// <summary>
     /// Every OneDrive* path below is null exactly when this is false, so callers can check once.
@@ -197,6 +201,30 @@ public static class AppPaths
             .Where(f => imageExtensions.Contains(Path.GetExtension(f)))
             .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
             .ToList();
+    }
+
+    /// <summary>Records a database copy to put in place of targetDbPath at the next start.</summary>
+    public static void WritePendingRestore(string pendingDbPath, string targetDbPath)
+    {
+        File.WriteAllLines(PendingRestorePath, new[] { pendingDbPath, targetDbPath });
+    }
+
+    /// <summary>
+    /// Puts a recorded restore in place; called at start, before the database is opened.
+    /// </summary>
+    public static void ApplyPendingRestoreIfAny()
+    {
+        if (!File.Exists(PendingRestorePath)) return;
+        var lines = File.ReadAllLines(PendingRestorePath);
+        if (lines.Length >= 2 && File.Exists(lines[0]))
+        {
+            File.Copy(lines[0], lines[1], overwrite: true);
+            // The old database's write-ahead log must not be replayed onto the restored file.
+            File.Delete(lines[1] + "-wal");
+            File.Delete(lines[1] + "-shm");
+            File.Delete(lines[0]);
+        }
+        File.Delete(PendingRestorePath);
     }
 
     public static void MigrateFromLegacyIfNeeded()

@@ -305,6 +305,11 @@ public partial class DatabaseService
     /// </summary>
     private static async Task MigrateSaluteToMoniker(SqliteConnection conn)
     {
+        // Only an old Bands table has the Salute column.
+        await using (var columnCmd = new SqliteCommand(
+            "SELECT COUNT(*) FROM pragma_table_info('Bands') WHERE name = 'Salute'", conn))
+            if ((long)(await columnCmd.ExecuteScalarAsync())! == 0) return;
+
         const string checkSql =
             "SELECT COUNT(*) FROM Bands WHERE Salute != '' AND Moniker = ''";
         using var checkCmd = new SqliteCommand(checkSql, conn);

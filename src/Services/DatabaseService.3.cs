@@ -371,13 +371,14 @@ public partial class DatabaseService
 
         foreach (var id in ids)
         {
+            // Upper case, as Microsoft.Data.Sqlite writes a Guid, so SyncId lookups match.
             // Each row gets its own GUID in its own statement, with no transaction. If a run is
             // interrupted, the rows already updated keep their SyncId, and the next run fills in
             // only the rest.
             selectCmd = new SqliteCommand($"UPDATE [{safeTableName}] SET SyncId = @syncId WHERE Id = @id", conn);
             await using (selectCmd)
             {
-                selectCmd.Parameters.AddWithValue("@syncId", Guid.NewGuid().ToString());
+                selectCmd.Parameters.AddWithValue("@syncId", Guid.NewGuid().ToString().ToUpperInvariant());
                 selectCmd.Parameters.AddWithValue("@id", id);
                 await selectCmd.ExecuteNonQueryAsync();
             }

@@ -8,7 +8,7 @@ public partial class DatabaseService
     /// Generate mock bookings spanning the past ten years and the next six months.
     /// Only runs if the Bookings table holds fewer than 500 bookings dated before 2024-01-01.
     /// </summary>
-    public async Task SeedMockBookingsAsync()
+    private static async Task SeedMockBookingsAsync(SqliteConnection conn)
     {
         // 1. Check if we already have 500 or more older bookings
         await using var countCmd = new SqliteCommand(

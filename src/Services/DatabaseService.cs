@@ -71,6 +71,91 @@ public partial class DatabaseService
         return Helpers.AppPaths.DatabasePath;
     }
 
+    /// <summary>Tables whose rows carry the sync fields.</summary>
+    private static readonly string[] SyncTables =
+    {
+        "Bands", "Venues", "Bookings", "BookingSessions", "Documents", "SubAgents", "BookingSubAgents", "Events",
+        "NominalAccounts", "CostEntries", "BookingReviews", "MailingTemplates", "MessageLogs", "AppSettings"
+    };
+
+    /// <summary>Booking columns that the rebuilt legacy Bookings table lacks and the seeds write.</summary>
+    private static readonly string[] AddedBookingColumns =
+    {
+        "EventId INTEGER NULL", "TicketPrice TEXT NOT NULL DEFAULT '0'", "MemberPrice TEXT NOT NULL DEFAULT '0'",
+        "ConcessionPrice TEXT NOT NULL DEFAULT '0'", "CommissionFlat TEXT NOT NULL DEFAULT '0'",
+        "VenuePaidAgent INTEGER NOT NULL DEFAULT 0", "VenuePaidAgentDate TEXT NULL",
+        "ArtistePaid INTEGER NOT NULL DEFAULT 0", "ArtistePaidDate TEXT NULL",
+        "Reminder7Sent INTEGER NOT NULL DEFAULT 0", "Reminder14Sent INTEGER NOT NULL DEFAULT 0",
+        "Reminder30Sent INTEGER NOT NULL DEFAULT 0", "LastReminderSentDate TEXT NULL",
+        "GoogleEventId TEXT NOT NULL DEFAULT ''", "GoogleArtisteEventId TEXT NOT NULL DEFAULT ''",
+        "RowVersion INTEGER NOT NULL DEFAULT 0"
+    };
+
+    /// <summary>
+    /// Brings an existing database up to the current schema and seeds a new one. Every step checks
+    /// what is already there, so running it again changes nothing.
+    /// </summary>
+    public async Task MigrateAsync()
+    {
+        await using var conn = new SqliteConnection($"Data Source={Helpers.AppPaths.DatabasePath};Pooling=False");
+        await conn.OpenAsync();
+
+        // Legacy layouts: the sessions' key is mended after the Bookings rebuild, and Salute is
+        // read before the Bands rebuild drops it.
+        await FixBookingsLegacySchema(conn);
+        await FixBookingSessionsForeignKey(conn);
+        await MigrateSaluteToMoniker(conn);
+        await FixBandsLegacySchema(conn);
+
+        foreach (var column in AddedBookingColumns)
+            await AddColumnIfMissing(conn, $"ALTER TABLE Bookings ADD COLUMN {column}");
+        foreach (var table in SyncTables)
+        {
+            await AddColumnIfMissing(conn, $"ALTER TABLE {table} ADD COLUMN SyncId TEXT NOT NULL DEFAULT ''");
+            await AddColumnIfMissing(conn, $"ALTER TABLE {table} ADD COLUMN LastModifiedUtc TEXT NOT NULL DEFAULT '2000-01-01 00:00:01'");
+            await BackfillSyncIds(conn, table);
+        }
+
+        await SeedNominalAccounts(conn);
+        await SeedBandsFromCsv(conn);
+        await SeedVenuesFromCsv(conn);
+        await PopulateRegionAndPostcodeAsync(conn);
+        await BackfillBandPostcodes(conn);
+        await BackfillVenuePostcodes(conn);
+        await BackfillVenuePhoneNumbers(conn);
+
+        // The mock bookings use sub-agent ids 1..25, and the payment data needs their links.
+        // They go only into a database without bookings: their own check counts bookings before a
+        // fixed date, which a seed made after 2025 never reaches, so it would seed again each start.
+        await SeedSubAgents(conn);
+        await using (var bookingsCmd = new SqliteCommand("SELECT COUNT(*) FROM Bookings", conn))
+            if ((long)(await bookingsCmd.ExecuteScalarAsync())! == 0)
+                await SeedMockBookingsAsync(conn);
+        await SeedOneSubAgentBooking(conn);
+        await SeedArtistePaymentData(conn);
+        await FixDemoCommissionPayments(conn);
+        await MarkOldCommissionAsPaid(conn);
+        await SeedBookingReviews(conn);
+    }
+
+    /// <summary>Adds a document's row; the caller has copied the file.</summary>
+    public async Task AddDocumentAsync(Models.Document doc)
+    {
+        await using var context = new EventsDbContext();
+        context.Documents.Add(doc);
+        await context.SaveChangesAsync();
+    }
+
+    /// <summary>Deletes a document's row; the caller deletes the file.</summary>
+    public async Task DeleteDocumentAsync(int documentId)
+    {
+        await using var context = new EventsDbContext();
+        var doc = await context.Documents.FindAsync(documentId);
+        if (doc == null) return;
+        context.Documents.Remove(doc);
+        await context.SaveChangesAsync();
+    }
+
     public async Task GeocodeAllAsync(CancellationToken ct = default)
     {
         try

@@ -40,7 +40,7 @@ public class WorkspaceService
     };
 
     /// <summary>Master list of all available nav items: (Tag, DisplayName, ParentTag or null)</summary>
-    public static readonly (string Tag, string DisplayName, string? ParentTag)[] AllNavItems =
+    public static readonly (string tag, string displayName, string? parentTag)[] AllNavItems =
     {
         ("Dashboard",               "Dashboard",            null),
         ("Bands",                   "Artistes",             null),
@@ -69,7 +69,7 @@ public class WorkspaceService
     /// <summary>
     /// Tags in AllNavItems order; "All Features" shows every tag, parents and children alike.
     /// </summary>
-    public static readonly List<string> AllTags = AllNavItems.Select(n => n.Tag).ToList();
+    public static readonly List<string> AllTags = AllNavItems.Select(n => n.tag).ToList();
 
     private WorkspaceService() { }
 

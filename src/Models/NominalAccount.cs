@@ -1,0 +1,17 @@
+namespace CyroTec.Models;
+
+/// <summary>An account of the chart of accounts that costs are posted to.</summary>
+public class NominalAccount
+{
+    public int Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public AccountCategory Category { get; set; }
+    public bool IsSystem { get; set; }
+    public bool IsActive { get; set; } = true;
+
+    public Guid SyncId { get; set; } = Guid.NewGuid();
+    public DateTime LastModifiedUtc { get; set; } = DateTime.UtcNow;
+
+    public List<CostEntry> CostEntries { get; set; } = new();
+}
