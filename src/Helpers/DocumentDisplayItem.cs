@@ -1,0 +1,39 @@
+using CyroTec.Models;
+
+namespace CyroTec.Helpers;
+
+/// <summary>A row of an artiste's or venue's document list.</summary>
+public class DocumentDisplayItem
+{
+    public int DocumentId { get; set; }
+    public string FileName { get; set; } = string.Empty;
+    public string CategoryText { get; set; } = string.Empty;
+    public string SizeText { get; set; } = string.Empty;
+    public string DateText { get; set; } = string.Empty;
+    public string TypeGlyph { get; set; } = string.Empty;
+    public string FullPath { get; set; } = string.Empty;
+
+    public static string CategoryLabel(DocumentCategory category) => category switch
+    {
+        DocumentCategory.TaxForm => "Tax Form",
+        DocumentCategory.PressKit => "Press Kit",
+        _ => category.ToString()
+    };
+
+    public static string FormatSize(long bytes) => bytes switch
+    {
+        < 1024 => $"{bytes} B",
+        < 1024 * 1024 => $"{bytes / 1024.0:0.#} KB",
+        _ => $"{bytes / (1024.0 * 1024.0):0.#} MB"
+    };
+
+    /// <summary>A Segoe Fluent Icons glyph for the file type.</summary>
+    public static string GlyphForExtension(string extension) => extension.ToLowerInvariant() switch
+    {
+        ".pdf" => "\uEA90",
+        ".doc" or ".docx" or ".txt" or ".rtf" => "\uE8A5",
+        ".xls" or ".xlsx" or ".csv" => "\uE9F9",
+        ".jpg" or ".jpeg" or ".png" or ".gif" or ".bmp" or ".webp" => "\uEB9F",
+        _ => "\uE7C3"
+    };
+}
