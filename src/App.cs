@@ -21,6 +21,8 @@ namespace CyroTec
         {
             // Ensure base directories before anything else.
             Helpers.AppPaths.EnsureDirectories();
+            // A restore recorded on the Backup page is put in place before the database is opened.
+            Helpers.AppPaths.ApplyPendingRestoreIfAny();
             try
             {
                 // Enable QuestPDF Community (free) license
@@ -148,7 +150,7 @@ namespace CyroTec
         /// <summary>
         /// The runtime still terminates the process after this event; it cannot be marked handled.
         /// </summary>
-        private static void OnDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
+        private static void OnDomainUnhandledException(object sender, System.UnhandledExceptionEventArgs e)
         {
             if (Services.DatabaseService.Instance.IsShuttingDown)
             {

@@ -182,6 +182,9 @@ namespace CyroTec
                 case "FinanceReports":
                     ContentFrame.Navigate(typeof(FinanceReportsPage));
                     break;
+                case "FinanceJournals":
+                    ContentFrame.Navigate(typeof(JournalsPage));
+                    break;
                 case "SubAgents":
                     ContentFrame.Navigate(typeof(SubAgentsPage));
                     break;
@@ -213,29 +216,38 @@ namespace CyroTec
         {
             if (callingPage.Frame is not Frame frame) return;
 
-            // Only Bookings and Finance tags are mapped here. Any other tag leaves the calling
-            // frame where it is.
-            Type? pageType = tag switch
-            {
-                "Bookings" => typeof(BookingsPage),
-                "BookingsCurrent" => typeof(BookingsCurrentPage),
-                "BookingsAvailability" => typeof(BookingsAvailabilityPage),
-                "BookingsPast" => typeof(BookingsPastPage),
-                "BookingsOverdue" => typeof(BookingsOverduePage),
-                "BookingsCancelled" => typeof(BookingsCancelledPage),
-                "BookingsAnalyser" => typeof(BookingsAnalyserPage),
-                "FinanceInvoices" or "Finance" => typeof(InvoicesPage),
-                "FinanceArtisteFees" => typeof(FinanceArtisteFeesPage),
-                "FinanceAgentCommission" => typeof(FinanceAgentCommissionPage),
-                "FinanceSubAgentCommission" => typeof(FinanceSubAgentCommissionPage),
-                "FinanceCosts" => typeof(FinanceCostsPage),
-                "FinanceReports" => typeof(FinanceReportsPage),
-                _ => null
-            };
-
+            var pageType = PageTypeForTag(tag);
             if (pageType != null)
                 frame.Navigate(pageType);
         }
+
+        /// <summary>
+        /// The page a tag opens from inside another page; an unknown tag gives null and leaves the
+        /// calling frame where it is.
+        /// </summary>
+        public static Type? PageTypeForTag(string tag) => tag switch
+        {
+            "Dashboard" => typeof(DashboardPage),
+            "Bands" => typeof(BandsPage),
+            "Venues" => typeof(VenuesPage),
+            "Diary" => typeof(DiaryPage),
+            "SubAgents" => typeof(SubAgentsPage),
+            "Settings" => typeof(SettingsPage),
+            "Bookings" => typeof(BookingsPage),
+            "BookingsCurrent" => typeof(BookingsCurrentPage),
+            "BookingsAvailability" => typeof(BookingsAvailabilityPage),
+            "BookingsPast" => typeof(BookingsPastPage),
+            "BookingsOverdue" => typeof(BookingsOverduePage),
+            "BookingsCancelled" => typeof(BookingsCancelledPage),
+            "BookingsAnalyser" => typeof(BookingsAnalyserPage),
+            "FinanceInvoices" or "Finance" => typeof(InvoicesPage),
+            "FinanceArtisteFees" => typeof(FinanceArtisteFeesPage),
+            "FinanceAgentCommission" => typeof(FinanceAgentCommissionPage),
+            "FinanceSubAgentCommission" => typeof(FinanceSubAgentCommissionPage),
+            "FinanceCosts" => typeof(FinanceCostsPage),
+            "FinanceReports" => typeof(FinanceReportsPage),
+            _ => null
+        };
 
         // ------------------------------------------------------------------
         // Status bar detail helper

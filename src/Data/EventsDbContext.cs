@@ -25,6 +25,8 @@ public partial class EventsDbContext : DbContext
     public DbSet<MailingTemplate> MailingTemplates { get; set; } = null!;
     public DbSet<MessageLog> MessageLogs { get; set; } = null!;
     public DbSet<AppSetting> AppSettings { get; set; } = null!;
+    public DbSet<Journal> Journals { get; set; } = null!;
+    public DbSet<JournalLine> JournalLines { get; set; } = null!;
     
     public static string GetDatabasePath()
     {
@@ -525,6 +527,31 @@ public partial class EventsDbContext : DbContext
 
             entity.HasIndex(n => n.SyncId)
                   .IsUnique();
+
+            // The seeding SQL leaves these out, so the database fills the model's defaults.
+            entity.Property(n => n.Type)
+                  .HasDefaultValueSql("0");
+
+            entity.Property(n => n.Balance)
+                  .HasPrecision(10, 2)
+                  .HasDefaultValueSql("'0'");
+        });
+
+        // Configure Journals: deleting a journal deletes its lines; an account with lines stays.
+        modelBuilder.Entity<JournalLine>(entity =>
+        {
+            entity.HasOne(l => l.Journal)
+                  .WithMany(j => j.Lines)
+                  .HasForeignKey(l => l.JournalId)
+                  .OnDelete(DeleteBehavior.Cascade);
+
+            entity.HasOne(l => l.NominalAccount)
+                  .WithMany()
+                  .HasForeignKey(l => l.NominalAccountId)
+                  .OnDelete(DeleteBehavior.Restrict);
+
+            entity.Property(l => l.DebitAmount).HasPrecision(10, 2);
+            entity.Property(l => l.CreditAmount).HasPrecision(10, 2);
         });
 
         // Configure Cost Entries

@@ -28,6 +28,11 @@ public enum DocumentCategory { Contract, Rider, Insurance, TaxForm, PressKit, Ph
 public enum EnquirySource { Venue, Artiste }
 public enum CancelledBy { Unknown, Venue, Artiste }
 public enum AccountCategory { Income, Expense }
+/// <summary>
+/// How an account's balance moves: assets and expenses grow with debits, the others with credits.
+/// Income and Expense keep AccountCategory's values.
+/// </summary>
+public enum AccountType { Income, Expense, Asset, Liability }
 public enum MessageChannel { SMS, WhatsApp }
 public enum MessageStatus { Queued, Sent, Delivered, Failed, Undelivered }
 

@@ -9,6 +9,9 @@ public class NominalAccount
     public AccountCategory Category { get; set; }
     public bool IsSystem { get; set; }
     public bool IsActive { get; set; } = true;
+    public AccountType Type { get; set; }
+    /// <summary>Kept by the journals: moved by each line posted to the account.</summary>
+    public decimal Balance { get; set; }
 
     public Guid SyncId { get; set; } = Guid.NewGuid();
     public DateTime LastModifiedUtc { get; set; } = DateTime.UtcNow;

@@ -16,6 +16,15 @@ public sealed partial class JournalsPage : Page
     protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
+        await LoadJournals();
+    }
+
+    /// <summary>Lists the journals, newest first, each with its View button.</summary>
+    private async Task LoadJournals()
+    {
+        using var context = Services.DatabaseService.Instance.GetContext();
+        if (context == null) return;
+        JournalsListView.ItemsSource = await context.Journals.OrderByDescending(j => j.Date).ToListAsync();
     }
 
     /// <summary>
@@ -59,6 +68,7 @@ public sealed partial class JournalsPage : Page
             {
                 context.Journals.Add(journal);
                 await context.SaveChangesAsync();
+                await LoadJournals();
 
                 var newDialog = new ContentDialog
                 {
@@ -142,6 +152,7 @@ public sealed partial class JournalsPage : Page
                             // accounts and the journal change in one SaveChanges call.
                             context.Journals.Remove(journal);
                             await context.SaveChangesAsync();
+                            await LoadJournals();
                         }
                     };
 

@@ -91,6 +91,26 @@ public partial class DatabaseService
         "RowVersion INTEGER NOT NULL DEFAULT 0"
     };
 
+    private const string JournalsSchemaSql = @"
+CREATE TABLE IF NOT EXISTS ""Journals"" (
+    ""Id""          INTEGER NOT NULL CONSTRAINT ""PK_Journals"" PRIMARY KEY AUTOINCREMENT,
+    ""Reference""   TEXT    NOT NULL,
+    ""Description"" TEXT    NOT NULL,
+    ""Date""        TEXT    NOT NULL
+);
+CREATE TABLE IF NOT EXISTS ""JournalLines"" (
+    ""Id""               INTEGER NOT NULL CONSTRAINT ""PK_JournalLines"" PRIMARY KEY AUTOINCREMENT,
+    ""JournalId""        INTEGER NOT NULL,
+    ""NominalAccountId"" INTEGER NOT NULL,
+    ""DebitAmount""      TEXT    NOT NULL,
+    ""CreditAmount""     TEXT    NOT NULL,
+    ""Description""      TEXT    NOT NULL,
+    CONSTRAINT ""FK_JournalLines_Journals_JournalId"" FOREIGN KEY (""JournalId"") REFERENCES ""Journals"" (""Id"") ON DELETE CASCADE,
+    CONSTRAINT ""FK_JournalLines_NominalAccounts_NominalAccountId"" FOREIGN KEY (""NominalAccountId"") REFERENCES ""NominalAccounts"" (""Id"") ON DELETE RESTRICT
+);
+CREATE INDEX IF NOT EXISTS ""IX_JournalLines_JournalId"" ON ""JournalLines"" (""JournalId"");
+CREATE INDEX IF NOT EXISTS ""IX_JournalLines_NominalAccountId"" ON ""JournalLines"" (""NominalAccountId"");";
+
     /// <summary>
     /// Brings an existing database up to the current schema and seeds a new one. Every step checks
     /// what is already there, so running it again changes nothing.
@@ -116,7 +136,22 @@ public partial class DatabaseService
             await BackfillSyncIds(conn, table);
         }
 
+        // Journals and account balances came after the first databases.
+        await AddColumnIfMissing(conn, "ALTER TABLE NominalAccounts ADD COLUMN Type INTEGER NOT NULL DEFAULT 0");
+        await AddColumnIfMissing(conn, "ALTER TABLE NominalAccounts ADD COLUMN Balance TEXT NOT NULL DEFAULT '0'");
+        await using (var journalsCmd = new SqliteCommand(JournalsSchemaSql, conn))
+            await journalsCmd.ExecuteNonQueryAsync();
+
         await SeedNominalAccounts(conn);
+        // An expense account's balance grows with debits.
+        await using (var typeCmd = new SqliteCommand(
+            "UPDATE NominalAccounts SET Type = @expense WHERE Type = @income AND Category = @expenseCategory", conn))
+        {
+            typeCmd.Parameters.AddWithValue("@expense", (int)Models.AccountType.Expense);
+            typeCmd.Parameters.AddWithValue("@income", (int)Models.AccountType.Income);
+            typeCmd.Parameters.AddWithValue("@expenseCategory", (int)Models.AccountCategory.Expense);
+            await typeCmd.ExecuteNonQueryAsync();
+        }
         await SeedBandsFromCsv(conn);
         await SeedVenuesFromCsv(conn);
         await PopulateRegionAndPostcodeAsync(conn);

@@ -61,8 +61,10 @@ public class WorkspaceService
         ("FinanceSubAgentCommission","Sub-Agent Commission","Finance"),
         ("FinanceCosts",            "Costs",                "Finance"),
         ("FinanceReports",          "Reports",              "Finance"),
+        ("FinanceJournals",         "Journals",             "Finance"),
         ("SubAgents",               "Sub-Agents",           null),
         ("MailingList",             "Mailing List",         null),
+        ("Messages",                "Messages",             null),
         ("Backup",                  "Backup & Export",      null),
     };
 
