@@ -246,6 +246,11 @@ namespace CyroTec
             "FinanceSubAgentCommission" => typeof(FinanceSubAgentCommissionPage),
             "FinanceCosts" => typeof(FinanceCostsPage),
             "FinanceReports" => typeof(FinanceReportsPage),
+            "FinanceJournals" => typeof(JournalsPage),
+            "Documents" => typeof(DocumentsPage),
+            "MailingList" => typeof(MailingListPage),
+            "Messages" => typeof(MessageHistoryPage),
+            "Backup" => typeof(BackupPage),
             _ => null
         };
 
