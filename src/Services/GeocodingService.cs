@@ -24,7 +24,7 @@ public sealed class GeocodingService
 		// after 30 seconds.
 		_httpClient = new HttpClient
 		{
-			BaseAddress = new Uri(BaseUrl),
+			BaseAddress = new Uri(AppSettingsService.Instance.Get("Geocoding", "BaseUrl", BaseUrl)),
 			Timeout = TimeSpan.FromSeconds(30)
 		};
 	}

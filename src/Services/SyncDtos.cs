@@ -207,3 +207,180 @@ public class BookingReviewSyncDto
     public string Notes { get; set; } = string.Empty;
     public DateTime ReviewDate { get; set; }
 }
+
+public class BandSyncDto
+{
+    public Guid SyncId { get; set; }
+    public DateTime LastModifiedUtc { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string Moniker { get; set; } = string.Empty;
+    public int ArtisteType { get; set; }
+    public string ContactPerson { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public string Phone { get; set; } = string.Empty;
+    public string PhoneAlt { get; set; } = string.Empty;
+    public string PhoneEmergency { get; set; } = string.Empty;
+    public string Address { get; set; } = string.Empty;
+    public string Town { get; set; } = string.Empty;
+    public string Postcode { get; set; } = string.Empty;
+    public double? Latitude { get; set; }
+    public double? Longitude { get; set; }
+    public string Genre { get; set; } = string.Empty;
+    public int Members { get; set; }
+    public int Rating { get; set; }
+    public string Region { get; set; } = string.Empty;
+    public decimal StandardFee { get; set; }
+    public decimal MinWeekendFee { get; set; }
+    public decimal MinMidWeekFee { get; set; }
+    public string PaymentDetails { get; set; } = string.Empty;
+    public string Equipment { get; set; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
+    public bool OnMailingList { get; set; }
+    public bool IsVatRegistered { get; set; }
+    public bool TobSent { get; set; }
+    public DateTime? TobSentDate { get; set; }
+    public int PreferredContact { get; set; }
+    public string GoogleCalendarId { get; set; } = string.Empty;
+    public DateTime CreatedDate { get; set; }
+    public long RowVersion { get; set; }
+}
+
+public class VenueSyncDto
+{
+    public Guid SyncId { get; set; }
+    public DateTime LastModifiedUtc { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string Address { get; set; } = string.Empty;
+    public string City { get; set; } = string.Empty;
+    public string PostCode { get; set; } = string.Empty;
+    public double? Latitude { get; set; }
+    public double? Longitude { get; set; }
+    public string Region { get; set; } = string.Empty;
+    public string VenuePhone { get; set; } = string.Empty;
+    public string ContactSalute { get; set; } = string.Empty;
+    public string ContactPerson { get; set; } = string.Empty;
+    public string ContactAddress { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public string Phone { get; set; } = string.Empty;
+    public string PhoneAlt { get; set; } = string.Empty;
+    public TimeSpan PlayingFrom { get; set; }
+    public TimeSpan PlayingTo { get; set; }
+    public TimeSpan ArrivalAfter { get; set; }
+    public TimeSpan SetUpBy { get; set; }
+    public string BreaksAllowed { get; set; } = string.Empty;
+    public string BreakTimes { get; set; } = string.Empty;
+    public string Frequency { get; set; } = string.Empty;
+    public string Style { get; set; } = string.Empty;
+    public string Type { get; set; } = string.Empty;
+    public string Payment { get; set; } = string.Empty;
+    public decimal Budget { get; set; }
+    public string ContractInfo { get; set; } = string.Empty;
+    public int Capacity { get; set; }
+    public bool HasPASystem { get; set; }
+    public bool HasStage { get; set; }
+    public bool HasParking { get; set; }
+    public string Facilities { get; set; } = string.Empty;
+    public string VenueType { get; set; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
+    public bool OnCCList { get; set; }
+    public int PreferredContact { get; set; }
+    public DateTime CreatedDate { get; set; }
+    public long RowVersion { get; set; }
+}
+
+public class SubAgentSyncDto
+{
+    public Guid SyncId { get; set; }
+    public DateTime LastModifiedUtc { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string ContactPerson { get; set; } = string.Empty;
+    public string Moniker { get; set; } = string.Empty;
+    public decimal StandardFeePercent { get; set; }
+    public string Email { get; set; } = string.Empty;
+    public string Phone { get; set; } = string.Empty;
+    public string Address { get; set; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
+    public int PreferredContact { get; set; }
+    public DateTime CreatedDate { get; set; }
+}
+
+public class NominalAccountSyncDto
+{
+    public Guid SyncId { get; set; }
+    public DateTime LastModifiedUtc { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public int Category { get; set; }
+    public bool IsSystem { get; set; }
+    public bool IsActive { get; set; }
+}
+
+public class CostEntrySyncDto
+{
+    public Guid SyncId { get; set; }
+    public DateTime LastModifiedUtc { get; set; }
+    public Guid NominalAccountSyncId { get; set; }
+    public DateTime Date { get; set; }
+    public string Description { get; set; } = string.Empty;
+    public decimal Amount { get; set; }
+    public string Reference { get; set; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
+    public DateTime CreatedDate { get; set; }
+}
+
+public class MailingTemplateSyncDto
+{
+    public Guid SyncId { get; set; }
+    public DateTime LastModifiedUtc { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string Subject { get; set; } = string.Empty;
+    public string Body { get; set; } = string.Empty;
+    public DateTime CreatedDate { get; set; }
+}
+
+public class MessageLogSyncDto
+{
+    public Guid SyncId { get; set; }
+    public DateTime LastModifiedUtc { get; set; }
+    public string TwilioSid { get; set; } = string.Empty;
+    public int Channel { get; set; }
+    public string ToNumber { get; set; } = string.Empty;
+    public string ToName { get; set; } = string.Empty;
+    public string Body { get; set; } = string.Empty;
+    public string MessageType { get; set; } = string.Empty;
+    public Guid? BookingSyncId { get; set; }
+    public int Status { get; set; }
+    public string ErrorMessage { get; set; } = string.Empty;
+    public DateTime SentDate { get; set; }
+}
+
+public class AppSettingSyncDto
+{
+    public Guid SyncId { get; set; }
+    public DateTime LastModifiedUtc { get; set; }
+    public string Category { get; set; } = string.Empty;
+    public string Key { get; set; } = string.Empty;
+    public string Value { get; set; } = string.Empty;
+    public bool IsEncrypted { get; set; }
+}
+
+/// <summary>
+/// The envelope every sync endpoint answers with; Data is null when Success is false.
+/// </summary>
+public class ApiResponse<T>
+{
+    public bool Success { get; set; }
+    public T? Data { get; set; }
+    public string? Message { get; set; }
+}
+
+public class SyncStatusResponse
+{
+}
+
+public class SyncConflict
+{
+}

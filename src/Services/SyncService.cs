@@ -54,13 +54,14 @@ public class SyncService
         var url = GetApiUrl();
         var key = GetApiKey();
 
-        // The client is reused while the base URL is unchanged, comparing without trailing
-        // slashes, so "x/" and "x" count as the same.
-        if (_http is not null && _http.BaseAddress?.ToString().TrimEnd('/') == url.TrimEnd('/'))
+        // The client is reused while the base URL and the key are unchanged, comparing URLs
+        // without trailing slashes, so "x/" and "x" count as the same.
+        if (_http is not null && _http.BaseAddress?.ToString().TrimEnd('/') == url.TrimEnd('/')
+            && _http.DefaultRequestHeaders.TryGetValues("X-Api-Key", out var sentKey) && sentKey.Contains(key))
             return _http;
 
-        // The old client is disposed only after a URL change, since it is rebuilt with the new
-        // base address.
+        // The old client is disposed only after a URL or key change, since it is rebuilt with the
+        // new base address and key.
         _http?.Dispose();
         // The 30-second timeout bounds each request. A timeout surfaces as an exception and is
         // reported as a failure by the caller's catch.
