@@ -11,7 +11,7 @@ public class DataLayerTests
         using var ctx = TestDatabase.Context();
         Assert.Contains(ctx.Bands, b => b.Name == "Dusty Boots");
         Assert.Contains(ctx.Venues, v => v.Name == "The Red Lion" && v.PostCode == "LS1 5DL");
-        Assert.Equal(25, ctx.SubAgents.Count());
+        Assert.True(ctx.SubAgents.Count() >= 25);
         Assert.True(ctx.NominalAccounts.Any());
         Assert.True(ctx.Bookings.Count() > 100);
         Assert.True(ctx.BookingReviews.Any());

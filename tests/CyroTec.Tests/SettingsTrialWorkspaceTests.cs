@@ -24,7 +24,12 @@ public class SettingsTrialWorkspaceTests
     [Fact]
     public void Ini_files_move_into_settings_once()
     {
-        _ = TestDatabase.Db;
+        using (var ctx = TestDatabase.Context())
+        {
+            // Only categories without rows are migrated: start from none.
+            ctx.AppSettings.RemoveRange(ctx.AppSettings.Where(r => r.Category == "Smtp" || r.Category == "Agent"));
+            ctx.SaveChanges();
+        }
         File.WriteAllLines(AppPaths.SmtpConfigPath, new[] { "Host=mail.example.org", "Port=2525", "Password=" + PortableEncryption.Encrypt("pw") });
         File.WriteAllLines(AppPaths.AgentConfigPath, new[] { "# agent", "Name=Agent Smith" });
 
