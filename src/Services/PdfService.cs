@@ -54,7 +54,7 @@ public class PdfService
 
         // The whole document is laid out in memory and then written to filePath, replacing any
         // existing file at that path.
-        Document.Create(container =>
+        QuestPDF.Fluent.Document.Create(container =>
         {
             container.Page(page =>
             {

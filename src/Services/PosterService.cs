@@ -146,7 +146,7 @@ public class PosterService
         string agentEmail   = overrides?.AgentEmail   ?? agent.Email;
         string agentWebsite = overrides?.AgentWebsite ?? agent.Website;
 
-        var document = Document.Create(container =>
+        var document = QuestPDF.Fluent.Document.Create(container =>
         {
             container.Page(page =>
             {
