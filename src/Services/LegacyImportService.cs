@@ -991,3 +991,14 @@ PRAGMA foreign_keys = ON;
         await rebuildCmd.ExecuteNonQueryAsync();
     }
 }
+
+/// <summary>Counts and warnings of one legacy import.</summary>
+public class ImportResult
+{
+    public int SubAgentsImported { get; set; }
+    public int BandsImported { get; set; }
+    public int VenuesImported { get; set; }
+    public int BookingsImported { get; set; }
+    public int BookingSubAgentsImported { get; set; }
+    public List<string> Warnings { get; } = new();
+}

@@ -110,7 +110,7 @@ public class OneDrivePhotoProvider : ICloudPhotoProvider
         }
     }
 
-    public async Task<(int synced, string message)> SyncAllToCloudAsync()
+    public async Task<(int uploaded, string error)> SyncAllToCloudAsync()
     {
         if (!IsAvailable) return (0, "OneDrive folder not detected.");
 
@@ -120,9 +120,7 @@ public class OneDrivePhotoProvider : ICloudPhotoProvider
             // IsAvailable has already confirmed this folder is non-null.
             var dest = AppPaths.OneDrivePhotosFolder!;
             var synced = await Task.Run(() => MirrorDirectory(source, dest));
-            return synced == 0
-                ? (0, "Photos are already up to date in OneDrive.")
-                : (synced, $"{synced} photo(s) synced to OneDrive.");
+            return (synced, "");
         }
         catch (Exception ex)
         {
@@ -130,7 +128,7 @@ public class OneDrivePhotoProvider : ICloudPhotoProvider
         }
     }
 
-    public async Task<(int restored, string message)> SyncAllFromCloudAsync()
+    public async Task<(int downloaded, string error)> SyncAllFromCloudAsync()
     {
         if (!IsAvailable) return (0, "OneDrive folder not detected.");
         // A missing source folder here returns a distinct message rather than reaching
@@ -143,9 +141,7 @@ public class OneDrivePhotoProvider : ICloudPhotoProvider
             var source = AppPaths.OneDrivePhotosFolder;
             var dest = AppPaths.ArtistePhotosFolder;
             var restored = await Task.Run(() => MirrorDirectory(source, dest));
-            return restored == 0
-                ? (0, "Local photos are already up to date.")
-                : (restored, $"{restored} photo(s) pulled from OneDrive.");
+            return (restored, "");
         }
         catch (Exception ex)
         {
@@ -153,10 +149,10 @@ public class OneDrivePhotoProvider : ICloudPhotoProvider
         }
     }
 
-    public (bool available, int count, DateTime? lastModified, string summary) GetCloudPhotoInfo()
+    public (bool available, int fileCount, DateTime? lastSync, string status) GetCloudPhotoInfo()
         => GetFolderInfo(AppPaths.OneDrivePhotosFolder);
 
-    public (bool available, int count, DateTime? lastModified, string summary) GetLocalPhotoInfo()
+    public (bool available, int fileCount, DateTime? lastSync, string status) GetLocalPhotoInfo()
         => GetFolderInfo(AppPaths.ArtistePhotosFolder);
 
     // ---- Private helpers ----
@@ -223,7 +219,7 @@ public class OneDrivePhotoProvider : ICloudPhotoProvider
         return copied;
     }
 
-    private static (bool available, int count, DateTime? lastModified, string summary) GetFolderInfo(string? folder)
+    private static (bool available, int fileCount, DateTime? lastSync, string status) GetFolderInfo(string? folder)
     {
         if (folder == null || !Directory.Exists(folder))
             return (false, 0, null, "No files");
