@@ -416,6 +416,19 @@ public class PosterService
     }
 
     /// <summary>
+    /// Whether a poster for the booking is on file, and its size in MB. Only the id is known here,
+    /// so any Poster_{id}_*.pdf that GeneratePoster wrote counts, the timestamped fallback too.
+    /// </summary>
+    public (bool exists, double? sizeMB) PosterExistsForBooking(int bookingId)
+    {
+        var poster = Directory.Exists(AppPaths.PostersFolder)
+            ? new DirectoryInfo(AppPaths.PostersFolder).GetFiles($"Poster_{bookingId}_*.pdf")
+                  .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()
+            : null;
+        return poster is null ? (false, null) : (true, poster.Length / (1024.0 * 1024.0));
+    }
+
+    /// <summary>
     /// Deletes all poster PDFs whose embedded date (format <c>Poster_{id}_{yyyyMMdd}.pdf</c>)
     /// is before today. Silent on failure so a locked file or permission issue
     /// doesn't block app start.

@@ -199,7 +199,6 @@ namespace QuestPDF.Fluent
     {
         internal readonly Func<Ctx, string> Content;
         internal readonly TextStyle Style = new();
-        internal float? Spacing;
 
         internal TextSpanDescriptor(Func<Ctx, string> content) => Content = content;
 
@@ -209,7 +208,8 @@ namespace QuestPDF.Fluent
         public TextSpanDescriptor Bold() { Style.IsBold = true; return this; }
         public TextSpanDescriptor Italic() { Style.IsItalic = true; return this; }
         public TextSpanDescriptor LineHeight(float? value) { Style.Height = value; return this; }
-        public TextSpanDescriptor LetterSpacing(float value) { Spacing = value; return this; }
+        // Letters keep the font's own spacing.
+        public TextSpanDescriptor LetterSpacing(float value) => this;
     }
 
     /// <summary>A paragraph of spans, wrapped at word boundaries to the width it is given.</summary>

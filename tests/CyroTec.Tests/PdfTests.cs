@@ -120,6 +120,48 @@ public class PdfTests
     }
 
     [Fact]
+    public void A_poster_holds_band_venue_and_date_over_the_photo_and_is_found_by_booking()
+    {
+        var booking = NewBooking("Poster night", new DateTime(2031, 4, 5));
+        var overrides = new PosterOverrides { PhotoPath = NewPng("photo"), TicketPrice = 12m };
+        var path = PosterService.Instance.GeneratePoster(booking, overrides);
+
+        Assert.Equal(Path.Combine(AppPaths.PostersFolder, $"Poster_{booking.Id}_20310405.pdf"), path);
+        var text = PdfText(path);
+        Assert.Contains(booking.Band.Name, text);
+        Assert.Contains(booking.Venue.Name.ToUpperInvariant(), text);
+        Assert.Contains("SATURDAY 5 APRIL 2031", text);
+        Assert.Contains("£12", text);
+        using (var pdf = PdfDocument.Open(path))
+            Assert.NotEmpty(pdf.GetPage(1).GetImages());
+
+        var (exists, sizeMB) = PosterService.Instance.PosterExistsForBooking(booking.Id);
+        Assert.True(exists);
+        Assert.True(sizeMB > 0);
+        Assert.False(PosterService.Instance.PosterExistsForBooking(-1).exists);
+    }
+
+    [Fact]
+    public void Poster_cleanup_removes_only_posters_dated_before_today()
+    {
+        Directory.CreateDirectory(AppPaths.PostersFolder);
+        string Poster(string name) { var p = Path.Combine(AppPaths.PostersFolder, name); File.WriteAllText(p, "%PDF"); return p; }
+        var yesterday = DateTime.Today.AddDays(-1).ToString("yyyyMMdd");
+        var today = DateTime.Today.ToString("yyyyMMdd");
+        var expired = Poster($"Poster_-10_{yesterday}.pdf");
+        var expiredFallback = Poster($"Poster_-11_{yesterday}_120000.pdf");
+        var current = Poster($"Poster_-12_{today}.pdf");
+        var undated = Poster("Poster_-13.pdf");
+
+        PosterService.Instance.CleanupExpiredPosters();
+
+        Assert.False(File.Exists(expired));
+        Assert.False(File.Exists(expiredFallback));
+        Assert.True(File.Exists(current));
+        Assert.True(File.Exists(undated));
+    }
+
+    [Fact]
     public void The_terms_of_business_are_made_once_and_kept_when_present()
     {
         _ = TestDatabase.Db;
