@@ -146,7 +146,7 @@ public class PosterService
         string agentEmail   = overrides?.AgentEmail   ?? agent.Email;
         string agentWebsite = overrides?.AgentWebsite ?? agent.Website;
 
-        var document = Document.Create(container =>
+        var document = QuestPDF.Fluent.Document.Create(container =>
         {
             container.Page(page =>
             {
@@ -413,6 +413,19 @@ public class PosterService
             return null;
 
         return pdfPath;
+    }
+
+    /// <summary>
+    /// Whether a poster for the booking is on file, and its size in MB. Only the id is known here,
+    /// so any Poster_{id}_*.pdf that GeneratePoster wrote counts, the timestamped fallback too.
+    /// </summary>
+    public (bool exists, double? sizeMB) PosterExistsForBooking(int bookingId)
+    {
+        var poster = Directory.Exists(AppPaths.PostersFolder)
+            ? new DirectoryInfo(AppPaths.PostersFolder).GetFiles($"Poster_{bookingId}_*.pdf")
+                  .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()
+            : null;
+        return poster is null ? (false, null) : (true, poster.Length / (1024.0 * 1024.0));
     }
 
     /// <summary>
