@@ -1,0 +1,56 @@
+// Stands in for the agency's SMTP mail server (EmailService sends through MailKit with the "Smtp"
+// settings). A plain-connection server on 127.0.0.1 that offers AUTH, as MailKit always logs in,
+// checks the login against the user and password it was given, and keeps every message it receives.
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Net;
+using MimeKit;
+using SmtpServer;
+using SmtpServer.Authentication;
+using SmtpServer.Protocol;
+using SmtpServer.Storage;
+
+namespace CyroTec.Stubs;
+
+public sealed class SmtpStandIn : IDisposable
+{
+    private readonly CancellationTokenSource _cts = new();
+    private readonly Task _running;
+
+    public int Port { get; }
+    public ConcurrentQueue<MimeMessage> Messages { get; } = new();
+
+    /// <summary>Starts listening on 127.0.0.1 at <paramref name="port"/>, or at a free port when 0.</summary>
+    public SmtpStandIn(string user, string password, int port = 0)
+    {
+        Port = port != 0 ? port : StandIn.FreePort();
+        var options = new SmtpServerOptionsBuilder()
+            .ServerName("localhost")
+            .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, Port))
+                            .AllowUnsecureAuthentication(true)
+                            .AuthenticationRequired(true))
+            .Build();
+        var services = new SmtpServer.ComponentModel.ServiceProvider();
+        services.Add(new Store(Messages));
+        services.Add(new DelegatingUserAuthenticator((u, p) => u == user && p == password));
+        _running = new SmtpServer.SmtpServer(options, services).StartAsync(_cts.Token);
+    }
+
+    public void Dispose()
+    {
+        _cts.Cancel();
+        try { _running.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
+    }
+
+    // Its own class: the server disposes a message store that is IDisposable after each session.
+    private sealed class Store(ConcurrentQueue<MimeMessage> messages) : MessageStore
+    {
+        public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction,
+            ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+        {
+            using var stream = new MemoryStream(buffer.ToArray());
+            messages.Enqueue(MimeMessage.Load(stream, cancellationToken));
+            return Task.FromResult(SmtpResponse.Ok);
+        }
+    }
+}
