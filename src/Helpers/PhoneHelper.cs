@@ -28,6 +28,8 @@ public static class PhoneHelper
 
         // +44 (0)7700 ...: the trunk 0 is dropped.
         if (digits.StartsWith("440")) digits = "44" + digits[3..];
+        // No country code starts with 0 (a mistyped +07700 ...).
+        if (digits.StartsWith('0')) return null;
         if (digits.StartsWith("44") && digits.Length is < 11 or > 12) return null;
         return digits.Length is >= 8 and <= 15 ? "+" + digits : null;
     }

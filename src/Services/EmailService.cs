@@ -257,7 +257,7 @@ namespace CyroTec.Services
       </tr>
       <tr style='background:#f0f0f0;'>
         <td style='padding:8px;'><strong>Time</strong></td>
-        <td style='padding:8px;'>{booking.StartTime:hh\\:mm} – {booking.EndTime:hh\\:mm}</td>
+        <td style='padding:8px;'>{booking.StartTime:hh\:mm} – {booking.EndTime:hh\:mm}</td>
       </tr>
       <tr>
         <td style='padding:8px;'><strong>Agreed Fee</strong></td>
