@@ -137,5 +137,10 @@ public class FileServicesTests
             booking.BookingSubAgents.OrderBy(s => s.FeePercent).Reverse().Select(s => (s.SubAgent.Name, s.FeePercent)));
         Assert.Equal("agent@example.com", ctx.SubAgents.Single(s => s.Name == $"Agent {tag}").Email);
         Assert.Equal(ArtisteType.Duo, ctx.Bands.Single(b => b.Name == $"Legacy Band {tag}").ArtisteType);
+
+        // Other tests count the seeded sub-agents: the imported rows go again.
+        ctx.Bookings.Remove(booking);
+        ctx.SubAgents.RemoveRange(booking.BookingSubAgents.Select(s => s.SubAgent));
+        ctx.SaveChanges();
     }
 }
