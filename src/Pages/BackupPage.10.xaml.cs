@@ -80,7 +80,7 @@ public sealed partial class BackupPage : Page
 
             // The import runs off the UI thread so the page stays responsive. The code after the
             // await runs on the UI thread again, so it can touch controls.
-            ImportResult result = await Task.Run(() => LegacyDataImportService.ImportLegacyData(folderPath));
+            ImportResult result = await Task.Run(() => LegacyImportService.ImportLegacyDataAsync(folderPath, clearExisting: true, LogLegacy));
 
             ImportLegacyDataButton.IsEnabled = true;
             LegacyImportProgressPanel.Visibility = Visibility.Collapsed;

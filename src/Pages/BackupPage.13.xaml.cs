@@ -1,9 +1,7 @@
 using CyroTec.Data;
-using CyroTec.Dialogs;
 using CyroTec.Helpers;
 using CyroTec.Models;
 using ClosedXML.Excel;
-using CyroTec.Services.Backup;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -130,42 +128,6 @@ public sealed partial class BackupPage : Page
     #endregion
 
     #region Dialog Helpers
-
-    private async Task ShowSuccessDialog(string title, string message)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = message,
-            CloseButtonText = "OK",
-            XamlRoot = XamlRootHelper.Get(this)
-        };
-        await dialog.ShowAsync();
-    }
-
-    private async Task ShowErrorDialog(string title, string message)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = message,
-            CloseButtonText = "OK",
-            XamlRoot = XamlRootHelper.Get(this)
-        };
-        await dialog.ShowAsync();
-    }
-
-    private async Task ShowInfoDialog(string title, string message)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = message,
-            CloseButtonText = "OK",
-            XamlRoot = XamlRootHelper.Get(this)
-        };
-        await dialog.ShowAsync();
-    }
 
     /// <summary>
     /// Returns true only when there is at least one new record and the user picks Import; with

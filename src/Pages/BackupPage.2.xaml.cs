@@ -404,7 +404,7 @@ public sealed partial class BackupPage : Page
 
         try
         {
-            var result = await OneDriveSyncService.PullDatabaseFromOneDriveAsync();
+            var result = await OneDriveSyncService.RestoreDatabaseFromOneDriveAsync();
             RefreshOneDriveSyncInfo();
 
             if (result.Success)
@@ -502,7 +502,7 @@ public sealed partial class BackupPage : Page
 
         try
         {
-            var result = await OneDriveSyncService.PullDocumentsFromOneDriveAsync();
+            var result = await OneDriveSyncService.RestoreDocumentsFromOneDriveAsync();
             RefreshOneDriveSyncInfo();
 
             if (result.Success)
@@ -581,7 +581,7 @@ public sealed partial class BackupPage : Page
 
         try
         {
-            var result = await OneDriveSyncService.PullPhotosFromOneDriveAsync();
+            var result = await OneDriveSyncService.RestorePhotosFromOneDriveAsync();
             RefreshOneDriveSyncInfo();
 
             if (result.Success)
@@ -793,7 +793,7 @@ public sealed partial class BackupPage : Page
 
         var dialog = new ContentDialog
         {
-            Title = $"Replace All {entityType.FirstCharToUpper()}?",
+            Title = $"Replace All {char.ToUpper(entityType[0]) + entityType[1..]}?",
             Content = panel,
             PrimaryButtonText = "Import and Replace",
             CloseButtonText = "Cancel",

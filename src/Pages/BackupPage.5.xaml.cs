@@ -11,8 +11,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text;
 using Windows.Storage;
-using static CyroTec.Pages.ClientSummaryPage;
-using static CyroTec.Pages.JobCardsPage;
 
 namespace CyroTec.Pages
 {

@@ -148,48 +148,4 @@ public sealed partial class BackupPage : Page
             await ShowErrorDialog("Export Failed", ex.Message);
         }
     }
-
-    private async void ExportCosts_Click(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            using var context = DatabaseService.Instance.GetContext();
-            // Cost entries are written oldest first by ExpenseDate, matching how bookings are
-            // sorted by EventDate.
-            var costs = await context.CostTracking
-                .OrderBy(c => c.ExpenseDate)
-                .ToListAsync();
-
-            if (costs.Count == 0)
-            {
-                await ShowInfoDialog("No Data", "There are no cost entries to export.");
-                return;
-            }
-
-            var file = await PickSaveFileAsync("Costs.csv");
-            if (file == null) return;
-
-            var sb = new StringBuilder();
-            sb.AppendLine("Id,ExpenseDate,Category,Description,Shop,Amount,Period,Notes");
-
-            foreach (var cost in costs)
-            {
-                sb.AppendLine($"{cost.Id}," +
-                    $"{cost.ExpenseDate:yyyy-MM-dd}," +
-                    $"{cost.Category}," +
-                    $"\"{EscapeCsv(cost.Description)}\"," +
-                    $"\"{EscapeCsv(cost.Shop)}\"," +
-                    $"{cost.Amount}," +
-                    $"{cost.Period}," +
-                    $"\"{EscapeCsv(cost.Notes)}\"");
-            }
-
-            await Windows.Storage.FileIO.WriteTextAsync(file, sb.ToString());
-            await ShowSuccessDialog("Export Complete", $"Exported {costs.Count} cost entries to {file.Name}");
-        }
-        catch (Exception ex)
-        {
-            await ShowErrorDialog("Export Failed", ex.Message);
-        }
-    }
 }

@@ -10,11 +10,6 @@ namespace CyroTec.Pages;
 
 public sealed partial class BackupPage : Page
 {
-    public BackupPage()
-    {
-        this.InitializeComponent();
-    }
-
     /// <summary>
     /// Exports every cost entry, newest first, to a CSV file the user picks. Nothing is written
     /// when the table is empty or the picker is cancelled; any failure ends in an error dialog,

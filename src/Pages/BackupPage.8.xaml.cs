@@ -49,7 +49,7 @@ namespace CyroTec.Pages
                     if (existingNames.Contains(v[1])) { skipped++; continue; }
                     var band = new Band
                     {
-                        Name = v[1], ArtisteType = Enum.TryParse<ArtisteType>(v[2], true, out var at) ? at : ArtisteType.Band,
+                        Name = v[1], ArtisteType = Enum.TryParse<ArtisteType>(v[2], true, out var at) ? at : ArtisteType.Group,
                         ContactPerson = v[3], Email = v[4], Phone = v[5], Address = v[6], Genre = v[7],
                         Members = ParseInt(v[8]), StandardFee = ParseDecimal(v[9]), Equipment = v[10], Notes = v[11],
                         IsActive = ParseBool(v[12]), CreatedDate = ParseDateTime(v[13]),
@@ -146,60 +146,6 @@ namespace CyroTec.Pages
 
                 string msg = $"Imported {bookingsToImport.Count} bookings from {file.Name}";
                 if (skipped > 0) msg += $"\nSkipped {skipped} duplicates (matched by event+artiste+venue+date)";
-                if (backupPath != null) msg += $"\n\nBackup saved: {Path.GetFileName(backupPath)}";
-                await ShowSuccessDialog("Import Complete", msg);
-            }
-            catch (Exception ex) { await ShowErrorDialog("Import Failed", ex.Message); }
-        }
-
-        private async void ImportCostEntries_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                var file = await PickOpenFileAsync();
-                if (file == null) return;
-
-                var lines = (await FileIO.ReadTextAsync(file)).Split('\n').Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
-                if (lines.Count < 2) { await ShowErrorDialog("Invalid File", "The CSV file is empty or invalid."); return; }
-
-                using var ctx = DatabaseService.Instance.GetContext();
-                // Cost entries are keyed on booking, date and time, description and amount;
-                // Category, Supplier, Reference and Notes play no part in duplicate detection.
-                var existingKeys = (await ctx.CostEntries.Select(c => new { c.BookingId, c.Date, c.Description, c.Amount }).ToListAsync()).ToHashSet();
-
-                var costsToImport = new List<CostEntry>();
-                int skipped = 0, malformed = 0;
-                for (int i = 1; i < lines.Count; i++)
-                {
-                    var v = ParseCsvLine(lines[i]);
-                    // Six fields are required, since Amount is at index 5; Supplier, Reference and
-                    // Notes default to empty when absent.
-                    if (v.Length < 6) { malformed++; continue; }
-                    // The key's Date uses ParseDateTime, matching the full DateTime on the stored
-                    // entry, so an entry differing only in time of day is not treated as a
-                    // duplicate.
-                    var key = new { BookingId = ParseInt(v[1]), Date = ParseDateTime(v[2]), Description = v[3], Amount = ParseDecimal(v[5]) };
-                    if (existingKeys.Contains(key)) { skipped++; continue; }
-                    var entry = new CostEntry
-                    {
-                        BookingId = ParseInt(v[1]), Date = ParseDateTime(v[2]), Description = v[3],
-                        Category = ParseEnum<CostCategory>(v[4]), Amount = ParseDecimal(v[5]),
-                        Supplier = v.Length > 6 ? v[6] : string.Empty, Reference = v.Length > 7 ? v[7] : string.Empty,
-                        Notes = v.Length > 8 ? v[8] : string.Empty
-                    };
-                    costsToImport.Add(entry);
-                }
-
-                var confirmed = await ShowImportPreviewAsync("cost entries", costsToImport.Count, skipped, malformed, file.Name);
-                if (!confirmed) return;
-
-                string? backupPath = CreateBackupBeforeImport();
-                ctx.CostEntries.AddRange(costsToImport);
-                await ctx.SaveChangesAsync();
-                LoadDatabaseInfo();
-
-                string msg = $"Imported {costsToImport.Count} cost entries from {file.Name}";
-                if (skipped > 0) msg += $"\nSkipped {skipped} duplicates (matched by booking+date+description+amount)";
                 if (backupPath != null) msg += $"\n\nBackup saved: {Path.GetFileName(backupPath)}";
                 await ShowSuccessDialog("Import Complete", msg);
             }

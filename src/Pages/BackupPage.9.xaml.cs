@@ -125,7 +125,7 @@ namespace CyroTec.Pages
                 int duplicatesSkipped = 0;
                 int skipErrors = 0;
 
-                // Columns: ID, NominalAccountId, TaskCategory, Activity, Date, Description, Amount, Reference, Notes, CreatedDate
+                // Columns: ID, NominalAccountId, AccountCode, AccountName, Date, Description, Amount, Reference, Notes, CreatedDate
                 for (int i = 1; i < lines.Count; i++)
                 {
                     var parts = ParseCsvLine(lines[i]);
