@@ -1,4 +1,3 @@
-using CommunityToolkit.WinUI.UI.Controls;
 using CyroTec.Data;
 using CyroTec.Helpers;
 using CyroTec.Models;
@@ -14,11 +13,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using WinRT.Interop;
-using DataGrid = CommunityToolkit.WinUI.UI.Controls.DataGrid;
-using DataGridCheckBoxColumn = CommunityToolkit.WinUI.UI.Controls.DataGridCheckBoxColumn;
-using DataGridTextColumn = CommunityToolkit.WinUI.UI.Controls.DataGridTextColumn;
 using ListBox = Microsoft.UI.Xaml.Controls.ListBox;
-using PieSeries = LiveChartsCore.SkiaSharpView.PieSeries<LiveChartsCore.Defaults.ObservableValue>;
 using Point = Windows.Foundation.Point;
 using VisualStateManager = Microsoft.UI.Xaml.VisualStateManager;
 
@@ -126,54 +121,6 @@ namespace CyroTec.Pages
                 // message in a dialog.
                 await ShowErrorDialog("Send Failed", ex.Message);
             }
-        }
-
-        private async Task ShowErrorDialog(string title, string message)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = title,
-                Content = message,
-                CloseButtonText = "OK",
-                XamlRoot = XamlRootHelper.Get(this)
-            };
-            await dialog.ShowAsync();
-        }
-
-        private async void ShowMapButton_Click(object sender, RoutedEventArgs e)
-        {
-            var parts = new[]
-            {
-                AddressTextBox.Text.Trim(),
-                TownTextBox.Text.Trim(),
-                PostcodeTextBox.Text.Trim()
-            };
-            // Blank fields are dropped so the query has no stray commas; for example, a town
-            // "Cork" and a postcode "T12" with an empty address give "Cork, T12".
-            var address = string.Join(", ", parts.Where(p => !string.IsNullOrWhiteSpace(p)));
-
-            if (string.IsNullOrWhiteSpace(address))
-            {
-                await ShowErrorDialog("Show Map", "Please enter an address first.");
-                return;
-            }
-
-            // Escaping keeps commas, spaces and symbols such as & in the address from breaking the
-            // query string.
-            var query = Uri.EscapeDataString(address);
-            await Windows.System.Launcher.LaunchUriAsync(new Uri($"https://www.google.com/maps/search/?api=1&query={query}"));
-        }
-
-        private async Task ShowSuccessDialog(string title, string message)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = title,
-                Content = message,
-                CloseButtonText = "OK",
-                XamlRoot = XamlRootHelper.Get(this)
-            };
-            await dialog.ShowAsync();
         }
 
         private enum SortMode { Alphabetical, MostRecent, MostUsed }

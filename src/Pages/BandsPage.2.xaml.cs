@@ -21,7 +21,7 @@ public sealed partial class BandsPage : Page
         bool isAlpha  = sender == SortAlphaButton;
         bool isRecent = sender == SortRecentButton;
         // Any sender other than the Alpha or Recent button selects Used.
-        var newMode   = isAlpha ? SortMode.Alpha : isRecent ? SortMode.Recent : SortMode.Used;
+        var newMode   = isAlpha ? SortMode.Alphabetical : isRecent ? SortMode.MostRecent : SortMode.MostUsed;
 
         // Toggle states are re-applied even when the mode is unchanged, because clicking the
         // active button would otherwise uncheck it.
@@ -125,7 +125,7 @@ public sealed partial class BandsPage : Page
         LoadDocuments(band.Id);
         UpdatePhotoButtonState();
         LoadBookingHistory(band.Id);
-        LoadReviewSummary(band.Id);
+        LoadReviewSummaryForBandAsync(band.Id);
 
         _suppressDirtyTracking = false;
         ResetDirtyState();
@@ -422,8 +422,8 @@ public sealed partial class BandsPage : Page
                     // they belong to the previous postcode.
                     if (geo.HasValue)
                     {
-                        bandToSave.Latitude  = geo.Value.Latitude;
-                        bandToSave.Longitude = geo.Value.Longitude;
+                        bandToSave.Latitude  = geo.Value.lat;
+                        bandToSave.Longitude = geo.Value.lng;
                         await context.SaveChangesAsync();
                     }
                 }

@@ -74,37 +74,6 @@ namespace CyroTec.Pages
 
 
 
-        //---Send TOB---///
-
-        private async void SendTobButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (_selectedBand == null) return;
-
-            if (string.IsNullOrWhiteSpace(_selectedBand.Email))
-            {
-                await ShowErrorDialog("No Email", "This band has no email address. Add one in the Email Address field.");
-                return;
-            }
-
-            bool sent = TobSentCheckBox.IsOn;
-            // The date is passed only when the switch is on; when it is off null is sent even if
-            // the picker still shows a date.
-            DateTime? sentDate = sent ? TobSentDatePicker.Date.DateTime : (DateTime?)null;
-            // Sending runs off the UI thread; _selectedBand is read inside the lambda, so it is
-            // the band selected when the task runs.
-            await Task.Run(() =>
-                EmailService.SendBandTob(
-                    _selectedBand.Name,
-                    _selectedBand.Email,
-                    sent,
-                    sentDate
-                )
-            );
-        }
-
-
-
-
         //---Show Map--- //
 
         private async void ShowMapButton_Click(object sender, RoutedEventArgs e)
@@ -135,107 +104,6 @@ namespace CyroTec.Pages
             // value.
             var url = $"https://www.google.com/maps/search/?api=1&query={Uri.EscapeDataString(address)}";
             await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
-        }
-
-
-
-
-
-        //---Phone Button---//
-
-        private async void SendMessageButton_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                var dialog = new ContentDialog
-                {
-                    Title = "Message",
-                    PrimaryButtonText = "Send",
-                    CloseButtonText = "Cancel",
-                    DefaultButton = ContentDialogButton.Primary,
-                    XamlRoot = this.XamlRoot
-                };
-
-                var panel = new StackPanel { Spacing = 12 };
-                var inputBox = new TextBox
-                {
-                    PlaceholderText = "Message text — use {SHORTDATE} or {LONGDATE} for auto date",
-                    Text = AppSettings.Messaging.PrefilledMessageText,
-                    AcceptsReturn = true,
-                    TextWrapping = TextWrapping.Wrap,
-                    MinHeight = 120
-                };
-                panel.Children.Add(new TextBlock
-                {
-                    Text = "Send a message to " + (_selectedBand?.EffectiveSmsPhone ?? "this number") + ". Type {SHORTDATE} or {LONGDATE} to auto-fill with the band's next booking date.",
-                    FontSize = 12,
-                    Opacity = 0.7,
-                    TextWrapping = TextWrapping.Wrap
-                });
-                panel.Children.Add(inputBox);
-                dialog.Content = panel;
-
-                // The prompt names EffectiveSmsPhone, but the send below uses SmsPhone and then
-                // LandlinePhone directly.
-                var result = await dialog.ShowAsync();
-                if (result != ContentDialogResult.Primary) return;
-
-                var messageText = inputBox.Text?.Trim();
-                // A blank or whitespace-only message is dropped with no prompt.
-                if (string.IsNullOrWhiteSpace(messageText)) return;
-
-                var sendToCell = _selectedBand?.SmsPhone ?? "";
-                var sendToLandline = _selectedBand?.LandlinePhone ?? "";
-
-                // The phone check comes after the dialog, so the user may type a message before
-                // learning there is no number.
-                if (string.IsNullOrWhiteSpace(sendToCell) && string.IsNullOrWhiteSpace(sendToLandline))
-                {
-                    await ShowErrorDialog("No Phone Number", "This band has no phone number. Add a cell or landline number and try again.");
-                    return;
-                }
-
-                await Task.Run(() =>
-                {
-                    // Failures inside the background send are swallowed, so the outer catch only
-                    // sees errors from the dialogs and the task start.
-                    try
-                    {
-                        // SMS goes to cell only, falls back to landline
-                        if (!string.IsNullOrWhiteSpace(sendToCell))
-                            SmsService.SendSms(sendToCell, messageText);
-                        else if (!string.IsNullOrWhiteSpace(sendToLandline))
-                            SmsService.SendSms(sendToLandline, messageText);
-
-                        // Email goes to the primary address, and to the landline email too if it differs
-                        var primaryEmail = _selectedBand?.Email ?? "";
-                        // The landline address gets its own copy only when it is set and differs
-                        // from the primary, ignoring case, so one address never receives the
-                        // message twice.
-                        var landlineEmail = _selectedBand?.LandlineEmail ?? "";
-                        if (!string.IsNullOrWhiteSpace(primaryEmail))
-                            EmailService.SendMessage(_selectedBand?.Name ?? "", primaryEmail, messageText);
-                        if (!string.IsNullOrWhiteSpace(landlineEmail) &&
-                            !string.Equals(landlineEmail, primaryEmail, StringComparison.OrdinalIgnoreCase))
-                            EmailService.SendMessage(
-                                _selectedBand?.Name ?? "",
-                                landlineEmail,
-                                messageText);
-
-                        // The calendar log is not awaited; its result and any error are discarded.
-                        if (_selectedBand != null)
-                            _ = GoogleCalendarService.LogSmsAsync(
-                                _selectedBand,
-                                DateTime.Now,
-                                messageText);
-                    }
-                    catch { }
-                });
-            }
-            catch
-            {
-                await ShowErrorDialog("Unexpected Error", "Something went wrong. Please try again.");
-            }
         }
 
 
@@ -384,7 +252,7 @@ namespace CyroTec.Pages
 
             var picker = new Windows.Storage.Pickers.FileOpenPicker();
             WinRT.Interop.InitializeWithWindow.Initialize(picker,
-                WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
+                WinRT.Interop.WindowNative.GetWindowHandle(((App)Application.Current).Window));
             picker.FileTypeFilter.Add(".pdf");
             picker.FileTypeFilter.Add(".doc");
             picker.FileTypeFilter.Add(".docx");
@@ -403,7 +271,7 @@ namespace CyroTec.Pages
                 using var context = DatabaseService.Instance.GetContext();
                 if (context == null) return;
 
-                string bandFolder = AppPaths.GetBandDocumentFolder(_selectedBand.Name);
+                string bandFolder = AppPaths.GetBandDocumentsFolder(bandId);
                 string destFileName = GetUniqueFileName(bandFolder, file.Name);
                 string destPath = System.IO.Path.Combine(bandFolder, destFileName);
 
@@ -416,17 +284,17 @@ namespace CyroTec.Pages
                 // SelectedIndex starts at 0 ("Contract"), so "General" is used only when the
                 // selection has been cleared.
                 string category = combo.SelectedItem?.ToString() ?? "General";
-                // The stored path is relative to the documents root and uses the sanitized band
-                // name as its folder, so LoadDocuments and the delete handler rebuild the full
-                // path by combining it with AppPaths.DocumentsFolder.
-                string relativePath = System.IO.Path.Combine(AppPaths.SanitizeFileName(_selectedBand.Name), destFileName);
+                // The stored path is relative to the documents root (Artistes/{id}/file), so
+                // LoadDocuments and the delete handler rebuild the full path by combining it with
+                // AppPaths.DocumentsFolder.
+                string relativePath = System.IO.Path.GetRelativePath(AppPaths.DocumentsFolder, destPath);
 
                 var doc = new Document
                 {
                     BandId = bandId,
                     FileName = destFileName,
                     FilePath = relativePath,
-                    Category = category,
+                    Category = Enum.TryParse(category, out DocumentCategory dc) ? dc : DocumentCategory.Other,
                     FileSize = fileSize,
                     UploadDate = DateTime.Now
                 };
@@ -521,64 +389,6 @@ namespace CyroTec.Pages
             for (int i = 0; i < arr.Length; i++)
                 if (string.Equals(arr[i], value, StringComparison.OrdinalIgnoreCase)) return i;
             return 0;
-        }
-
-        //---Load Review Summary---//
-
-        private async void LoadReviewSummary(int bandId)
-        {
-            try
-            {
-                using var ctx = DatabaseService.Instance.GetContext();
-                if (ctx == null) return;
-
-                var reviews = await ctx.VenueReviews
-                    .Include(r => r.Venue)
-                    .Where(r => r.BandId == bandId)
-                    .ToListAsync();
-
-                // Gold is used in both branches; the foreground is set only for the empty case.
-                SolidColorBrush avgColour = new(Microsoft.UI.Colors.Gold);
-
-                if (reviews.Count == 0)
-                {
-                    AvgRatingText.Text = "—";
-                    AvgRatingText.Foreground = avgColour;
-                    ReviewCountText.Text = "No reviews";
-                    RecommendText.Text = "—";
-                    ReviewsListView.ItemsSource = null;
-                    ReviewsListView.Visibility = Visibility.Collapsed;
-                    return;
-                }
-
-                // Average is safe here because the empty case has already returned; Average throws
-                // on an empty list.
-                double avg = reviews.Average(r => r.Rating);
-                // Format "0.0" rounds to one decimal, e.g. ratings 4, 5 and 5 give 4.666… shown as
-                // "4.7".
-                AvgRatingText.Text = avg.ToString("0.0");
-
-                ReviewCountText.Text = reviews.Count == 1 ? "1 review"
-                    : $"{reviews.Count} reviews";
-
-                var recommendCount = reviews.Count(r => r.WouldRecommend);
-                RecommendText.Text = $"{recommendCount}/{reviews.Count}";
-
-                ReviewsListView.Visibility = Visibility.Visible;
-                ReviewsListView.ItemsSource = reviews
-                    .OrderByDescending(r => r.Rating)
-                    .Select(r => new Models.BandReviewRow
-                    {
-                        Rating = r.Rating,
-                        RatingText = r.RatingText,
-                        Comments = r.Comments ?? "",
-                        LoggedDateText = r.LoggedDate.ToString("dd MMM yyyy"),
-                        VenueName = r.Venue?.Name ?? "(Unknown)",
-                        RecommendText = r.WouldRecommend ? "Yes" : "No"
-                    })
-                    .ToList();
-            }
-            catch (Exception) { }
         }
 
         //---Dirty Tracking---//

@@ -16,7 +16,7 @@ using CyroTec.Services;
 
 namespace CyroTec.Pages;
 
-public sealed partial class BandsPage : Page, IComponentConnector
+public sealed partial class BandsPage : Page
 {
 	private sealed class BandRowBuilder
 	{

@@ -75,7 +75,8 @@ public sealed partial class BandsPage : Page
                     try { if (File.Exists(capturedMain)) File.Delete(capturedMain); } catch { }
                     // The outer dialog stays open after removal, so rows for deleted files remain
                     // visible until it is closed and reopened.
-                    await PopulateBandEditor(_selectedBand!);
+                    PromoteFirstAltToMain();
+                    UpdatePhotoButtonState();
                 };
                 Grid.SetColumn(mainRemoveBtn, 1);
                 photoGrid.Children.Add(mainRemoveBtn);
@@ -140,7 +141,7 @@ public sealed partial class BandsPage : Page
                         // Any delete failure is ignored and the editor still refreshes, so the
                         // button state always follows what is actually on disk.
                         try { if (File.Exists(capturedAlt)) File.Delete(capturedAlt); } catch { }
-                        await PopulateBandEditor(_selectedBand!);
+                        UpdatePhotoButtonState();
                     };
                     Grid.SetColumn(altRemoveBtn, 1);
                     altRow.Children.Add(altRemoveBtn);

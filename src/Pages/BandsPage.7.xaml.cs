@@ -1,7 +1,6 @@
 using CyroTec.Data;
 using CyroTec.Helpers;
 using CyroTec.Models;
-using CyroTec.Pages.Base;
 using CyroTec.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.UI.Xaml;
@@ -65,7 +64,7 @@ public sealed partial class BandsPage : Page
     /// Refuses deletion while any booking references the artiste, offering archive instead;
     /// otherwise asks for confirmation, removes the document folder, then the database row.
     /// </summary>
-    private async void PerformSafeDeleteAsync()
+    private async void PerformSafeDeleteAsync(object sender, RoutedEventArgs e)
     {
         if (_selectedBand == null) return;
 

@@ -7,8 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 using CyroTec.Services;
 using CyroTec.Models;
 using CyroTec.Data;
-using CyroTec.Converters;
-using CyroTec.Dialogs;
 
 namespace CyroTec.Pages
 {
@@ -63,7 +61,7 @@ namespace CyroTec.Pages
         // STATUS / ARCHIVE ACTIONS
         // ========================================
 
-        private async Task Archive_Click()
+        private async Task PerformArchiveAsync()
         {
             if (_selectedBand == null) return;
 
@@ -80,8 +78,7 @@ namespace CyroTec.Pages
                     .Include(b => b.Venue)
                     .Where(b => b.BandId == band.Id
                              && b.EventDate.Date >= DateTime.Today
-                             && b.Status != BookingStatus.Cancelled
-                             && b.Status != BookingStatus.Archived)
+                             && b.Status != BookingStatus.Cancelled)
                     .OrderBy(b => b.EventDate)
                     .ToListAsync();
 

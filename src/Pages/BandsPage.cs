@@ -23,7 +23,7 @@ public sealed partial class BandsPage
     /// folder if no primary exists yet (also mirroring to GCS), otherwise
     /// adds to Alt Photos.
     /// </summary>
-    private async Task AddBandPhotoAsync()
+    private async Task PickAndAddPhoto()
     {
         // Nothing happens without a selected band, since every destination folder is derived from
         // the band's name.
@@ -121,7 +121,7 @@ public sealed partial class BandsPage
     /// Opens a modal dialog that lets the user pick SMS/WhatsApp and type a free-text
     /// message, then sends to the selected artiste.
     /// </summary>
-    private async void HandleCommunicationAsync()
+    private async void HandleCommunicationAsync(object sender, RoutedEventArgs e)
     {
         if (_selectedBand == null) return;
 
@@ -157,7 +157,7 @@ public sealed partial class BandsPage
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Items =
             {
-                new ComboBoxItem { Content = "SMS", Tag = (int)MessageChannel.Sms },
+                new ComboBoxItem { Content = "SMS", Tag = (int)MessageChannel.SMS },
                 new ComboBoxItem { Content = "WhatsApp", Tag = (int)MessageChannel.WhatsApp }
             },
             SelectedIndex = _selectedBand.PreferredContact == ContactPreference.WhatsApp ? 1 : 0
@@ -203,7 +203,7 @@ public sealed partial class BandsPage
         // back to SMS.
         var channel = channelCombo.SelectedItem is ComboBoxItem ci && ci.Tag?.ToString() == "1"
             ? MessageChannel.WhatsApp
-            : MessageChannel.Sms;
+            : MessageChannel.SMS;
 
         // Disabled for the duration of the send so a second click cannot start a duplicate
         // message; the finally block re-enables it even when sending throws.
@@ -227,7 +227,7 @@ public sealed partial class BandsPage
     /// <summary>
     /// Prompts for confirmation and restores the selected archived band to active status.
     /// </summary>
-    private async Task HandleRestoreBandAsync()
+    private async Task PerformRestoreAsync()
     {
         if (_selectedBand == null) return;
 

@@ -19,17 +19,6 @@ namespace CyroTec.Pages
     {
         internal static bool OpenNewOnNextLoad { get; set; }
 
-        /// <summary>
-        /// These genres are always listed first and in this order, ahead of any custom genres taken
-        /// from saved bands.
-        /// </summary>
-        internal static readonly string[] DefaultGenres =
-        {
-            "Country", "Bluegrass", "Country Rock", "Folk", "Irish",
-            "Gospel", "Americana", "Blues", "Singer/Songwriter",
-            "DJ/Playlist", "Tribute", "Comedy"
-        };
-
         private List<Band> _allBands = new();
         private Band? _selectedBand;
         private bool _isNewBand;
@@ -46,49 +35,13 @@ namespace CyroTec.Pages
             LoadBands();
         }
 
-        private async void LoadBands()
-        {
-            using var db = new AppDbContext();
-
-            try
-            {
-                _allBands = await db.Bands
-                    .Where(b => b.IsActive)
-                    .OrderBy(b => b.Name)
-                    .ToListAsync();
-            }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 1)
-            {
-                System.Diagnostics.Debug.WriteLine($"LoadBands: {ex.Message}");
-                _allBands = new List<Band>();
-            }
-
-            // Compute booking counts per band for usage badges & notes warning
-            var bookingRows = await db.Bookings
-                .Where(b => b.BandId != null)
-                .GroupBy(b => b.BandId!.Value)
-                .Select(g => new { BandId = g.Key, Count = g.Count(), LastDate = g.Max(b => b.EventDate) })
-                .ToListAsync();
-            // Bookings with no band are excluded, so a band that was never booked has no key and
-            // shows 0 uses and no date.
-            _bandBookingCounts = bookingRows.ToDictionary(r => r.BandId, r => r.Count);
-            _bandLastBookingDates = bookingRows.ToDictionary(r => r.BandId, r => r.LastDate);
-
-            // The Loaded handler is attached only after the async load finishes, so it sees the
-            // filled lists.
-            this.Loaded += BandsPage_Loaded;
-            UpdateSummary();
-            ApplyFilter(SearchBox.Text);
-            InitializeSortButtons();
-        }
-
         private void UpdateSummary()
         {
             // UpdateSummary can run before the named elements exist, so it returns quietly instead
             // of throwing when the summary text is still null.
             if (ArtisteSummaryText == null) return;
             int total = _allBands.Count;
-            // _allBands holds only active bands, so this count always equals the total here.
+            // _allBands holds archived bands too while Show archived is ticked.
             int active = _allBands.Count(b => b.IsActive);
             ArtisteSummaryText.Text = $"{total} artiste{(total == 1 ? "" : "s")}, {active} active";
             MainWindow.UpdateStatusDetail(ArtisteSummaryText.Text);
@@ -106,7 +59,6 @@ namespace CyroTec.Pages
                     (b.Genre != null && b.Genre.Contains(searchText, StringComparison.OrdinalIgnoreCase)) ||
                     (b.Town != null && b.Town.Contains(searchText, StringComparison.OrdinalIgnoreCase)) ||
                     (b.ContactPerson != null && b.ContactPerson.Contains(searchText, StringComparison.OrdinalIgnoreCase)) ||
-                    (b.BandMembers != null && b.BandMembers.Contains(searchText, StringComparison.OrdinalIgnoreCase)) ||
                     (b.Notes != null && b.Notes.Contains(searchText, StringComparison.OrdinalIgnoreCase)));
             }
 
@@ -119,13 +71,8 @@ namespace CyroTec.Pages
             // reduced strength.
             var fadedBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(0x78, accent.Color.R, accent.Color.G, accent.Color.B));
 
-            var items = filtered.Select(b => new BandListRow(b)
-            {
-                UsageText = showCounts ? $"{(_bandBookingCounts.TryGetValue(b.Id, out int uc) ? uc : 0)} uses" : "",
-                LastDateText = showDates && _bandLastBookingDates.TryGetValue(b.Id, out DateTime ld) ? ld.ToString("dd MMM yy") : "",
-                UsageColor = showCounts ? accent : fadedBrush,
-                DateColor = fadedBrush
-            }).ToList();
+            var rowBuilder = new BandRowBuilder { Page = this, accent = accent, showCounts = showCounts, showDates = showDates, fadedBrush = fadedBrush };
+            var items = filtered.Select(rowBuilder.CreateRow).ToList();
             BandsListView.ItemsSource = items;
 
             if (ListCountText != null)
