@@ -187,7 +187,7 @@ namespace CyroTec.Pages
                 {
                     // The await returns control to the UI before the answer; the list already
                     // shows the new row until the previous selection is put back below.
-                    var proceed = await CheckDiscardChangesAsync();
+                    var proceed = await ConfirmDiscardChanges();
                     if (!proceed)
                     {
                         // User chose to stay: restore the previous selection
@@ -429,7 +429,7 @@ namespace CyroTec.Pages
         {
             // The prompt result decides everything; on cancel, the list and form are left
             // unchanged.
-            var proceed = await CheckDiscardChangesAsync();
+            var proceed = await ConfirmDiscardChanges();
             if (!proceed) return;
 
             // The flag is cleared before the selection is cleared, so the SelectionChanged this
@@ -442,7 +442,7 @@ namespace CyroTec.Pages
 
         private async void AddBookingButton_Click(object sender, RoutedEventArgs e)
         {
-            var proceed = await CheckDiscardChangesAsync();
+            var proceed = await ConfirmDiscardChanges();
             if (!proceed) return;
 
             // The list selection is cleared after the flag is set; a null SelectedItem is not a

@@ -253,7 +253,7 @@ public sealed partial class BookingsPage : Page
 
     private async void CancelButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!await CheckDiscardChangesAsync()) return;
+        if (!await ConfirmDiscardChanges()) return;
         // The user has agreed to discard changes, so the flag is cleared to stop a second prompt
         // when the selection changes below.
         _hasUnsavedChanges = false;
@@ -268,7 +268,7 @@ public sealed partial class BookingsPage : Page
     private async void DuplicateButton_Click(object sender, RoutedEventArgs e)
     {
         if (_selectedBooking == null) return;
-        if (!await CheckDiscardChangesAsync()) return;
+        if (!await ConfirmDiscardChanges()) return;
 
         var source = _selectedBooking;
 

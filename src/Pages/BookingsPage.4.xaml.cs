@@ -6,6 +6,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
 using CyroTec.Data;
+using CyroTec.Helpers;
 using CyroTec.Models;
 using CyroTec.Services;
 using Microsoft.UI.Xaml;
@@ -170,7 +171,7 @@ namespace CyroTec.Pages
             var panel = new StackPanel { Spacing = 6 };
             panel.Children.Add(new TextBlock
             {
-                Text       = $"{fullBooking.BandName} — {fullBooking.VenueName}",
+                Text       = $"{fullBooking.Band?.Name} — {fullBooking.Venue?.Name}",
                 FontSize   = 13,
                 FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
                 Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
@@ -199,34 +200,30 @@ namespace CyroTec.Pages
             dialog.Content = panel;
 
             var result = await dialog.ShowAsync();
-            // Cancel or dismissing the dialog does nothing; Edit Layout hands off to the poster
-            // service and skips the open step.
+            // Cancel or dismissing the dialog does nothing; Edit Layout opens the customise
+            // dialog (saved overrides, then a fresh poster) and skips the open step.
             if (result == ContentDialogResult.None) { return; }
             if (result == ContentDialogResult.Secondary)
             {
-                PosterService.Instance.EditPoster(fullBooking);
+                await ShowCustomisePosterDialog(fullBooking);
                 return;
             }
 
             // Primary = open existing PDF in default viewer for print
-            var appFolder = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
-            // The file name must match the one used when the poster was generated: spaces become
-            // underscores, "&" becomes "and", apostrophes are dropped and "/" becomes "-". For
-            // example "Tom & Jo's Band" on the 5th of March 2025 gives
-            // GigPoster_Tom_and_Jos_Band_20250305.pdf.
-            var safeBand  = fullBooking.BandName.Replace(" ", "_").Replace("&", "and").Replace("'", "").Replace("/", "-");
-            var pdfPath   = System.IO.Path.Combine(appFolder, $"GigPoster_{safeBand}_{fullBooking.EventDate:yyyyMMdd}.pdf");
+            // The file name is the one PosterService gives it, Poster_{id}_{yyyyMMdd}.pdf in the
+            // posters folder.
+            var pdfPath   = PosterService.Instance.GetPosterPath(fullBooking);
 
-            // The service reports a poster on file, but this path is rebuilt from band name and
-            // date, so a band or date changed since generation leads to the not-found dialog.
-            if (System.IO.File.Exists(pdfPath))
+            // The service reports a poster on file for the booking, but this path is rebuilt from
+            // the event date, so a date changed since generation leads to the not-found dialog.
+            if (pdfPath != null)
             {
                 await OpenPosterFile(pdfPath);
             }
             else
             {
                 await ShowErrorDialog("Poster Not Found",
-                    $"Could not find the PDF at:\n{pdfPath}");
+                    $"Could not find the PDF in:\n{AppPaths.PostersFolder}");
             }
         }
 
@@ -245,120 +242,6 @@ namespace CyroTec.Pages
             catch (Exception ex)
             {
                 await ShowErrorDialog("Poster Error", "Failed to regenerate poster:\n" + ex.Message);
-            }
-        }
-
-        private async Task OpenPosterFile(string filePath)
-        {
-            try
-            {
-                // File is already a PDF — open directly with the system PDF viewer for printing
-                await Launcher.LaunchUriAsync(new Uri("file:///" + filePath.Replace("\\", "/")));
-            }
-            catch (Exception ex)
-            {
-                await ShowErrorDialog("Open Failed", "Poster saved but could not open file: " + ex.Message);
-            }
-        }
-
-        private async Task EmailPosterToVenue(Booking fullBooking, string posterPath)
-        {
-            var venueEmail = fullBooking.Venue?.Email;
-            // A missing venue or contact name falls back to the greeting "Hi Venue,"; a missing
-            // email stays null and is passed on as is.
-            var venueContact = fullBooking.Venue?.ContactPersonName ?? "Venue";
-            var subject = $"Gig Poster - {fullBooking.BandName} @ {fullBooking.EventName}";
-            var body = string.Join("\r\n",
-                $"Hi {venueContact},",
-                "",
-                $"Please find attached the gig poster for {fullBooking.BandName}'s upcoming performance at {fullBooking.VenueName}.",
-                "",
-                $"📅 Date: {fullBooking.NzDate:dddd, MMM d, yyyy}",
-                $"⏰ Start Time: {fullBooking.StartTime.ToString(@"h\:mm")}",
-                $"🏛️ Venue: {fullBooking.VenueName}",
-                "",
-                "Could you please print this on 18\" x 24\" poster paper and display it in a prominent position at the venue?",
-                "Please send a photo of the display back to confirm it is in place.",
-                "",
-                "Tning to name here - professionally creating Hbdy Mkesic Events did byjdgj"
-            );
-            var posterFileName = System.IO.Path.GetFileName(posterPath);
-
-            string? bodyMimeB64 = null;
-            string? attachmentB64 = null;
-            await ShowSuccessDialog("Ready to Send", "Sending...");
-
-            try
-            {
-                var uiBodyBytes = System.Text.Encoding.UTF8.GetBytes(
-                    "<!DOCTYPE html><html><head>" +
-                    "<meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\">" +
-                    "</head><body style=\"font-family:Arial,sans-serif;font-size:18px;color:#2D2117;padding:24px\">" +
-                    $"<div style='font-size:22px;font-weight:bold;color:#1F7A1F;margin-bottom:16px'>Hi {venueContact},</div>" +
-                    $"<p style='margin-bottom:8px'>Please find attached the gig poster for <strong>{fullBooking.BandName}</strong>'s upcoming performance at <strong>{fullBooking.VenueName}</strong>.</p>" +
-                    $"<p style='margin-bottom:24px'>Please print on 18&quot; &times; 24&quot; poster paper and display it prominently at the venue.</p>" +
-                    $"<div style='background:#D9B804;border-radius:14px;padding:20px 28px'>" +
-                    $"<div style='font-size:22px;font-weight:bold;color:#2D2117;margin-bottom:8px'>&#127925; {fullBooking.BandName}</div>" +
-                    $"<div style='font-size:18px;color:#2D2117;margin-bottom:6px'>&#128197; {fullBooking.NzDate:dddd, MMM d, yyyy} &nbsp;&nbsp;&#9200; {fullBooking.StartTime.ToString(@"h\:mm")}</div>" +
-                    $"<div style='font-size:18px;color:#2D2117'>&#127968; {fullBooking.VenueName}</div>" +
-                    "</div></body></html>"
-                );
-                // The HTML body is base64 encoded from its UTF-8 bytes, matching the charset
-                // declared in its meta tag.
-                bodyMimeB64 = Convert.ToBase64String(uiBodyBytes);
-
-                // With no poster file on disk the attachment stays null and the send goes ahead
-                // without it.
-                if (File.Exists(posterPath))
-                {
-                    var posterBytes = File.ReadAllBytes(posterPath);
-                    attachmentB64 = Convert.ToBase64String(posterBytes);
-                }
-            }
-            catch { }
-            // DEBUG: confirm bodyMimeB64 and attachmentB64 were set
-            await ShowSuccessDialog("DEBUG", $"bodyMimeB64={( bodyMimeB64 != null ? "SET" : "NULL")}, attachmentB64={(attachmentB64 != null ? "SET" : "NULL")}");
-
-            byte[]? logoBytes = null;
-            string logoFileName = "DortaNiaLogo.png";
-            try
-            {
-                var logoPath = @"D:\Dev\MusicBookingApp\MusicBookingApp\Assets\DortaNiaLogo.png";
-                if (File.Exists(logoPath))
-                    logoBytes = File.ReadAllBytes(logoPath);
-            }
-            catch { }
-
-            // DEBUG: check what was collected before sending
-            await ShowSuccessDialog("DEBUG", $"logoBytes={(logoBytes!=null?"SET":"NULL")}, posterPath={(File.Exists(posterPath)?"EXISTS":$"MISSING:{posterPath}")}, venueEmail={venueEmail}");
-
-            // The plain text body, the base64 HTML body, the attachment and the logo bytes all go
-            // to one call; any of the last three may be null.
-            bool sent = await EmailService.Instance.SendBookingEmailAsync(
-                venueEmail, subject, body,
-                fullBooking.BandName,
-                fullBooking.EventName,
-                fullBooking.NzDate,
-                fullBooking.StartTime,
-                fullBooking.VenueName,
-                attachmentB64,
-                posterFileName,
-                bodyMimeB64,
-                logoBytes,
-                logoFileName
-            );
-
-            // A false result, as opposed to an exception, is reported as a draft needing a manual
-            // send with the poster path shown.
-            if (sent)
-            {
-                await ShowSuccessDialog("✅ Poster Sent!", $"Gig poster emailed to {fullBooking.VenueName} ({venueEmail}).");
-            }
-            else
-            {
-                await ShowErrorDialog("Manual Send Required",
-                    $"The app could not attach your email. A draft has been opened in Outlook/Mail.\n\n" +
-                    $"Please click SEND in your email app, then attach this file manually:\n{posterPath}");
             }
         }
 
@@ -429,48 +312,6 @@ namespace CyroTec.Pages
             EventDatePicker.DateChanged += MarkDirty_DatePicker;
             CommissionPaidCheckBox.Toggled += MarkDirty;
             VenuePaidArtistCheckBox.Toggled += MarkDirty;
-        }
-
-        // ── Pre-navigation guard ──────────────────────────────────────────────
-        //
-        // Returns true to cancel navigation, false to allow it.
-        // In the clean case we return false straight away.
-        // In the dirty case the user decides via dialog whether to discard, save or stay.
-
-        private async Task<bool> CheckDiscardChangesAsync()
-        {
-            // Always proceed if there are no unsaved changes
-            if (!_hasUnsavedChanges) return false; // false = don't cancel
-
-            // Also proceed if the form is empty — a "new booking" that was never at
-            // risk of losing real work (e.g. accidentally pressed Add New Booking then
-            // immediately switched to Inbox without typing anything)
-            bool formIsEmpty = BandComboBox.SelectedItem == null
-                && VenueComboBox.SelectedItem == null
-                && string.IsNullOrWhiteSpace(EventNameTextBox.Text);
-            // Band, venue and event name are the only fields checked, so a form with just a fee or
-            // notes typed in is still treated as empty and left without asking.
-            if (formIsEmpty) return false;   // allow navigation, nothing to lose
-
-            ContentDialogResult result = await ShowDiscardDialog();
-
-            // Discard clears the flag so that further checks during the same navigation pass
-            // straight through.
-            if (result == ContentDialogResult.Primary)
-            {
-                _hasUnsavedChanges = false;
-                return false;  // false = don't cancel, navigation proceeds
-            }
-
-            if (result == ContentDialogResult.Secondary)
-            {
-                // After Save, navigation goes ahead only if the save succeeded; a failed save
-                // keeps the user on the page.
-                bool saved = await SaveCurrentBooking();
-                return !saved;  // if save failed, stay; if succeeded, let nav proceed
-            }
-
-            return true;   // true = cancel, user chose Stay
         }
 
         // ── Price box helpers ─────────────────────────────────────────────────
@@ -573,6 +414,20 @@ namespace CyroTec.Pages
             await dialog.ShowAsync();
         }
 
+        /// <summary>
+        /// The booking with its band and venue, read in a context of its own; null when no
+        /// booking has that id.
+        /// </summary>
+        private async Task<Booking?> LoadFullBooking(int bookingId)
+        {
+            using var context = DatabaseService.Instance.GetContext();
+            if (context == null) return null;
+            return await context.Bookings
+                .Include(b => b.Band)
+                .Include(b => b.Venue)
+                .FirstOrDefaultAsync(b => b.Id == bookingId);
+        }
+
         // ── Gig Poster generation ──────────────────────────────────────────────
         private async void GigPosterButton_Click(object sender, RoutedEventArgs e)
         {
@@ -602,9 +457,9 @@ namespace CyroTec.Pages
             };
 
             var panel = new StackPanel { Spacing = 8 };
-            panel.Children.Add(new TextBlock { Text = "🎵 " + fullBooking.BandName, FontSize = 14, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
-            panel.Children.Add(new TextBlock { Text = "🏛️ " + fullBooking.VenueName });
-            panel.Children.Add(new TextBlock { Text = "📅 " + fullBooking.NzDate.ToString("dddd, MMM d, yyyy") + "  ⏰ " + fullBooking.StartTime.ToString(@"h\:mm") });
+            panel.Children.Add(new TextBlock { Text = "🎵 " + fullBooking.Band?.Name, FontSize = 14, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+            panel.Children.Add(new TextBlock { Text = "🏛️ " + fullBooking.Venue?.Name });
+            panel.Children.Add(new TextBlock { Text = "📅 " + fullBooking.EventDate.ToString("dddd, MMM d, yyyy") + "  ⏰ " + fullBooking.StartTime.ToString(@"h\:mm") });
             panel.Children.Add(new TextBlock { Text = "🎫 " + (fullBooking.TicketPrice == 0 ? "FREE EVENT" : $"Tickets: ${fullBooking.TicketPrice:N2}"), FontSize = 12, Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Gold) });
             panel.Children.Add(new TextBlock { Text = "18\" × 24\" portrait PDF • Country Music theme • Canva-style layout", FontSize = 11, Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Gray) });
             dialog.Content = panel;
@@ -643,7 +498,7 @@ namespace CyroTec.Pages
                 // without an address.
                 if (string.IsNullOrEmpty(venueEmail))
                 {
-                    await ShowErrorDialog("No Email", $"No email address on file for {fullBooking.VenueName}. Please update the venue record first.");
+                    await ShowErrorDialog("No Email", $"No email address on file for {fullBooking.Venue?.Name}. Please update the venue record first.");
                     return;
                 }
                 string posterPath;
@@ -657,7 +512,7 @@ namespace CyroTec.Pages
                         : PosterService.Instance.GeneratePoster(fullBooking);
                 }
                 catch (Exception gEx) { Logger.Error("GigPoster generate", gEx); await ShowErrorDialog("Poster Error", $"Failed to generate poster.\n{gEx.Message}"); return; }
-                try { await EmailPosterToVenue(fullBooking, posterPath); }
+                try { await EmailPoster(fullBooking, posterPath); }
                 catch (Exception ex) { await ShowErrorDialog("Email Error", $"Failed to send poster email.\n{ex.Message}"); }
             }
         }

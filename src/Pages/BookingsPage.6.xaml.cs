@@ -62,19 +62,5 @@ namespace CyroTec.Pages
             }
             catch (Exception ex) { await ShowErrorDialog("Send Failed", ex.Message); }
         }
-
-        // =====================================================================
-        // Dialog helpers
-        // =====================================================================
-
-        private async Task ShowSuccessDialog(string title, string message)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = title, Content = message, CloseButtonText = "OK",
-                XamlRoot = XamlRootHelper.Get(this)
-            };
-            await dialog.ShowAsync();
-        }
     }
 }

@@ -25,10 +25,8 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Vml.Office;
-using Valuation = CyroTec.Models.Valuation;
 using CyroTec.Helpers;
 using DocumentFormat.OpenXml.Office2010.ExcelAc;
-using CyroTec.Enums;
 
 namespace CyroTec.Pages;
 
@@ -345,17 +343,5 @@ public sealed partial class BookingsPage : Page
             await ShowSuccessDialog("Poster Generated", "Customised gig poster created successfully.");
             // The file opens only after the user has dismissed the success dialog.
             await OpenPosterFile(pdf);
-        }
-		private async Task ShowSuccessDialog(string title, string message)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = title,
-                Content = message,
-                CloseButtonText = "OK",
-                XamlRoot = XamlRootHelper.Get(this)
-            };
-
-            await dialog.ShowAsync();
         }
 }

@@ -76,7 +76,7 @@ public sealed partial class BookingsPage : Page
                     // Hide this dialog before opening another, since only one ContentDialog may be
                     // open at once.
                     existingDialog.Hide();
-                    await ShowPosterCustomiseDialog(fullBooking);
+                    await ShowCustomisePosterDialog(fullBooking);
                 };
 
                 // Regenerate with same settings
@@ -99,7 +99,7 @@ public sealed partial class BookingsPage : Page
                 if (existingResult == ContentDialogResult.Primary)
                     await OpenPosterFile(existing);
                 else if (existingResult == ContentDialogResult.Secondary)
-                    await EmailPosterToVenue(fullBooking, existing);
+                    await EmailPoster(fullBooking, existing);
                 // Return here so an existing poster never falls through to the generate prompt.
                 return;
             }
@@ -154,7 +154,7 @@ public sealed partial class BookingsPage : Page
                 // Hide first: WinUI allows only one ContentDialog open at a time, so the customise
                 // dialog would fail while this one is showing.
                 genDialog!.Hide();
-                await ShowPosterCustomiseDialog(fullBooking);
+                await ShowCustomisePosterDialog(fullBooking);
             };
             content.Children.Add(customiseLink);
 

@@ -1,7 +1,6 @@
 using CyroTec.Data;
 using CyroTec.Models;
 using CyroTec.Services;
-using CyroTec.Services.Fees;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
