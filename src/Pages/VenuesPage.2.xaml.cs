@@ -22,13 +22,13 @@ namespace CyroTec.Pages
             if (SortAlphaButton == null) return;
             bool isAlpha = sender == SortAlphaButton;
             bool isRecent = sender == SortRecentButton;
-            var newMode = isAlpha ? SortMode.Alphabetical : isRecent ? SortMode.Recent : SortMode.MostUsed;
+            var newMode = isAlpha ? SortMode.Alphabetical : isRecent ? SortMode.MostRecent : SortMode.MostUsed;
             SortAlphaButton.IsChecked = isAlpha;
             SortRecentButton.IsChecked = isRecent;
             SortUsedButton.IsChecked = !isAlpha && !isRecent;
             if (newMode == _sortMode) return;
             _sortMode = newMode;
-            LoadVenues();
+            LoadVenuesAsync();
         }
 
         // Selecting a list row loads the full Venue into the details form.
@@ -420,8 +420,8 @@ namespace CyroTec.Pages
                         // one.
                         if (coords.HasValue)
                         {
-                            venueToSave.Latitude = coords.Value.Lat;
-                            venueToSave.Longitude = coords.Value.Lon;
+                            venueToSave.Latitude = coords.Value.lat;
+                            venueToSave.Longitude = coords.Value.lng;
                             await context.SaveChangesAsync();
                         }
                     }
@@ -440,7 +440,7 @@ namespace CyroTec.Pages
                 var wasNew = _isNewVenue;
                 _hasUnsavedChanges = false;
                 UpdateSaveIndicator();
-                LoadVenues();
+                LoadVenuesAsync();
                 HideDetailsPanel();
                 // Clearing the selection raises SelectionChanged with no row. The handler ignores
                 // that because the pattern match fails.
@@ -461,7 +461,7 @@ namespace CyroTec.Pages
         }
 
         // ============================================================
-        // MAP / SEND DOCUMENTS / DELETE
+        // MAP / DELETE
         // ============================================================
 
         private async void ShowMapButton_Click(object sender, RoutedEventArgs e)
@@ -471,14 +471,6 @@ namespace CyroTec.Pages
             var query = Uri.EscapeDataString($"{AddressTextBox.Text} {CityTextBox.Text} {RegionCombo.SelectedItem} {PostCodeTextBox.Text}");
             try { await Windows.System.Launcher.LaunchUriAsync(new Uri($"https://www.google.com/maps/search/?api=1&query={query}")); }
             catch (Exception ex) { Debug.WriteLine($"Error opening map: {ex.Message}"); await ShowErrorDialog("Error", "Could not open map. Please check your internet connection."); }
-        }
-
-        private async void SendMessageButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (_selectedDocument != null)
-                await AttemptSendDocument(_selectedDocument);
-            else
-                await ShowErrorDialog("No Document Selected", "Please select a document from the Documents panel first.");
         }
 
         private async void DeleteButton_Click(object sender, RoutedEventArgs e)
@@ -497,11 +489,11 @@ namespace CyroTec.Pages
                     using var context = DatabaseService.Instance.GetContext();
                     if (context != null)
                     {
-                        // Cascade delete performances
-                        var performances = await context.Performances.Where(p => p.VenueId == id).ToListAsync();
-                        // Performances are removed in the same SaveChangesAsync as the venue, so
+                        // Cascade delete the venue's bookings
+                        var performances = await context.Bookings.Where(p => p.VenueId == id).ToListAsync();
+                        // Bookings are removed in the same SaveChangesAsync as the venue, so
                         // the venue is never deleted while rows still reference its Id.
-                        context.Performances.RemoveRange(performances);
+                        context.Bookings.RemoveRange(performances);
                         var venue = await context.Venues.FindAsync(id);
                         if (venue != null) context.Venues.Remove(venue);
                         await context.SaveChangesAsync();
@@ -509,7 +501,7 @@ namespace CyroTec.Pages
                     _hasUnsavedChanges = false;
                     UpdateSaveIndicator();
                     HideDetailsPanel();
-                    LoadVenues();
+                    LoadVenuesAsync();
                     VenuesListView.SelectedItem = null;
                     await ShowSuccessDialog("Deleted", "Venue permanently deleted.");
                 }
@@ -524,16 +516,7 @@ namespace CyroTec.Pages
             }
         }
 
-        private void ShowArchivedCheck_Changed(object sender, RoutedEventArgs e) => LoadVenues();
-
-        private async void ArchiveButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (_selectedVenue == null) return;
-            // The button toggles on the stored IsActive of _selectedVenue, not on the form's
-            // switch. Restore asks for confirmation first; archive does not.
-            if (!_selectedVenue.IsActive) { await PerformRestoreAsync(); return; }
-            await PerformArchiveAsync();
-        }
+        private void ShowArchivedCheck_Changed(object sender, RoutedEventArgs e) => LoadVenuesAsync();
 
         private async Task PerformArchiveAsync()
         {
@@ -550,7 +533,7 @@ namespace CyroTec.Pages
                     await context.SaveChangesAsync();
                 }
                 HideDetailsPanel();
-                LoadVenues();
+                LoadVenuesAsync();
                 VenuesListView.SelectedItem = null;
                 // Archived venues drop out of the list unless Show Archived is ticked, which is
                 // why the message tells the user how to find it.
@@ -574,7 +557,7 @@ namespace CyroTec.Pages
                     await context.SaveChangesAsync();
                 }
                 HideDetailsPanel();
-                LoadVenues();
+                LoadVenuesAsync();
                 VenuesListView.SelectedItem = null;
                 await ShowSuccessDialog("Restored", "Venue restored to active.");
             }

@@ -152,7 +152,7 @@ namespace CyroTec.Pages
             // A desktop WinUI picker has no window of its own, so it must be given the main
             // window's handle before it is shown.
             WinRT.Interop.InitializeWithWindow.Initialize(
-                picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindowInstance));
+                picker, WinRT.Interop.WindowNative.GetWindowHandle(((App)Application.Current).Window));
 
             var files = await picker.PickMultipleFilesAsync();
             // The picker returns an empty list (or null) when the user cancels. In that case
@@ -177,8 +177,9 @@ namespace CyroTec.Pages
                     VenueId = _selectedVenue!.Id,
                     FileName = file.Name,
                     FilePath = destName,
-                    Category = "Contract",
-                    Notes = "",
+                    Category = DocumentCategory.Contract,
+                    FileSize = new FileInfo(destPath).Length,
+                    UploadDate = DateTime.Now,
                 });
             }
 
@@ -576,6 +577,15 @@ namespace CyroTec.Pages
                 Title = title, Content = message,
                 CloseButtonText = "OK", XamlRoot = this.XamlRoot
             }.ShowAsync().AsTask();
+
+        /// <summary>True only when the user picks OK; Cancel and Esc return false.</summary>
+        private async Task<bool> ShowConfirmDialog(string title, string message)
+            => await new ContentDialog
+            {
+                Title = title, Content = message,
+                PrimaryButtonText = "OK", CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Close, XamlRoot = this.XamlRoot
+            }.ShowAsync() == ContentDialogResult.Primary;
 
         private void FocusSearchAccelerator_Invoked(KeyboardAccelerator sender,
             KeyboardAcceleratorInvokedEventArgs args)

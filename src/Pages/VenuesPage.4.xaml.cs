@@ -1,5 +1,4 @@
 using CyroTec.Data;
-using CyroTec.Dialogs;
 using CyroTec.Models;
 using CyroTec.Services;
 using Microsoft.UI;

@@ -2,8 +2,6 @@ using CyroTec.Data;
 using CyroTec.Helpers;
 using CyroTec.Models;
 using CyroTec.Services;
-using CyroTec.Styles;
-using CyroTec.Dialogs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -205,7 +205,7 @@ namespace CyroTec.Pages
                         await context.SaveChangesAsync();
                         // The list is reloaded and the details panel hidden before the success
                         // message, so the deleted venue is gone from view when the dialog appears.
-                        LoadVenues();
+                        LoadVenuesAsync();
                         HideDetailsPanel();
                         await ShowSuccessDialog("Deleted", "Venue deleted successfully.");
                     }

@@ -9,9 +9,12 @@ namespace CyroTec.Pages;
 
 public sealed partial class VenuesPage : Page
 {
-    private async Task ArchiveButton_Click(object sender, RoutedEventArgs e)
+    private async void ArchiveButton_Click(object sender, RoutedEventArgs e)
     {
         if (_selectedVenue == null) return;
+        // The button toggles on the stored IsActive of _selectedVenue, not on the form's
+        // switch: an archived venue is restored.
+        if (!_selectedVenue.IsActive) { await PerformRestoreAsync(); return; }
 
         try
         {
@@ -29,12 +32,12 @@ public sealed partial class VenuesPage : Page
                 .Where(b => b.VenueId == venue.Id
                          && b.EventDate.Date >= DateTime.Today
                          && b.Status != BookingStatus.Cancelled
-                         && b.Status != BookingStatus.Expired)
+                         && b.Status != BookingStatus.Completed)
                 .OrderBy(b => b.EventDate)
                 .ToListAsync();
 
-            // Only live bookings count: Cancelled and Expired ones are left out so they are not
-            // cancelled again. Bookings dated today are included because the comparison is on the
+            // Only live bookings count: Cancelled and Completed ones are left out so they are not
+            // cancelled. Bookings dated today are included because the comparison is on the
             // date alone.
             if (futureBookings.Count > 0)
             {
@@ -134,7 +137,7 @@ public sealed partial class VenuesPage : Page
             await context.SaveChangesAsync();
 
             // The list is reloaded so the archived venue drops out of the active view.
-            LoadVenues();
+            LoadVenuesAsync();
             HideDetailsPanel();
 
             await ShowSuccessDialog("Archived", $"'{venue.Name}' has been archived.");
@@ -171,7 +174,7 @@ public sealed partial class VenuesPage : Page
             venue.IsActive = true;
             await context.SaveChangesAsync();
 
-            LoadVenues();
+            LoadVenuesAsync();
             HideDetailsPanel();
 
             await ShowSuccessDialog("Restored", $"'{venue.Name}' has been restored to active status.");

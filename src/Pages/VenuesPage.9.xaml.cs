@@ -1,7 +1,6 @@
 using CyroTec.Helpers;
 using CyroTec.Data;
 using CyroTec.Models;
-using CyroTec.Repositories;
 using CyroTec.Services;
 using Microsoft.UI;
 using Microsoft.UI.Text;
@@ -104,8 +103,8 @@ public sealed partial class VenuesPage : Page
         try
         {
             await TwilioService.Instance.SendAdHocAsync(
-                to: to,
-                recipientName: _selectedVenue.Name,
+                toNumber: to,
+                toName: _selectedVenue.Name,
                 body: msgBox.Text.Trim(),
                 channel: channel);
 
@@ -145,29 +144,5 @@ public sealed partial class VenuesPage : Page
         var encoded = Uri.EscapeDataString(fullAddress);
         await Windows.System.Launcher.LaunchUriAsync(
             new Uri($"https://www.google.com/maps/search/?api=1&query={encoded}"));
-    }
-
-    private async Task ShowSuccessDialog(string title, string message)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = message,
-            CloseButtonText = "OK",
-            XamlRoot = XamlRootHelper.Get(this),
-        };
-        await dialog.ShowAsync();
-    }
-
-    private async Task ShowErrorDialog(string title, string message)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = message,
-            CloseButtonText = "OK",
-            XamlRoot = XamlRootHelper.Get(this),
-        };
-        await dialog.ShowAsync();
     }
 }
