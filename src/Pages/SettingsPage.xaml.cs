@@ -17,7 +17,10 @@ namespace CyroTec.Pages;
 /// </summary>
 public sealed partial class SettingsPage : Page
 {
-    /// <summary>The agent's own calendar, in the Google settings category.</summary>
+    /// <summary>
+    /// The agent's own calendar, in the Google settings category where GoogleCalendarService reads
+    /// it ("primary", the signed-in account's main calendar, when unset).
+    /// </summary>
     private const string GoogleCategory = "Google";
     private const string AgentCalendarKey = "AgentCalendarId";
 
@@ -67,7 +70,7 @@ public sealed partial class SettingsPage : Page
         SyncUrlTextBox.Text = SyncService.Instance.GetApiUrl();
         SyncKeyBox.Password = SyncService.Instance.GetApiKey();
 
-        AgentCalendarTextBox.Text = AppSettingsService.Instance.Get(GoogleCategory, AgentCalendarKey, "");
+        AgentCalendarTextBox.Text = AppSettingsService.Instance.Get(GoogleCategory, AgentCalendarKey, "primary");
         RefreshGoogleStatus();
 
         var providers = PhotoStorageService.Instance.GetAvailableProviders()
