@@ -63,6 +63,7 @@ public sealed partial class MessageHistoryPage : Page
             filtered = filtered.Where(m =>
                 m.ToName.Contains(search, StringComparison.OrdinalIgnoreCase) ||
                 m.ToNumber.Contains(search, StringComparison.OrdinalIgnoreCase) ||
+                PhoneHelper.FormatForDisplay(m.ToNumber).Contains(search, StringComparison.OrdinalIgnoreCase) ||
                 m.MessageType.Contains(search, StringComparison.OrdinalIgnoreCase) ||
                 m.Status.ToString().Contains(search, StringComparison.OrdinalIgnoreCase) ||
                 m.Body.Contains(search, StringComparison.OrdinalIgnoreCase));
