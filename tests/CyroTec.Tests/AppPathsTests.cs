@@ -39,3 +39,28 @@ public class AppPathsTests
         Assert.Null(AppPaths.GetBandPhotoPath("Nobody"));
     }
 }
+
+public class PendingRestoreTests
+{
+    [Fact]
+    public void A_restore_recorded_on_the_backup_page_is_put_in_place_at_the_next_start()
+    {
+        _ = TestDatabase.Db;
+        // As the Backup page does: a copy of the chosen backup, recorded for the next start.
+        var pending = Path.Combine(AppPaths.BackupsFolder, "restore_pending_test.db");
+        File.Copy(AppPaths.DatabasePath, pending, overwrite: true);
+        using (var ctx = TestDatabase.Context())
+        {
+            ctx.Bands.Add(new Models.Band { Name = "Added After The Backup" });
+            ctx.SaveChanges();
+        }
+        AppPaths.WritePendingRestore(pending, AppPaths.DatabasePath);
+
+        AppPaths.ApplyPendingRestoreIfAny();
+
+        using var restored = TestDatabase.Context();
+        Assert.DoesNotContain(restored.Bands, b => b.Name == "Added After The Backup");
+        Assert.False(File.Exists(pending));
+        Assert.False(File.Exists(AppPaths.PendingRestorePath));
+    }
+}
