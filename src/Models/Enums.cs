@@ -26,7 +26,7 @@ public enum BookingStatus { Enquiry, Provisional, Confirmed, Completed, Cancelle
 public enum ContactPreference { Email, SMS, WhatsApp }
 public enum DocumentCategory { Contract, Rider, Insurance, TaxForm, PressKit, Photo, Other, Poster }
 public enum EnquirySource { Venue, Artiste }
-public enum CancelledBy { Unknown, Venue, Artiste }
+public enum CancelledBy { Unknown, Venue, Artiste, Agency }
 public enum AccountCategory { Income, Expense }
 /// <summary>
 /// How an account's balance moves: assets and expenses grow with debits, the others with credits.

@@ -771,6 +771,7 @@ namespace CyroTec.Pages
 
         private void OpenFullRecordButton_Click(object sender, RoutedEventArgs e)
         {
+            BookingsPage.SelectBookingIdOnNextLoad = _selectedBooking?.Id;
             Frame?.Navigate(typeof(BookingsPage));
         }
 

@@ -770,7 +770,11 @@ namespace CyroTec.Pages
         // ================================================================
         // OPEN FULL RECORD
         // ================================================================
-        private void OpenFullRecordButton_Click(object sender, RoutedEventArgs e) => Frame?.Navigate(typeof(BookingsPage));
+        private void OpenFullRecordButton_Click(object sender, RoutedEventArgs e)
+        {
+            BookingsPage.SelectBookingIdOnNextLoad = _selectedBooking?.Id;
+            Frame?.Navigate(typeof(BookingsPage));
+        }
 
         // ================================================================
         // PANEL VISIBILITY

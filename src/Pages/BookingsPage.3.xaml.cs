@@ -276,6 +276,7 @@ public sealed partial class BookingsPage : Page
         // Clearing the selected booking makes Save insert a new row. It also means the
         // availability check excludes no booking.
         _selectedBooking  = null;
+        _originalStatus   = null;
         BookingsListView.SelectedItem = null;
 
         // Suppression is on while the form is filled, so loading both commission values does not

@@ -331,6 +331,7 @@ public sealed partial class BookingsPastPage : Page
 
     private void OpenFullRecordButton_Click(object sender, RoutedEventArgs e)
     {
+        BookingsPage.SelectBookingIdOnNextLoad = _selectedBooking?.Id;
         Frame?.Navigate(typeof(BookingsPage));
     }
 
