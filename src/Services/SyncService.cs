@@ -184,26 +184,27 @@ public class SyncService
             if (ctx is null) { StatusMessage = "Pull failed: database unavailable"; return false; }
 
             // Types are applied in this fixed order, with referenced types listed ahead of the
-            // types that look them up by SyncId.
-            applied += await ApplyPulledBands(ctx, pulled.Bands);
-            applied += await ApplyPulledVenues(ctx, pulled.Venues);
-            applied += await ApplyPulledSubAgents(ctx, pulled.SubAgents);
-            applied += await ApplyPulledNominalAccounts(ctx, pulled.NominalAccounts);
-            applied += await ApplyPulledMailingTemplates(ctx, pulled.MailingTemplates);
-            applied += await ApplyPulledAppSettings(ctx, pulled.AppSettings);
-            applied += await ApplyPulledEvents(ctx, pulled.Events);
-            applied += await ApplyPulledBookings(ctx, pulled.Bookings);
-            applied += await ApplyPulledBookingSessions(ctx, pulled.BookingSessions);
-            applied += await ApplyPulledBookingSubAgents(ctx, pulled.BookingSubAgents);
-            applied += await ApplyPulledBookingReviews(ctx, pulled.BookingReviews);
-            applied += await ApplyPulledMessageLogs(ctx, pulled.MessageLogs);
-            applied += await ApplyPulledDocuments(ctx, pulled.Documents);
-            applied += await ApplyPulledCostEntries(ctx, pulled.CostEntries);
-
-            // This is the only save for the whole pull. If any apply step throws, the context is
-            // disposed unsaved and no pulled row is written; the counts and LastSyncTime stay as
-            // they were.
-            ctx.SaveChanges();
+            // types that look them up by SyncId. Each step is saved before the next one looks its
+            // references up, inside one transaction: if any step throws, the transaction is rolled
+            // back with the context and no pulled row is written; the counts and LastSyncTime stay
+            // as they were.
+            using var transaction = ctx.Database.BeginTransaction();
+            async Task Apply(Task<int> step) { applied += await step; ctx.SaveChanges(); }
+            await Apply(ApplyPulledBands(ctx, pulled.Bands));
+            await Apply(ApplyPulledVenues(ctx, pulled.Venues));
+            await Apply(ApplyPulledSubAgents(ctx, pulled.SubAgents));
+            await Apply(ApplyPulledNominalAccounts(ctx, pulled.NominalAccounts));
+            await Apply(ApplyPulledMailingTemplates(ctx, pulled.MailingTemplates));
+            await Apply(ApplyPulledAppSettings(ctx, pulled.AppSettings));
+            await Apply(ApplyPulledEvents(ctx, pulled.Events));
+            await Apply(ApplyPulledBookings(ctx, pulled.Bookings));
+            await Apply(ApplyPulledBookingSessions(ctx, pulled.BookingSessions));
+            await Apply(ApplyPulledBookingSubAgents(ctx, pulled.BookingSubAgents));
+            await Apply(ApplyPulledBookingReviews(ctx, pulled.BookingReviews));
+            await Apply(ApplyPulledMessageLogs(ctx, pulled.MessageLogs));
+            await Apply(ApplyPulledDocuments(ctx, pulled.Documents));
+            await Apply(ApplyPulledCostEntries(ctx, pulled.CostEntries));
+            transaction.Commit();
             LastPullCount = applied;
             return true;
         }
@@ -475,9 +476,10 @@ public class SyncService
         var count = 0;
         foreach (var dto in dtos)
         {
-            // Nominal accounts have no name fallback. A Code or Name match with a different SyncId
-            // is added as a new row.
-            var local = await ctx.NominalAccounts.FirstOrDefaultAsync(n => n.SyncId == dto.SyncId);
+            // Codes are unique, so an account with no SyncId match is matched by its Code, as every
+            // install seeds the same codes under SyncIds of its own.
+            var local = await ctx.NominalAccounts.FirstOrDefaultAsync(n => n.SyncId == dto.SyncId)
+                ?? await ctx.NominalAccounts.FirstOrDefaultAsync(n => n.Code == dto.Code);
             if (local is null)
             {
                 ctx.NominalAccounts.Add(new NominalAccount
@@ -491,6 +493,8 @@ public class SyncService
             }
             else if (dto.LastModifiedUtc > local.LastModifiedUtc)
             {
+                // A Code match adopts the remote SyncId, as a name match does for artistes.
+                local.SyncId = dto.SyncId;
                 local.LastModifiedUtc = dto.LastModifiedUtc;
                 local.Code = dto.Code; local.Name = dto.Name;
                 local.Category = (AccountCategory)dto.Category;

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Reflection;
 using CyroTec.Helpers;
 using CyroTec.Models;
 using CyroTec.Services;
@@ -80,6 +81,57 @@ public class OnlineServicesTests : IClassFixture<StandInsFixture>
 
         Assert.Equal("Cannot reach API server", SyncService.Instance.StatusMessage);
         Assert.Null(_standIns.Sync.Find("bands", band.SyncId));
+    }
+
+    /// <summary>Starts the app's services afresh, as a new process does, on the database there is now.</summary>
+    private void RestartServices()
+    {
+        AppSettingsService.Instance.ClearCache();
+        typeof(SyncService).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        AppSettingsService.Instance.Set("Sync", "ApiUrl", _standIns.BaseUrl);
+        AppSettingsService.Instance.Set("Sync", "ApiKey", StandInsFixture.SyncKey);
+    }
+
+    [Fact]
+    public async Task A_second_install_pulls_a_booking_with_its_new_artiste_and_venue()
+    {
+        // Install A (the test database) adds an artiste, a venue and a booking between them, and syncs.
+        var booking = new Booking
+        {
+            Band = new Band { Name = $"Touring {Guid.NewGuid():N}" }, Venue = new Venue { Name = $"New room {Guid.NewGuid():N}" },
+            EventDate = DateTime.Today.AddDays(70), StartTime = new(20, 0, 0), EndTime = new(23, 0, 0)
+        };
+        using (var ctx = TestDatabase.Context())
+        {
+            ctx.Bookings.Add(booking);
+            ctx.SaveChanges();
+        }
+        Assert.True(await SyncService.Instance.SyncAsync(), SyncService.Instance.StatusMessage);
+
+        // Install B starts fresh on a database of its own, created and seeded as at start.
+        var installA = AppPaths.DatabasePath + ".install-a";
+        File.Move(AppPaths.DatabasePath, installA);
+        try
+        {
+            TestDatabase.Db.InitializeDatabase();
+            await TestDatabase.Db.MigrateAsync();
+            RestartServices();
+
+            Assert.True(await SyncService.Instance.SyncAsync(), SyncService.Instance.StatusMessage);
+            using (var ctx = TestDatabase.Context())
+            {
+                var pulled = ctx.Bookings.Include(b => b.Band).Include(b => b.Venue).Single(b => b.SyncId == booking.SyncId);
+                Assert.Equal((booking.Band.Name, booking.Venue.Name), (pulled.Band.Name, pulled.Venue.Name));
+            }
+
+            Assert.True(await SyncService.Instance.SyncAsync(), SyncService.Instance.StatusMessage);
+            Assert.Equal((0, 0), (SyncService.Instance.LastPullCount, SyncService.Instance.LastPushCount));
+        }
+        finally
+        {
+            File.Move(installA, AppPaths.DatabasePath, overwrite: true);
+            RestartServices();
+        }
     }
 
     [Fact]
