@@ -306,7 +306,7 @@ namespace CyroTec
             var parentChildrenMap = new Dictionary<string, List<string>>
             {
                 ["Bookings"] = new(){ "BookingsCurrent", "BookingsAvailability", "BookingsPast", "BookingsOverdue", "BookingsCancelled", "BookingsAnalyser" },
-                ["Finance"] = new(){ "FinanceInvoices", "FinanceArtisteFees", "FinanceAgentCommission", "FinanceSubAgentCommission", "FinanceCosts", "FinanceReports" }
+                ["Finance"] = new(){ "FinanceInvoices", "FinanceArtisteFees", "FinanceAgentCommission", "FinanceSubAgentCommission", "FinanceCosts", "FinanceReports", "FinanceJournals" }
             };
 
             var effectiveVisible = new HashSet<string>(visibleTags);
@@ -431,6 +431,7 @@ namespace CyroTec
                 "FinanceSubAgentCommission" => "\uE779",
                 "FinanceCosts" => "\uE7BF",
                 "FinanceReports" => "\uE9D2",
+                "FinanceJournals" => "\uE82D",
                 "SubAgents" => "\uE779",
                 "MailingList" => "\uE715",
                 "Messages" => "\uE8BD",

@@ -306,6 +306,7 @@ public sealed partial class FinanceCostsPage : Page
                 Code = code,
                 Name = name,
                 Category = (AccountCategory)categoryCombo.SelectedItem,
+                Type = (AccountType)(AccountCategory)categoryCombo.SelectedItem,
                 IsActive = true
             });
             return Task.CompletedTask;

@@ -111,14 +111,15 @@ public sealed partial class JournalsPage : Page
                         XamlRoot = this.XamlRoot
                     };
 
-                    // These handlers run while the dialog is open, and they reuse the context and
-                    // journal loaded here. The context is disposed only after ShowAsync returns.
-                    dialog.PrimaryButtonClick += async (s, args) =>
+                    // Only one ContentDialog can be open at a time, so the line dialog or the
+                    // delete confirmation opens after this one has closed. The context and journal
+                    // loaded here are reused; the context is disposed after that.
+                    var result = await dialog.ShowAsync();
+                    if (result == ContentDialogResult.Primary)
                     {
                         await ShowJournalLineDialog(journal.Id);
-                    };
-
-                    dialog.SecondaryButtonClick += async (s, args) =>
+                    }
+                    else if (result == ContentDialogResult.Secondary)
                     {
                         var confirmDialog = new ContentDialog
                         {
@@ -154,9 +155,7 @@ public sealed partial class JournalsPage : Page
                             await context.SaveChangesAsync();
                             await LoadJournals();
                         }
-                    };
-
-                    await dialog.ShowAsync();
+                    }
                 }
             }
         }
