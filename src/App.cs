@@ -30,10 +30,14 @@ namespace CyroTec
                 // First-launch directory setup, legacy migration and desktop shortcuts
                 Helpers.AppPaths.EnsureDirectories();
                 // Runs after EnsureDirectories so the target folders exist; any throw here skips
-                // every later step, including database setup.
+                // the remaining file-system steps, but not database setup.
                 Helpers.AppPaths.MigrateFromLegacyIfNeeded();
                 Services.TobGenerator.EnsureTobExists();
                 Helpers.AppPaths.CreateDesktopShortcutsIfNeeded();
+            }
+            catch (Exception) { /* non-fatal — app continues with existing data */ }
+            try
+            {
                 var db = Services.DatabaseService.Instance;
                 db.InitializeDatabase();
                 // Blocks the UI thread until migration finishes, so the window below never opens
