@@ -105,12 +105,14 @@ public sealed partial class BackupPage : Page
             // Copy the selected backup over the current database
             await Task.Run(() =>
             {
+                // Releases pooled connections so the WAL/SHM files are not held open.
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                // Remove stale WAL/SHM files — the restored DB has its own
+                File.Delete(dbPath + "-wal");
+                File.Delete(dbPath + "-shm");
                 // Overwrites the live database file in place, so the running app may still hold
                 // connections to the old data until restart.
                 File.Copy(selectedFile.FullName, dbPath, true);
-                // Remove stale WAL/SHM files — the restored DB has its own
-                try { File.Delete(dbPath + "-wal"); } catch { }
-                try { File.Delete(dbPath + "-shm"); } catch { }
             });
 
             RefreshBackupRestoreInfo();
