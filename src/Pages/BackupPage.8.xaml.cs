@@ -104,8 +104,8 @@ namespace CyroTec.Pages
                     var v = ParseCsvLine(lines[i]);
                     // 20 fields is the minimum for the older layout, covering indices 0 to 19.
                     if (v.Length < 20) { malformed++; continue; }
-                    bool hasTravel = v.Length >= 29;
-                    // With 29 or more fields the row carries an extra column at index 12
+                    bool hasTravel = v.Length >= 31;
+                    // With 31 or more fields the row carries an extra column at index 12
                     // (CommissionFlat), so every later field shifts right by one; shorter rows use
                     // the 20-field layout with no flat commission.
                     int o = hasTravel ? 1 : 0;
