@@ -27,6 +27,8 @@ public sealed partial class BandsPage : Page
         if (existingPhoto != null || altPhotos.Count > 0)
         {
             // Build dialog content with photo(s)
+            // Declared before the remove buttons so their handlers can close it before confirming.
+            ContentDialog? dialog = null;
             var content = new StackPanel { Spacing = 12 };
 
             if (existingPhoto != null)
@@ -60,6 +62,8 @@ public sealed partial class BandsPage : Page
                 var capturedMain = existingPhoto;
                 mainRemoveBtn.Click += async (_, _) =>
                 {
+                    // Only one content dialog may be open at a time, so the gallery closes first.
+                    dialog?.Hide();
                     var confirm = new ContentDialog
                     {
                         Title = "Remove Photo",
@@ -73,8 +77,7 @@ public sealed partial class BandsPage : Page
                     // The file may already be gone or locked; the editor is refreshed regardless
                     // so the shown photo state matches the disk.
                     try { if (File.Exists(capturedMain)) File.Delete(capturedMain); } catch { }
-                    // The outer dialog stays open after removal, so rows for deleted files remain
-                    // visible until it is closed and reopened.
+                    // The outer dialog is closed before removal; reopening it shows the current photos.
                     PromoteFirstAltToMain();
                     UpdatePhotoButtonState();
                 };
@@ -128,6 +131,8 @@ public sealed partial class BandsPage : Page
                     var capturedAlt = photo;
                     altRemoveBtn.Click += async (_, _) =>
                     {
+                        // Only one content dialog may be open at a time, so the gallery closes first.
+                        dialog?.Hide();
                         var confirm = new ContentDialog
                         {
                             Title = "Remove Photo",
@@ -169,7 +174,7 @@ public sealed partial class BandsPage : Page
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto
             };
 
-            var dialog = new ContentDialog
+            dialog = new ContentDialog
             {
                 Title = "Artiste Photos",
                 Content = scrollViewer,
