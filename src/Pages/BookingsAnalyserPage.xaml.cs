@@ -251,12 +251,11 @@ public sealed partial class BookingsAnalyserPage : Page
             // With only a "To" date set, the chart starts at the month of the earliest booking in
             // range. With no matching bookings it starts at today.
             start12 = fromDate ?? (filtered.Count > 0 ? filtered.Min(b => b.EventDate) : DateTime.Today);
-            // toDate is already the day after the picked date. Taking the first of that month
-            // makes the loop's exclusive end the month holding that date, except when the picked
-            // date is the last day of a month, where the month after is also charted.
-            end12 = toDate ?? DateTime.Now.AddMonths(1);
+            // The loop's exclusive end is the first of the month after the picked date, so the
+            // month holding that date is charted.
+            end12 = pickedToDate ?? DateTime.Now;
             start12 = new DateTime(start12.Year, start12.Month, 1);
-            end12 = new DateTime(end12.Year, end12.Month, 1);
+            end12 = new DateTime(end12.Year, end12.Month, 1).AddMonths(1);
         }
         else
         {
