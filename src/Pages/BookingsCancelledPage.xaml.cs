@@ -369,12 +369,13 @@ namespace CyroTec.Pages
         private async Task PatchBookingAsync(Action<Booking> patch)
         {
             if (_selectedBooking == null) return;
+            var target = _selectedBooking;
             try
             {
                 using var context = Services.DatabaseService.Instance.GetContext();
                 if (context == null) return;
 
-                var booking = await context.Bookings.FindAsync(_selectedBooking.Id);
+                var booking = await context.Bookings.FindAsync(target.Id);
                 if (booking == null) return;
 
                 patch(booking);
@@ -382,7 +383,7 @@ namespace CyroTec.Pages
                 // The change goes to the tracked entity first, and to the in-memory copy only
                 // after SaveChangesAsync succeeds. If the save throws, _selectedBooking and the
                 // list still match the database.
-                patch(_selectedBooking);
+                patch(target);
             }
             catch (Exception ex)
             {

@@ -613,11 +613,12 @@ namespace CyroTec.Pages
         private async Task PatchBookingAsync(Action<Booking> patch)
         {
             if (_selectedBooking == null) return;
+            var target = _selectedBooking;
             try
             {
                 using var context = DatabaseService.Instance.GetContext();
                 if (context == null) return;
-                var booking = await context.Bookings.FindAsync(_selectedBooking.Id);
+                var booking = await context.Bookings.FindAsync(target.Id);
                 if (booking == null) return;
                 // The mutator runs twice, first on the tracked entity and then on the in-memory
                 // selection. It must therefore be repeatable and free of side effects beyond
@@ -628,7 +629,7 @@ namespace CyroTec.Pages
 
                 // Reflect whatever the mutator just changed onto the in-memory
                 // selection too, so the detail panel stays consistent.
-                patch(_selectedBooking);
+                patch(target);
             }
             catch (Exception ex)
             {

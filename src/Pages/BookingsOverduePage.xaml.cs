@@ -608,20 +608,21 @@ namespace CyroTec.Pages
         private async System.Threading.Tasks.Task PatchBookingAsync(Action<Booking> patch)
         {
             if (_selectedBooking == null) return;
+            var target = _selectedBooking;
             try
             {
                 using var context = DatabaseService.Instance.GetContext();
                 if (context == null) return;
                 // A new context loads the row by key, because the list entities came from a
                 // context that was disposed after loading.
-                var entity = await context.Bookings.FindAsync(_selectedBooking.Id);
+                var entity = await context.Bookings.FindAsync(target.Id);
                 if (entity == null) return;
                 patch(entity);
                 await context.SaveChangesAsync();
                 // The in-memory copy is patched only after SaveChangesAsync returns. A save that
                 // throws leaves the list showing the stored state, although the switch itself
                 // keeps the user's position.
-                patch(_selectedBooking);
+                patch(target);
             }
             catch (Exception ex) { await ShowDialog("Save Error", ex.Message); }
         }

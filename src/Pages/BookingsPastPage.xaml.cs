@@ -307,6 +307,7 @@ public sealed partial class BookingsPastPage : Page
     private async System.Threading.Tasks.Task PatchBookingAsync(Action<Booking> patch)
     {
         if (_selectedBooking == null) return;
+        var target = _selectedBooking;
         try
         {
             using var context = DatabaseService.Instance.GetContext();
@@ -314,14 +315,14 @@ public sealed partial class BookingsPastPage : Page
 
             // FindAsync loads a fresh tracked entity in this short-lived context; the cached
             // _selectedBooking belongs to a disposed context and is not tracked here.
-            var b = await context.Bookings.FindAsync(_selectedBooking.Id);
+            var b = await context.Bookings.FindAsync(target.Id);
             if (b == null) return;
             patch(b);
             await context.SaveChangesAsync();
 
             // The same patch is replayed on the in-memory booking only after SaveChangesAsync
             // succeeds, so the list and detail never show a state the database rejected.
-            patch(_selectedBooking);
+            patch(target);
         }
         catch (Exception ex)
         {
