@@ -103,14 +103,14 @@ namespace CyroTec.Pages
             // there are none; e.g. last end 21:00 gives 21:15 to 22:15.
             TimeSpan startTime = _currentSessions.Count == 0
                 ? StartTimePicker.Time
-                : _currentSessions.Last().EndTime.Add(TimeSpan.FromMinutes(15));
+                : TimeSpan.FromTicks(_currentSessions.Last().EndTime.Add(TimeSpan.FromMinutes(15)).Ticks % TimeSpan.TicksPerDay);
 
             var newRow = new SessionRow
             {
                 Id        = 0,
                 SetNumber = _currentSessions.Count + 1,
                 StartTime = startTime,
-                EndTime   = startTime.Add(TimeSpan.FromHours(1))
+                EndTime   = TimeSpan.FromTicks(startTime.Add(TimeSpan.FromHours(1)).Ticks % TimeSpan.TicksPerDay)
             };
 
             _currentSessions.Add(newRow);
