@@ -23,6 +23,7 @@ namespace CyroTec.Pages
         private bool _isMonthView = true;
         private List<Booking> _bookings = new();
         private Dictionary<int, Booking> _bookingLookup = new();
+        private int _loadVersion;
 
         private static readonly SolidColorBrush ConfirmedBrush = new(ColorHelper.FromArgb(255, 16, 124, 16));
         private static readonly SolidColorBrush ProvisionalBrush = new(ColorHelper.FromArgb(255, 202, 80, 16));
@@ -147,6 +148,7 @@ namespace CyroTec.Pages
             {
                 // The context lives only for this query. Band and Venue are eagerly included
                 // because the chips and dialog read them after it has been disposed.
+                int loadVersion = ++_loadVersion;
                 using var context = DatabaseService.Instance.GetContext();
                 if (context == null) return;
 
@@ -171,6 +173,8 @@ namespace CyroTec.Pages
                     .Where(b => b.EventDate >= rangeStart && b.EventDate < rangeEnd
                         && b.Status != BookingStatus.Cancelled && b.Status != BookingStatus.Rescheduled)
                     .ToListAsync();
+
+                if (loadVersion != _loadVersion) return;
 
                 // Keeps the list sorted by StartTime only; the render methods regroup it by date
                 // themselves.
@@ -554,7 +558,7 @@ namespace CyroTec.Pages
                 _currentWeekStart = _currentWeekStart.AddDays(-7);
 
             // The load is fire-and-forget. Quick repeated clicks start overlapping loads, and
-            // whichever finishes last sets the grid.
+            // only the most recently started one sets the grid.
             _ = LoadAndRender();
         }
 
