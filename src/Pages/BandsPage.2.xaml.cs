@@ -255,6 +255,21 @@ public sealed partial class BandsPage : Page
             DetailPanel.Margin = new Thickness(0);
             BackToListButton.Visibility = Visibility.Visible;
         }
+        else
+        {
+            RestoreWideLayout();
+        }
+    }
+
+    private void RestoreWideLayout()
+    {
+        MasterPanel.Visibility = Visibility.Visible;
+        MasterColumn.Width = new GridLength(360);
+        MasterPanel.Margin = new Thickness(0, 0, 16, 0);
+        DetailPanel.Visibility = Visibility.Visible;
+        DetailColumn.Width = new GridLength(1, GridUnitType.Star);
+        DetailPanel.Margin = new Thickness(0);
+        BackToListButton.Visibility = Visibility.Collapsed;
     }
 
     private void HideDetailsPanel()
@@ -272,6 +287,10 @@ public sealed partial class BandsPage : Page
             DetailColumn.Width = new GridLength(0);
             MasterPanel.Margin = new Thickness(0);
             BackToListButton.Visibility = Visibility.Collapsed;
+        }
+        else
+        {
+            RestoreWideLayout();
         }
     }
 

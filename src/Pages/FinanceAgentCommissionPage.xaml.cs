@@ -29,10 +29,20 @@ public sealed partial class FinanceAgentCommissionPage : Page
     private bool _suppressToggleEvents;
     private static readonly SolidColorBrush OverdueBrush = new(Windows.UI.Color.FromArgb(0x20, 0xD3, 0x2F, 0x2F));
     private static readonly SolidColorBrush TransparentBrush = new(Colors.Transparent);
+    private GridLength _wideMasterWidth;
+    private GridLength _wideDetailWidth;
+    private Thickness _wideMasterMargin;
+    private Thickness _wideDetailMargin;
+    private Visibility _wideBackVisibility;
 
     public FinanceAgentCommissionPage()
     {
         InitializeComponent();
+        _wideMasterWidth = MasterColumn.Width;
+        _wideDetailWidth = DetailColumn.Width;
+        _wideMasterMargin = MasterPanel.Margin;
+        _wideDetailMargin = DetailPanel.Margin;
+        _wideBackVisibility = BackToListButton.Visibility;
         LoadData();
     }
 
@@ -394,6 +404,21 @@ public sealed partial class FinanceAgentCommissionPage : Page
             DetailPanel.Margin = new Thickness(0);
             BackToListButton.Visibility = Visibility.Visible;
         }
+        else
+        {
+            RestoreWideLayout();
+        }
+    }
+
+    private void RestoreWideLayout()
+    {
+        MasterPanel.Visibility = Visibility.Visible;
+        MasterColumn.Width = _wideMasterWidth;
+        MasterPanel.Margin = _wideMasterMargin;
+        DetailPanel.Visibility = Visibility.Visible;
+        DetailColumn.Width = _wideDetailWidth;
+        DetailPanel.Margin = _wideDetailMargin;
+        BackToListButton.Visibility = _wideBackVisibility;
     }
 
     private void HideDetailsPanel()
@@ -409,6 +434,10 @@ public sealed partial class FinanceAgentCommissionPage : Page
             DetailColumn.Width = new GridLength(0);
             MasterPanel.Margin = new Thickness(0);
             BackToListButton.Visibility = Visibility.Collapsed;
+        }
+        else
+        {
+            RestoreWideLayout();
         }
     }
 
