@@ -626,6 +626,9 @@ public sealed partial class InvoicesPage : Page
 			booking.InvoiceSentDate = dbBooking.InvoiceSentDate;
 
 			// Update UI
+			_suppressToggle = true;
+			InvoiceSentCheckBox.IsOn = sent;
+			_suppressToggle = false;
 			MarkSentButton.IsEnabled = !sent;
 			if (sent)
 			{
