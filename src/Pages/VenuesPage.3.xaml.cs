@@ -169,7 +169,15 @@ namespace CyroTec.Pages
 
                 // System.IO.File.Copy works on local files (the FileOpenPicker returns
                 // a normal NTFS path we can read directly with classic I/O).
-                System.IO.File.Copy(file.Path, destPath, overwrite: false);
+                try
+                {
+                    System.IO.File.Copy(file.Path, destPath, overwrite: false);
+                }
+                catch (Exception ex)
+                {
+                    await ShowErrorDialog("Couldn't Add File", $"'{file.Name}' could not be copied. {ex.Message}");
+                    continue;
+                }
 
                 // Insert the DB row. Category defaults to "Contract".
                 await DatabaseService.Instance.AddDocumentAsync(new Document
