@@ -188,21 +188,28 @@ public sealed partial class SettingsPage : Page
     // ===== AGENT =====
     private async void SaveAgentButton_Click(object sender, RoutedEventArgs e)
     {
-        new AgentSettings
+        try
         {
-            Name = AgentNameTextBox.Text.Trim(),
-            Tagline = AgentTaglineTextBox.Text.Trim(),
-            SignatureName = AgentSignatureTextBox.Text.Trim(),
-            Phone = AgentPhoneTextBox.Text.Trim(),
-            Email = AgentEmailTextBox.Text.Trim(),
-            Website = AgentWebsiteTextBox.Text.Trim(),
-            LogoPath = AgentLogoPathTextBox.Text.Trim(),
-            BankName = AgentBankNameTextBox.Text.Trim(),
-            SortCode = AgentSortCodeTextBox.Text.Trim(),
-            AccountNumber = AgentAccountNumberTextBox.Text.Trim(),
-            PaymentReference = AgentPaymentReferenceTextBox.Text.Trim()
-        }.Save();
-        await ShowDialog("Agent Details Saved", "Your agent details have been saved.");
+            new AgentSettings
+            {
+                Name = AgentNameTextBox.Text.Trim(),
+                Tagline = AgentTaglineTextBox.Text.Trim(),
+                SignatureName = AgentSignatureTextBox.Text.Trim(),
+                Phone = AgentPhoneTextBox.Text.Trim(),
+                Email = AgentEmailTextBox.Text.Trim(),
+                Website = AgentWebsiteTextBox.Text.Trim(),
+                LogoPath = AgentLogoPathTextBox.Text.Trim(),
+                BankName = AgentBankNameTextBox.Text.Trim(),
+                SortCode = AgentSortCodeTextBox.Text.Trim(),
+                AccountNumber = AgentAccountNumberTextBox.Text.Trim(),
+                PaymentReference = AgentPaymentReferenceTextBox.Text.Trim()
+            }.Save();
+            await ShowDialog("Agent Details Saved", "Your agent details have been saved.");
+        }
+        catch (Exception ex)
+        {
+            await ShowDialog("Save Failed", ex.Message);
+        }
     }
 
     // ===== THEME =====

@@ -50,25 +50,22 @@ public class AgentSettings
 
     public void Save()
     {
-        try
+        // All eleven keys are written on every save, so after the first save Load never falls
+        // back to the defaults. A failed write is thrown to the caller.
+        if (!AppSettingsService.Instance.TrySetCategory("Agent", new Dictionary<string, string>
         {
-            // All eleven keys are written on every save, so after the first save Load never falls
-            // back to the defaults.
-            AppSettingsService.Instance.SetCategory("Agent", new Dictionary<string, string>
-            {
-                ["Name"] = Name,
-                ["Phone"] = Phone,
-                ["Email"] = Email,
-                ["Website"] = Website,
-                ["LogoPath"] = LogoPath,
-                ["SignatureName"] = SignatureName,
-                ["Tagline"] = Tagline,
-                ["BankName"] = BankName,
-                ["SortCode"] = SortCode,
-                ["AccountNumber"] = AccountNumber,
-                ["PaymentReference"] = PaymentReference
-            });
-        }
-        catch (Exception) { }
+            ["Name"] = Name,
+            ["Phone"] = Phone,
+            ["Email"] = Email,
+            ["Website"] = Website,
+            ["LogoPath"] = LogoPath,
+            ["SignatureName"] = SignatureName,
+            ["Tagline"] = Tagline,
+            ["BankName"] = BankName,
+            ["SortCode"] = SortCode,
+            ["AccountNumber"] = AccountNumber,
+            ["PaymentReference"] = PaymentReference
+        }))
+            throw new InvalidOperationException("The agent details could not be saved.");
     }
 }
