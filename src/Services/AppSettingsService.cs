@@ -86,9 +86,12 @@ public class AppSettingsService
     /// </summary>
     public string Get(string category, string key, string defaultValue = "")
     {
-        var cache = GetCache();
-        if (cache.TryGetValue(category, out var cat) && cat.TryGetValue(key, out var value))
-            return value;
+        lock (_cacheLock)
+        {
+            var cache = GetCache();
+            if (cache.TryGetValue(category, out var cat) && cat.TryGetValue(key, out var value))
+                return value;
+        }
         return defaultValue;
     }
 
@@ -136,9 +139,12 @@ public class AppSettingsService
     /// </summary>
     public Dictionary<string, string> GetCategory(string category)
     {
-        var cache = GetCache();
-        if (cache.TryGetValue(category, out var cat))
-            return new Dictionary<string, string>(cat, StringComparer.OrdinalIgnoreCase);
+        lock (_cacheLock)
+        {
+            var cache = GetCache();
+            if (cache.TryGetValue(category, out var cat))
+                return new Dictionary<string, string>(cat, StringComparer.OrdinalIgnoreCase);
+        }
         return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
 
@@ -149,10 +155,16 @@ public class AppSettingsService
     /// </summary>
     public void SetCategory(string category, Dictionary<string, string> values, HashSet<string>? encryptedKeys = null)
     {
+        TrySetCategory(category, values, encryptedKeys);
+    }
+
+    /// <summary>SetCategory that tells whether the values were stored.</summary>
+    public bool TrySetCategory(string category, Dictionary<string, string> values, HashSet<string>? encryptedKeys = null)
+    {
         try
         {
             using var context = DatabaseService.Instance.GetContext();
-            if (context == null) return;
+            if (context == null) return false;
             // Loaded once so each key is matched in memory; matching is case-insensitive, like the
             // cache, so "password" updates an existing "Password" row instead of adding a second
             // one.
@@ -189,12 +201,21 @@ public class AppSettingsService
             lock (_cacheLock)
             {
                 // Keep the decrypted plaintext in the cache
-                GetCache()[category] = new Dictionary<string, string>(values, StringComparer.OrdinalIgnoreCase);
+                var cache = GetCache();
+                if (!cache.TryGetValue(category, out var cat))
+                {
+                    cat = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    cache[category] = cat;
+                }
+                foreach (var kvp in values)
+                    cat[kvp.Key] = kvp.Value;
             }
+            return true;
         }
         catch (Exception)
         {
             // Settings write failure is non-fatal
+            return false;
         }
     }
 
@@ -282,10 +303,10 @@ public class AppSettingsService
             values[kvp.Key] = val;
         }
 
-        SetCategory("Smtp", values, encryptedKeys);
-        // Runs even if SetCategory failed quietly, since that method swallows its errors; the file
-        // is then renamed without its values having been stored.
-        RenameToMigrated(path);
+        // The file is renamed only when its values were stored, so a failed write leaves it for
+        // the next run.
+        if (TrySetCategory("Smtp", values, encryptedKeys))
+            RenameToMigrated(path);
     }
 
     private void MigrateTwilio()
@@ -306,8 +327,8 @@ public class AppSettingsService
             values[kvp.Key] = val;
         }
 
-        SetCategory("Twilio", values, encryptedKeys);
-        RenameToMigrated(path);
+        if (TrySetCategory("Twilio", values, encryptedKeys))
+            RenameToMigrated(path);
     }
 
     private void MigrateGoogle()
@@ -322,8 +343,8 @@ public class AppSettingsService
         foreach (var kvp in ini)
             values[kvp.Key] = kvp.Value;
 
-        SetCategory("Google", values);
-        RenameToMigrated(path);
+        if (TrySetCategory("Google", values))
+            RenameToMigrated(path);
     }
 
     private void MigrateAgent()
@@ -338,8 +359,8 @@ public class AppSettingsService
         foreach (var kvp in ini)
             values[kvp.Key] = kvp.Value;
 
-        SetCategory("Agent", values);
-        RenameToMigrated(path);
+        if (TrySetCategory("Agent", values))
+            RenameToMigrated(path);
     }
 
     private bool CategoryHasRows(string category)
