@@ -411,11 +411,10 @@ public partial class DatabaseService
         // Collect bands needing backfill, cycling through postcodes per row
         var pending = new List<(long Id, string Region)>();
         // Region != '' also excludes NULL regions, because a comparison with NULL is never true.
-        // Bands with a postcode but a NULL Latitude are selected too, and their postcode is
-        // overwritten.
+        // Bands that already have a postcode are left alone, whatever their coordinates.
         var countCmd = new SqliteCommand(@"SELECT Id, Region FROM Bands
                   WHERE Region != ''
-                    AND ((Postcode IS NULL OR Postcode = '') OR Latitude IS NULL)", conn);
+                    AND (Postcode IS NULL OR Postcode = '')", conn);
         await using (countCmd)
         await using (var reader = await countCmd.ExecuteReaderAsync())
         {

@@ -597,10 +597,10 @@ PRAGMA foreign_keys = ON;
         };
 
         var venuesToFix = new List<(long Id, string City)>();
-        // Only venues with no latitude and a non-empty city are taken. Rows with a NULL City are
-        // also left out, because `City != ''` is not true for NULL.
+        // Only venues with no latitude, no postcode and a non-empty city are taken. Rows with a
+        // NULL City are also left out, because `City != ''` is not true for NULL.
         await using (var sel = new SqliteCommand(
-            "SELECT Id, City FROM Venues WHERE Latitude IS NULL AND City != ''", conn))
+            "SELECT Id, City FROM Venues WHERE Latitude IS NULL AND City != '' AND (PostCode IS NULL OR PostCode = '')", conn))
         await using (var reader = await sel.ExecuteReaderAsync())
         {
             while (await reader.ReadAsync())
@@ -617,8 +617,7 @@ PRAGMA foreign_keys = ON;
             if (!cityPostcodes.TryGetValue(city.Trim(), out var pc))
                 continue;
 
-            // A matched venue's PostCode is replaced whatever it held before. Its latitude stays
-            // null, so GeocodeAllAsync will geocode the new postcode.
+            // Its latitude stays null, so GeocodeAllAsync will geocode the new postcode.
             await using var upd = new SqliteCommand(
                 "UPDATE Venues SET PostCode = @postcode WHERE Id = @id", conn)
             { Parameters = { new SqliteParameter("@postcode", pc), new SqliteParameter("@id", id) } };

@@ -25,9 +25,20 @@ public class DataLayerTests
     public async Task Migrating_again_changes_nothing()
     {
         int Count() { using var c = TestDatabase.Context(); return c.Bookings.Count() + c.Bands.Count() + c.BookingSubAgents.Count() + c.BookingReviews.Count(); }
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        using (var ctx = TestDatabase.Context())
+        {
+            // Postcodes entered but not yet geocoded.
+            ctx.Bands.Add(new Band { Name = $"Band {tag}", Region = "London", Postcode = "E1 6AN" });
+            ctx.Venues.Add(new Venue { Name = $"Venue {tag}", City = "London", PostCode = "E1 6AN" });
+            ctx.SaveChanges();
+        }
         var before = Count();
         await TestDatabase.Db.MigrateAsync();
         Assert.Equal(before, Count());
+        using var read = TestDatabase.Context();
+        Assert.Equal("E1 6AN", read.Bands.Single(b => b.Name == $"Band {tag}").Postcode);
+        Assert.Equal("E1 6AN", read.Venues.Single(v => v.Name == $"Venue {tag}").PostCode);
     }
 
     [Fact]
