@@ -82,10 +82,13 @@ public sealed class GeocodingService
 				var content = new StringContent(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
 				var response = await _httpClient.PostAsync("/postcodes", content, ct);
 
-				// A non-success status skips the batch silently and does not set LastError. Its
-				// postcodes are simply left out of the result.
+				// A non-success status skips the batch and sets LastError. Its postcodes are
+				// left out of the result.
 				if (!response.IsSuccessStatusCode)
+				{
+					LastError = $"Geocoding batch failed (offset {i}): HTTP {(int)response.StatusCode} {response.ReasonPhrase}";
 					continue;
+				}
 
 				var json = await response.Content.ReadAsStringAsync(ct);
 				using var doc = JsonDocument.Parse(json);
