@@ -602,8 +602,8 @@ public static class LegacyImportService
 
     private static (string[] headers, List<string[]> rows) ReadCsv(string path)
     {
-        // Reads line by line, so a quoted field that contains a line break is split into two
-        // broken rows.
+        // Reads line by line, joining following lines while a quoted field is still open, so a
+        // quoted field may contain line breaks.
         var lines = File.ReadAllLines(path, Encoding.UTF8);
         if (lines.Length == 0) return (Array.Empty<string>(), new List<string[]>());
 
@@ -614,7 +614,10 @@ public static class LegacyImportService
         {
             // Blank lines are skipped, so the row count can be less than the line count minus one.
             if (string.IsNullOrWhiteSpace(lines[i])) continue;
-            rows.Add(ParseCsvLine(lines[i]));
+            var record = lines[i];
+            while (record.Count(ch => ch == '"') % 2 != 0 && i + 1 < lines.Length)
+                record += "\n" + lines[++i];
+            rows.Add(ParseCsvLine(record));
         }
 
         return (headers, rows);
@@ -727,7 +730,7 @@ public static class LegacyImportService
     }
 
     private static readonly Regex TimeRegex = new(
-        @"(\d{1,2})[\.\:](\d{2})\s*(am|pm)?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        @"(\d{1,2})(?:[\.\:](\d{2})\s*(am|pm)?|\s*(am|pm))", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// Converts free-text times like "7.30pm", "7.30", "7:30pm", "11pm onwards",
@@ -752,10 +755,10 @@ public static class LegacyImportService
         var m = TimeRegex.Match(s);
         if (m.Success)
         {
-            // Both groups are digits only, so int.Parse cannot fail here.
+            // Both groups are digits only, so int.Parse cannot fail here; a bare hour has no minutes.
             int hours   = int.Parse(m.Groups[1].Value);
-            int minutes = int.Parse(m.Groups[2].Value);
-            var ampm    = m.Groups[3].Value.ToLowerInvariant();
+            int minutes = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
+            var ampm    = (m.Groups[3].Success ? m.Groups[3].Value : m.Groups[4].Value).ToLowerInvariant();
 
             // "12pm" stays 12:00 and "12am" becomes 00:00. A value with no am/pm is taken as
             // written, so "7.30" is 07:30.
@@ -767,7 +770,7 @@ public static class LegacyImportService
                 return new TimeSpan(hours, minutes, 0);
         }
 
-        // A bare hour such as "11pm" has no minutes and does not match the pattern, so it also
+        // A bare number with neither minutes nor am/pm does not match the pattern, so it also
         // gives zero.
         return TimeSpan.Zero;
     }

@@ -119,7 +119,7 @@ public class FileServicesTests
         void Csv(string name, params string[] lines) => File.WriteAllLines(Path.Combine(folder, name), lines);
         Csv("agents.csv", "AG_ID,AG_NAME,AG_NOTES,AG_ACTIVE", $"1,Agent {tag},mail agent@example.com,1");
         Csv("subagents.csv", "SAG_ID,SAG_NAME,SAG_ACTIVE", $"1,Sub {tag},1");
-        Csv("artistes.csv", "ART_ID,ART_NAME,ART_TYPE,ART_ACTIVE", $"7,Legacy Band {tag},Duo,1");
+        Csv("artistes.csv", "ART_ID,ART_NAME,ART_TYPE,ART_ACTIVE,ART_NOTES", $"7,Legacy Band {tag},Duo,1,\"Plays late\nbring a PA\"");
         Csv("venues.csv", "VEN_ID,VEN_NAME,VEN_FROM,VEN_ACTIVE", $"3,\"Legacy Venue, {tag}\",8.30pm,1");
         Csv("bookings.csv", "BK_ID,ART_ID,VEN_ID,AG_ID,SAG_ID,BK_ART_FEE,BK_AG_COMM,BK_SAG_COMM,BK_EDATE,BK_FROM",
             "1,7,3,1,1,£500.00,50,25,31 10 2030 00:00:00,9pm",
@@ -136,7 +136,10 @@ public class FileServicesTests
         Assert.Equal(new[] { ($"Agent {tag}", 10m), ($"Sub {tag}", 5m) },
             booking.BookingSubAgents.OrderBy(s => s.FeePercent).Reverse().Select(s => (s.SubAgent.Name, s.FeePercent)));
         Assert.Equal("agent@example.com", ctx.SubAgents.Single(s => s.Name == $"Agent {tag}").Email);
-        Assert.Equal(ArtisteType.Duo, ctx.Bands.Single(b => b.Name == $"Legacy Band {tag}").ArtisteType);
+        var band = ctx.Bands.Single(b => b.Name == $"Legacy Band {tag}");
+        Assert.Equal((ArtisteType.Duo, "Plays late\nbring a PA"), (band.ArtisteType, band.Notes));
+        // A bare hour with am/pm is read as that hour.
+        Assert.Equal(new TimeSpan(21, 0, 0), booking.StartTime);
 
         // Other tests count the seeded sub-agents: the imported rows go again.
         ctx.Bookings.Remove(booking);
