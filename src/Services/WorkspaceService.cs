@@ -97,11 +97,13 @@ public class WorkspaceService
         }
         catch
         {
-            // Fall through to defaults
+            // Use defaults in memory, leaving the file on disk untouched
+            _config = CreateDefaults();
+            return _config;
         }
 
-        // Reached on a missing file, unreadable JSON, an empty list or any exception, and the
-        // defaults are then written back, so a corrupt file is lost rather than kept.
+        // Reached on a missing file, a null result or an empty list, and the defaults are then
+        // written back.
         _config = CreateDefaults();
         Save();
         return _config;

@@ -96,5 +96,11 @@ public class SettingsTrialWorkspaceTests
         Assert.True(ws.DeleteWorkspace("Renamed Space"));
         Assert.Equal("All Features", ws.Load().ActiveWorkspaceName);
         Assert.Null(ws.GetWorkspace("Renamed Space"));
+
+        // A file that cannot be read serves the defaults and is kept as it is.
+        File.WriteAllText(AppPaths.WorkspacesConfigPath, "{ not json");
+        Assert.Contains(ws.Load().Workspaces, w => w.Name == "Daily Driver");
+        Assert.Equal("{ not json", File.ReadAllText(AppPaths.WorkspacesConfigPath));
+        File.Delete(AppPaths.WorkspacesConfigPath);
     }
 }
