@@ -154,11 +154,11 @@ public partial class DatabaseService
             // extra columns are ignored.
             if (fields.Length < 14) continue;
 
-            bool isSandG = string.Equals(fields[2], "True", StringComparison.OrdinalIgnoreCase);
+            bool isSoloOrGuitar = string.Equals(fields[2], "True", StringComparison.OrdinalIgnoreCase);
             int memberCount = int.TryParse(fields[8], out var m) ? m : 1;
             // A "True" in column 2 gives type 0. Otherwise exactly two members gives 1 and any
             // other count gives 2. An unparseable member count becomes 1 and so gives type 2.
-            int artisteType = isSandG ? 0 : (memberCount == 2 ? 1 : 2);
+            int artisteType = isSoloOrGuitar ? 0 : (memberCount == 2 ? 1 : 2);
 
             await using var cmd = new SqliteCommand(insertSql, conn);
             cmd.Parameters.AddWithValue("@name", fields[1]);
@@ -375,12 +375,12 @@ public partial class DatabaseService
             // Each row gets its own GUID in its own statement, with no transaction. If a run is
             // interrupted, the rows already updated keep their SyncId, and the next run fills in
             // only the rest.
-            selectCmd = new SqliteCommand($"UPDATE [{safeTableName}] SET SyncId = @syncId WHERE Id = @id", conn);
-            await using (selectCmd)
+            var updateCmd = new SqliteCommand($"UPDATE [{safeTableName}] SET SyncId = @syncId WHERE Id = @id", conn);
+            await using (updateCmd)
             {
-                selectCmd.Parameters.AddWithValue("@syncId", Guid.NewGuid().ToString().ToUpperInvariant());
-                selectCmd.Parameters.AddWithValue("@id", id);
-                await selectCmd.ExecuteNonQueryAsync();
+                updateCmd.Parameters.AddWithValue("@syncId", Guid.NewGuid().ToString().ToUpperInvariant());
+                updateCmd.Parameters.AddWithValue("@id", id);
+                await updateCmd.ExecuteNonQueryAsync();
             }
         }
     }
@@ -412,11 +412,11 @@ public partial class DatabaseService
         var pending = new List<(long Id, string Region)>();
         // Region != '' also excludes NULL regions, because a comparison with NULL is never true.
         // Bands that already have a postcode are left alone, whatever their coordinates.
-        var countCmd = new SqliteCommand(@"SELECT Id, Region FROM Bands
+        var selectCmd = new SqliteCommand(@"SELECT Id, Region FROM Bands
                   WHERE Region != ''
                     AND (Postcode IS NULL OR Postcode = '')", conn);
-        await using (countCmd)
-        await using (var reader = await countCmd.ExecuteReaderAsync())
+        await using (selectCmd)
+        await using (var reader = await selectCmd.ExecuteReaderAsync())
         {
             while (await reader.ReadAsync())
                 pending.Add((reader.GetInt64(0), reader.GetString(1)));

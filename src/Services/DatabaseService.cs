@@ -627,22 +627,22 @@ PRAGMA foreign_keys = ON;
 
     private static async Task BackfillVenuePhoneNumbers(SqliteConnection conn)
     {
-        var venues = new List<long>();
+        var venueIds = new List<long>();
         await using (var sel = new SqliteCommand(
             "SELECT Id FROM Venues WHERE VenuePhone = '' OR VenuePhone IS NULL", conn))
         await using (var reader = await sel.ExecuteReaderAsync())
         {
             while (await reader.ReadAsync())
-                venues.Add(reader.GetInt64(0));
+                venueIds.Add(reader.GetInt64(0));
         }
 
-        if (venues.Count == 0)
+        if (venueIds.Count == 0)
             return;
 
         // A fixed seed gives the same sequence of numbers on every run. Which venue gets which
         // number depends only on the order of the selected rows.
         var rng = new Random(99);
-        foreach (var id in venues)
+        foreach (var id in venueIds)
         {
             // The upper bound of Random.Next is exclusive, so area is 200 to 998 and num is 100000
             // to 999998. With area 345 and num 123456, the phone is "01345 123456".

@@ -278,9 +278,8 @@ namespace CyroTec.Services
     <p>If you have any questions please do not hesitate to contact us.</p>
     {BuildSignatureBlock()}";
 
-            var subtitle = "Booking Confirmation";
             await SendEmailAsync(booking.Venue.Email, booking.Venue.ContactPerson, subject,
-                BuildEmailTemplate(subtitle, body, "#667eea"), null, ct);
+                BuildEmailTemplate("Booking Confirmation", body, "#667eea"), null, ct);
         }
 
         public async Task SendInvoiceEmailAsync(Booking booking, string? pdfPath = null, CancellationToken ct = default)
@@ -296,7 +295,7 @@ namespace CyroTec.Services
             var toEmail     = isSubAgent ? booking.Venue.Email         : booking.Band.Email;
             var toName      = isSubAgent ? booking.Venue.ContactPerson : booking.Band.ContactPerson;
             var dueAmount   = booking.CommissionAmount;
-            var subjectLabel = isSubAgent
+            var greetingName = isSubAgent
                 ? booking.Venue.ContactPerson
                 : (!string.IsNullOrWhiteSpace(booking.Band.Moniker) ? booking.Band.Moniker : booking.Band.ContactPerson);
             var banner      = "#FF5722";
@@ -305,7 +304,7 @@ namespace CyroTec.Services
 
             var body = isSubAgent
                 ? $@"
-    <p>Dear {HtmlEncode(subjectLabel)},</p>
+    <p>Dear {HtmlEncode(greetingName)},</p>
     <p>Please find {(pdfPath != null ? "attached the invoice" : "below the invoice details")} for the following booking:</p>
 
     <table style='width:100%; border-collapse:collapse; margin:16px 0;'>
@@ -338,7 +337,7 @@ namespace CyroTec.Services
     <p>Please arrange payment of the performance fee at your earliest convenience.</p>
     {BuildSignatureBlock()}"
                 : $@"
-    <p>Dear {HtmlEncode(subjectLabel)},</p>
+    <p>Dear {HtmlEncode(greetingName)},</p>
     <p>Please find {(pdfPath != null ? "attached the invoice" : "below the invoice details")} for your commission on the following booking:</p>
 
     <table style='width:100%; border-collapse:collapse; margin:16px 0;'>

@@ -105,9 +105,9 @@ public sealed class GeocodingService
 					if (item.GetProperty("result").ValueKind == JsonValueKind.Null)
 						continue;
 
-					var latProp = item.GetProperty("result");
-					var lat = latProp.GetProperty("latitude").GetDouble();
-					var lng = latProp.GetProperty("longitude").GetDouble();
+					var postcodeResult = item.GetProperty("result");
+					var lat = postcodeResult.GetProperty("latitude").GetDouble();
+					var lng = postcodeResult.GetProperty("longitude").GetDouble();
 					result[NormalisePostcode(query)] = (lat, lng);
 				}
 			}

@@ -435,10 +435,10 @@ public static class LegacyImportService
 
         foreach (var row in rows)
         {
-            int refNo = GetInt(row, idx, "BK_ID");
+            int oldBookingId = GetInt(row, idx, "BK_ID");
             // A row whose BK_ID is missing, zero or not a number is dropped silently, with no
             // warning.
-            if (refNo == 0) continue;
+            if (oldBookingId == 0) continue;
 
             int oldArtisteId = GetInt(row, idx, "ART_ID");
             int oldVenueId   = GetInt(row, idx, "VEN_ID");
@@ -447,12 +447,12 @@ public static class LegacyImportService
             // created without a link.
             if (!artOldToNew.TryGetValue(oldArtisteId, out int newArtisteId))
             {
-                result.Warnings.Add($"Booking {refNo}: ART_ID {oldArtisteId} not found, skipping.");
+                result.Warnings.Add($"Booking {oldBookingId}: ART_ID {oldArtisteId} not found, skipping.");
                 continue;
             }
             if (!venOldToNew.TryGetValue(oldVenueId, out int newVenueId))
             {
-                result.Warnings.Add($"Booking {refNo}: VEN_ID {oldVenueId} not found, skipping.");
+                result.Warnings.Add($"Booking {oldBookingId}: VEN_ID {oldVenueId} not found, skipping.");
                 continue;
             }
 

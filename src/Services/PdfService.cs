@@ -45,7 +45,7 @@ public class PdfService
         // details show up on the next invoice without a restart.
         var agent     = AgentSettings.Load();
         var logoBytes = BrandingHelper.GetLogoBytes();
-        var subAgent  = booking.HasSubAgent;
+        var hasSubAgent = booking.HasSubAgent;
         // The bank section appears if any one of the three fields is filled. Each field is then
         // printed only when present, except Account Name, which always shows.
         bool hasBankDetails = !string.IsNullOrWhiteSpace(agent.BankName) ||
@@ -115,7 +115,7 @@ public class PdfService
                                    // the full fee. Otherwise it is addressed to the band for the
                                    // agent's commission. The payment table and closing line follow
                                    // the same split.
-                                   if (subAgent)
+                                   if (hasSubAgent)
                                    {
                                        to.Item().Text(booking.Venue?.Name ?? "").FontSize(11).Bold();
                                        if (!string.IsNullOrEmpty(booking.Venue?.ContactPerson))
@@ -196,7 +196,7 @@ public class PdfService
 
                             var commission = booking.CommissionAmount;
 
-                            if (subAgent)
+                            if (hasSubAgent)
                             {
                                 // For a sub-agent the status reflects whether the venue has paid
                                 // the artiste, not the commission flag.
@@ -232,7 +232,7 @@ public class PdfService
 
                             // The total is the agreed fee for a sub-agent and the commission
                             // otherwise. The paid status does not change the figure.
-                            var totalAmount = subAgent ? booking.AgreedFee : commission;
+                            var totalAmount = hasSubAgent ? booking.AgreedFee : commission;
                             table.Cell().Background("#667eea").Padding(5).Text("Total Due").Bold().FontColor("#ffffff");
                             table.Cell().Background("#667eea").Padding(5).AlignRight().Text("");
                             table.Cell().Background("#667eea").Padding(5).AlignRight().Text($"£{totalAmount:N2}").Bold().FontSize(10).FontColor("#ffffff");
@@ -294,7 +294,7 @@ public class PdfService
                         col.Item().PaddingTop(4).PaddingBottom(4).LineHorizontal(1).LineColor("#eeeeee");
                         // The wording follows the same split: the sub-agent case thanks for the
                         // booking, and the commission case asks for payment.
-                        var thank = subAgent ? "Thank you for your booking." : "Thank you — please remit payment at your earliest convenience.";
+                        var thank = hasSubAgent ? "Thank you for your booking." : "Thank you — please remit payment at your earliest convenience.";
                         col.Item().PaddingTop(6).AlignCenter().Text(thank).FontSize(10).Italic().FontColor("#616161");
                         if (!string.IsNullOrWhiteSpace(agent.SignatureName))
                             col.Item().PaddingTop(3).AlignCenter()

@@ -61,8 +61,8 @@ public class PhotoStorageService
     {
         // The registry is keyed by ProviderId, so a provider registered later with the same id
         // replaces this one.
-        var cloudflareKv = new OneDrivePhotoProvider();
-        _providers[cloudflareKv.ProviderId] = cloudflareKv;
+        var oneDriveProvider = new OneDrivePhotoProvider();
+        _providers[oneDriveProvider.ProviderId] = oneDriveProvider;
     }
 
     private void LoadActiveProvider()
