@@ -250,8 +250,8 @@ public partial class DatabaseService
                 // Next(84) yields 0 to 83, so enquiries fall 7 to 90 days before the event.
                 int daysBeforeEvent = 7 + rand.Next(84); // Booking created between 7 and 90 days before event
                 DateTime enquiryDate = eventDate.AddDays(-daysBeforeEvent);
-                // About 30% of bookings get enquiry source 1 and the rest get 0.
-                int enquirySource = rand.Next(100) >= 70 ? 1 : 0;
+                // About 30% of bookings come from the artiste and the rest from the venue.
+                int enquirySource = rand.Next(100) >= 70 ? (int)Models.EnquirySource.Artiste : (int)Models.EnquirySource.Venue;
 
                 // Status lifecycle logic
                 string? confirmedDate = null;
@@ -262,14 +262,14 @@ public partial class DatabaseService
                 string? venuePaidDate = null;
                 int status;
 
-                // Past events split 85% status 3, 8% status 4, 3% status 5 and 4% status 2. Future
-                // events split 60% status 2, 30% status 1 and 10% status 0.
+                // Past events split 85% Completed, 8% Cancelled, 3% Rescheduled and 4% Confirmed.
+                // Future events split 60% Confirmed, 30% Provisional and 10% Enquiry.
                 if (eventDate < today)
                 {
                     int outcomeRoll = rand.Next(100);
                     if (outcomeRoll < 85)
                     {
-                        status = 3;
+                        status = (int)Models.BookingStatus.Completed;
                         // Confirmation is dated 3 to 14 days after the enquiry.
                         confirmedDate = enquiryDate.AddDays(3 + rand.Next(12)).ToString("yyyy-MM-dd");
                         if (rand.Next(100) < 90)
@@ -284,7 +284,7 @@ public partial class DatabaseService
                     }
                     else if (outcomeRoll < 93)
                     {
-                        status = 4;
+                        status = (int)Models.BookingStatus.Cancelled;
                         DateTime confirmed = enquiryDate.AddDays(3 + rand.Next(12));
                         confirmedDate = confirmed.ToString("yyyy-MM-dd");
                         DateTime cancelled = confirmed.AddDays(1 + rand.Next(20));
@@ -292,17 +292,17 @@ public partial class DatabaseService
                         if (cancelled > eventDate) cancelled = eventDate.AddDays(-1);
                         cancelledDate = cancelled.ToString("yyyy-MM-dd");
                         cancellationReason = CancellationReasons[rand.Next(CancellationReasons.Length)];
-                        // Cancelled by 1 or 2 with equal odds.
-                        cancelledBy = rand.Next(2) == 0 ? 1 : 2;
+                        // Cancelled by the venue or the artiste with equal odds.
+                        cancelledBy = rand.Next(2) == 0 ? (int)Models.CancelledBy.Venue : (int)Models.CancelledBy.Artiste;
                     }
                     else if (outcomeRoll < 96)
                     {
-                        status = 5;
+                        status = (int)Models.BookingStatus.Rescheduled;
                         confirmedDate = enquiryDate.AddDays(3 + rand.Next(12)).ToString("yyyy-MM-dd");
                     }
                     else
                     {
-                        status = 2;
+                        status = (int)Models.BookingStatus.Confirmed;
                         confirmedDate = enquiryDate.AddDays(3 + rand.Next(12)).ToString("yyyy-MM-dd");
                     }
                 }
@@ -311,16 +311,16 @@ public partial class DatabaseService
                     int outcomeRoll = rand.Next(100);
                     if (outcomeRoll < 60)
                     {
-                        status = 2;
+                        status = (int)Models.BookingStatus.Confirmed;
                         confirmedDate = enquiryDate.AddDays(3 + rand.Next(12)).ToString("yyyy-MM-dd");
                     }
                     else if (outcomeRoll < 90)
                     {
-                        status = 1;
+                        status = (int)Models.BookingStatus.Provisional;
                     }
                     else
                     {
-                        status = 0;
+                        status = (int)Models.BookingStatus.Enquiry;
                     }
                 }
 

@@ -88,9 +88,9 @@ namespace CyroTec.Services
                 int artisteType, members;
                 // Every fifth row is a solo act and the next a duo; the other three get 3 to 6
                 // members, since the upper bound of Next is exclusive.
-                if (member == 0) { artisteType = 0; members = 1; }
-                else if (member == 1) { artisteType = 1; members = 2; }
-                else { artisteType = 2; members = rng.Next(3, 7); }
+                if (member == 0) { artisteType = (int)Models.ArtisteType.Solo; members = 1; }
+                else if (member == 1) { artisteType = (int)Models.ArtisteType.Duo; members = 2; }
+                else { artisteType = (int)Models.ArtisteType.Group; members = rng.Next(3, 7); }
 
                 // E.g. rating 3, 4 members, random 100 gives 300 + 240 + 120 + 100 = 760.
                 int weekendFee = 300 + rating * 80 + members * 30 + rng.Next(0, 150);

@@ -156,9 +156,9 @@ public partial class DatabaseService
 
             bool isSoloOrGuitar = string.Equals(fields[2], "True", StringComparison.OrdinalIgnoreCase);
             int memberCount = int.TryParse(fields[8], out var m) ? m : 1;
-            // A "True" in column 2 gives type 0. Otherwise exactly two members gives 1 and any
-            // other count gives 2. An unparseable member count becomes 1 and so gives type 2.
-            int artisteType = isSoloOrGuitar ? 0 : (memberCount == 2 ? 1 : 2);
+            // A "True" in column 2 gives Solo. Otherwise exactly two members gives Duo and any
+            // other count gives Group. An unparseable member count becomes 1 and so gives Group.
+            int artisteType = isSoloOrGuitar ? (int)Models.ArtisteType.Solo : (memberCount == 2 ? (int)Models.ArtisteType.Duo : (int)Models.ArtisteType.Group);
 
             await using var cmd = new SqliteCommand(insertSql, conn);
             cmd.Parameters.AddWithValue("@name", fields[1]);
