@@ -104,11 +104,11 @@ namespace CyroTec.Pages
                     var v = ParseCsvLine(lines[i]);
                     // 20 fields is the minimum for the older layout, covering indices 0 to 19.
                     if (v.Length < 20) { malformed++; continue; }
-                    bool hasTravel = v.Length >= 31;
+                    bool hasCommissionFlat = v.Length >= 31;
                     // With 31 or more fields the row carries an extra column at index 12
                     // (CommissionFlat), so every later field shifts right by one; shorter rows use
                     // the 20-field layout with no flat commission.
-                    int o = hasTravel ? 1 : 0;
+                    int shift = hasCommissionFlat ? 1 : 0;
                     // The duplicate key must match the anonymous type projected from the database
                     // field for field, in name, type and order, or Contains never finds a match.
                     var lookup = new { EventName = v[1], BandId = ParseInt(v[2]), VenueId = ParseInt(v[4]), EventDate = ParseDate(v[6]) };
@@ -118,20 +118,20 @@ namespace CyroTec.Pages
                         EventName = v[1], BandId = ParseInt(v[2]), VenueId = ParseInt(v[4]), EventDate = ParseDate(v[6]),
                         StartTime = ParseTimeSpan(v[7]), EndTime = ParseTimeSpan(v[8]),
                         Status = ParseEnum<BookingStatus>(v[9]), AgreedFee = ParseDecimal(v[10]), CommissionPercent = ParseDecimal(v[11]),
-                        CommissionFlat = hasTravel ? ParseDecimal(v[12]) : 0, CommissionPaid = ParseBool(v[12 + o]), CommissionPaidDate = ParseNullableDateTime(v[13 + o]),
-                        VenuePaidArtiste = ParseBool(v[14 + o]), VenuePaidDate = ParseNullableDateTime(v[15 + o]),
-                        EnquirySource = ParseEnum<EnquirySource>(v[16 + o]), SpecialRequirements = v[17 + o], Notes = v[18 + o],
-                        EnquiryDate = ParseDateTime(v[19 + o]),
-                        ConfirmedDate = ParseNullableDateTime(v.Length > 20 + o ? v[20 + o] : ""),
-                        CancelledDate = ParseNullableDateTime(v.Length > 21 + o ? v[21 + o] : ""),
-                        CancellationReason = v.Length > 22 + o ? v[22 + o] : string.Empty,
-                        CancelledBy = ParseEnum<CancelledBy>(v.Length > 23 + o ? v[23 + o] : ""),
-                        RefundPayable = v.Length > 24 + o ? ParseBool(v[24 + o]) : false,
-                        RefundAmount = v.Length > 25 + o ? ParseDecimal(v[25 + o]) : 0,
-                        RefundPaid = v.Length > 26 + o ? ParseBool(v[26 + o]) : false,
-                        RefundPaidDate = ParseNullableDateTime(v.Length > 27 + o ? v[27 + o] : ""),
-                        GoogleEventId = v.Length > 28 + o ? v[28 + o] : string.Empty,
-                        GoogleArtisteEventId = v.Length > 29 + o ? v[29 + o] : string.Empty
+                        CommissionFlat = hasCommissionFlat ? ParseDecimal(v[12]) : 0, CommissionPaid = ParseBool(v[12 + shift]), CommissionPaidDate = ParseNullableDateTime(v[13 + shift]),
+                        VenuePaidArtiste = ParseBool(v[14 + shift]), VenuePaidDate = ParseNullableDateTime(v[15 + shift]),
+                        EnquirySource = ParseEnum<EnquirySource>(v[16 + shift]), SpecialRequirements = v[17 + shift], Notes = v[18 + shift],
+                        EnquiryDate = ParseDateTime(v[19 + shift]),
+                        ConfirmedDate = ParseNullableDateTime(v.Length > 20 + shift ? v[20 + shift] : ""),
+                        CancelledDate = ParseNullableDateTime(v.Length > 21 + shift ? v[21 + shift] : ""),
+                        CancellationReason = v.Length > 22 + shift ? v[22 + shift] : string.Empty,
+                        CancelledBy = ParseEnum<CancelledBy>(v.Length > 23 + shift ? v[23 + shift] : ""),
+                        RefundPayable = v.Length > 24 + shift ? ParseBool(v[24 + shift]) : false,
+                        RefundAmount = v.Length > 25 + shift ? ParseDecimal(v[25 + shift]) : 0,
+                        RefundPaid = v.Length > 26 + shift ? ParseBool(v[26 + shift]) : false,
+                        RefundPaidDate = ParseNullableDateTime(v.Length > 27 + shift ? v[27 + shift] : ""),
+                        GoogleEventId = v.Length > 28 + shift ? v[28 + shift] : string.Empty,
+                        GoogleArtisteEventId = v.Length > 29 + shift ? v[29 + shift] : string.Empty
                     };
                     bookingsToImport.Add(booking);
                 }

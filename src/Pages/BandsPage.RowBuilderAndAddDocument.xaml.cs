@@ -33,18 +33,18 @@ public sealed partial class BandsPage : Page
 		internal BandListRow CreateRow(Band b)
 		{
 			// A band with no bookings gets 0 from GetValueOrDefault.
-			int value = Page._bandBookingCounts.GetValueOrDefault(b.Id);
-			string text = "";
+			int bookingCount = Page._bandBookingCounts.GetValueOrDefault(b.Id);
+			string badgeText = "";
 			bool hasBadge = false;
 			Microsoft.UI.Xaml.Media.Brush badgeBrush = accent;
 			if (showCounts)
 			{
-				text = value.ToString();
+				badgeText = bookingCount.ToString();
 				hasBadge = true;
 			}
 			else if (showDates && Page._bandLastBookingDates.TryGetValue(b.Id, out var lastDate))
 			{
-				text = lastDate.ToString("d MMM yy", CultureInfo.InvariantCulture);
+				badgeText = lastDate.ToString("d MMM yy", CultureInfo.InvariantCulture);
 				hasBadge = true;
 				// Bookings dated before today get the faded brush, so upcoming ones stand out.
 				if (lastDate < DateTime.Today)
@@ -53,19 +53,18 @@ public sealed partial class BandsPage : Page
 				}
 			}
 			bool isArchived = !b.IsActive;
-			BandListRow result = new BandListRow
+			return new BandListRow
 			{
 				Id = b.Id,
 				Name = (isArchived ? (b.Name + " (Archived)") : (b.Name ?? "")),
 				Genre = (b.Genre ?? ""),
-				BookingCount = value,
-				BadgeLabel = text,
+				BookingCount = bookingCount,
+				BadgeLabel = badgeText,
 				BadgeVisibility = (hasBadge ? Visibility.Visible : Visibility.Collapsed),
 				BadgeBrush = badgeBrush,
 				IsArchived = isArchived,
 				Opacity = (isArchived ? 0.5 : 1.0)
 			};
-			return result;
 		}
 	}
 
@@ -175,7 +174,7 @@ public sealed partial class BandsPage : Page
 			categoryCombo.Width = 300.0;
 			foreach (var docCategory in DocCategories)
 			{
-				categoryCombo.Items.Add(docCategory.Item1);
+				categoryCombo.Items.Add(docCategory.Label);
 			}
 			// Index 6 is the preselected category and assumes DocCategories has at least seven
 			// entries; fewer would make the assignment fail.
@@ -206,7 +205,7 @@ public sealed partial class BandsPage : Page
 			}
 			// Math.Max guards against SelectedIndex being -1 when nothing is selected, falling
 			// back to the first category.
-			DocumentCategory category = DocCategories[Math.Max(0, categoryCombo.SelectedIndex)].Item2;
+			DocumentCategory category = DocCategories[Math.Max(0, categoryCombo.SelectedIndex)].Enum;
 			FileOpenPicker picker = new FileOpenPicker();
 			nint windowHandle = WindowNative.GetWindowHandle(((App)Application.Current).Window);
 			// A WinUI 3 desktop picker needs the owning window handle before it can be shown.

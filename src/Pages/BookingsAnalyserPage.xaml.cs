@@ -245,47 +245,47 @@ public sealed partial class BookingsAnalyserPage : Page
         CommissionNotYetDueText.Text = $"£{commissionNotYetDue:N2}";
 
         // -- Commission by Month --
-        DateTime start12, end12;
+        DateTime chartStart, chartEnd;
         if (hasFilter)
         {
             // With only a "To" date set, the chart starts at the month of the earliest booking in
             // range. With no matching bookings it starts at today.
-            start12 = fromDate ?? (filtered.Count > 0 ? filtered.Min(b => b.EventDate) : DateTime.Today);
+            chartStart = fromDate ?? (filtered.Count > 0 ? filtered.Min(b => b.EventDate) : DateTime.Today);
             // The loop's exclusive end is the first of the month after the picked date, so the
             // month holding that date is charted.
-            end12 = pickedToDate ?? DateTime.Now;
-            start12 = new DateTime(start12.Year, start12.Month, 1);
-            end12 = new DateTime(end12.Year, end12.Month, 1).AddMonths(1);
+            chartEnd = pickedToDate ?? DateTime.Now;
+            chartStart = new DateTime(chartStart.Year, chartStart.Month, 1);
+            chartEnd = new DateTime(chartEnd.Year, chartEnd.Month, 1).AddMonths(1);
         }
         else
         {
             var now = DateTime.Now;
             // With no filter, the chart shows the current month and the 11 before it: start is 11
             // months back and end is the first of next month, exclusive.
-            start12 = new DateTime(now.Year, now.Month, 1).AddMonths(-11);
-            end12 = new DateTime(now.Year, now.Month, 1).AddMonths(1);
+            chartStart = new DateTime(now.Year, now.Month, 1).AddMonths(-11);
+            chartEnd = new DateTime(now.Year, now.Month, 1).AddMonths(1);
         }
 
         // A whole-month count, ignoring days, since both dates are already the first of a month.
         // Example: Jan 2022 to Apr 2025 gives 3*12 + 3 = 39.
-        var totalMonths = (end12.Year - start12.Year) * 12 + (end12.Month - start12.Month);
-        // The chart is capped at the last 24 months before end12; earlier months in the filter
+        var totalMonths = (chartEnd.Year - chartStart.Year) * 12 + (chartEnd.Month - chartStart.Month);
+        // The chart is capped at the last 24 months before chartEnd; earlier months in the filter
         // still count in the totals but get no bar or row.
         if (totalMonths > 24)
-            start12 = end12.AddMonths(-24);
+            chartStart = chartEnd.AddMonths(-24);
 
         var monthlyRows = new List<MonthlyRevenueRow>();
         var chartData = new List<(string Label, decimal Value)>();
         var highlightIndex = -1;
         var currentMonth = DateTime.Now;
-        for (var m = start12; m < end12; m = m.AddMonths(1))
+        for (var m = chartStart; m < chartEnd; m = m.AddMonths(1))
         {
             var mEnd = m.AddMonths(1);
             // Monthly rows include every status and commission whether or not HasCommission is
             // set, unlike the summary cards above.
             var monthBookings = filtered.Where(b => b.EventDate >= m && b.EventDate < mEnd).ToList();
             var rowCount = monthBookings.Count;
-            var rowOrders = monthBookings.Sum(b => b.AgreedFee);
+            var rowBookingValue = monthBookings.Sum(b => b.AgreedFee);
             var rowRevenue = monthBookings.Sum(b => b.CommissionAmount);
             var isCurrentMonth = m.Year == currentMonth.Year && m.Month == currentMonth.Month;
             // Holds the bar index, not the month, so the current month is highlighted only if it
@@ -296,7 +296,7 @@ public sealed partial class BookingsAnalyserPage : Page
             {
                 MonthLabel = m.ToString("MMM yyyy", CultureInfo.InvariantCulture),
                 BookingCount = rowCount.ToString(),
-                BookingValue = $"£{rowOrders:N0}",
+                BookingValue = $"£{rowBookingValue:N0}",
                 Commission = $"£{rowRevenue:N2}",
                 FontWeight = isCurrentMonth ? FontWeights.Bold : FontWeights.Normal
             });
@@ -305,7 +305,7 @@ public sealed partial class BookingsAnalyserPage : Page
         MonthlyRevenueListView.ItemsSource = monthlyRows;
         if (MonthlyHeaderText != null)
             MonthlyHeaderText.Text = hasFilter
-                ? $"Commission by Month ({start12:MMM yyyy} – {end12.AddMonths(-1):MMM yyyy})"
+                ? $"Commission by Month ({chartStart:MMM yyyy} – {chartEnd.AddMonths(-1):MMM yyyy})"
                 : "Commission by Month (Last 12 Months)";
         RenderBarChart(MonthlyChartGrid, chartData, highlightIndex);
 
@@ -321,18 +321,18 @@ public sealed partial class BookingsAnalyserPage : Page
             .OrderBy(g => g.Key)
             .Select(g =>
             {
-                var gb = g.ToList();
-                var gbWithC = gb.Where(b => b.HasCommission).ToList();
-                var cDue = gbWithC.Sum(b => b.CommissionAmount);
-                var cPaid = gbWithC.Where(b => b.CommissionPaid).Sum(b => b.CommissionAmount);
-                var outstanding = cDue - cPaid;
+                var yearBookings = g.ToList();
+                var yearWithCommission = yearBookings.Where(b => b.HasCommission).ToList();
+                var commissionDue = yearWithCommission.Sum(b => b.CommissionAmount);
+                var commissionPaid = yearWithCommission.Where(b => b.CommissionPaid).Sum(b => b.CommissionAmount);
+                var outstanding = commissionDue - commissionPaid;
                 return new YearlyRevenueRow
                 {
                     FyLabel = $"{g.Key}-{(g.Key + 1) % 100:D2}",
-                    BookingCount = gb.Count.ToString(),
-                    TotalFees = $"£{gb.Sum(b => b.AgreedFee):N0}",
-                    CommissionDue = $"£{cDue:N2}",
-                    CommissionPaid = $"£{cPaid:N2}",
+                    BookingCount = yearBookings.Count.ToString(),
+                    TotalFees = $"£{yearBookings.Sum(b => b.AgreedFee):N0}",
+                    CommissionDue = $"£{commissionDue:N2}",
+                    CommissionPaid = $"£{commissionPaid:N2}",
                     Outstanding = $"£{outstanding:N2}",
                     FontWeight = g.Key == currentFyStartYear ? FontWeights.Bold : FontWeights.Normal
                 };
@@ -731,21 +731,21 @@ public sealed partial class BookingsAnalyserPage : Page
             var bookingsPanel = new StackPanel { Spacing = 6 };
             foreach (var b in bookings)
             {
-                var bookingGrid = new StackPanel { Spacing = 2 };
-                bookingGrid.Children.Add(new TextBlock
+                var bookingEntry = new StackPanel { Spacing = 2 };
+                bookingEntry.Children.Add(new TextBlock
                 {
                     Text = $"{b.Band?.Name ?? "Unknown"} at {b.Venue?.Name ?? "Unknown"}",
                     FontWeight = FontWeights.SemiBold,
                     TextWrapping = TextWrapping.Wrap
                 });
-                bookingGrid.Children.Add(new TextBlock
+                bookingEntry.Children.Add(new TextBlock
                 {
                     Text = $"{b.EventDate:dd MMM yyyy}   ·   £{b.AgreedFee:N2}   ·   Commission: £{b.CommissionAmount:N2}   ·   {b.Status}",
                     FontSize = 12,
                     Foreground = new SolidColorBrush(Colors.Gray),
                     TextWrapping = TextWrapping.Wrap
                 });
-                bookingsPanel.Children.Add(bookingGrid);
+                bookingsPanel.Children.Add(bookingEntry);
                 bookingsPanel.Children.Add(new Border
                 {
                     Height = 1,

@@ -102,7 +102,7 @@ namespace CyroTec.Pages
                 // nothing selected would store 0.
                 var rating      = (PerformanceRating)(ReviewRatingCombo.SelectedIndex + 1);
                 var audience    = ReviewAudienceTextBox.Text.Trim();
-                var profess     = ReviewProfessionalismTextBox.Text.Trim();
+                var professionalism = ReviewProfessionalismTextBox.Text.Trim();
                 var notes       = ReviewNotesTextBox.Text.Trim();
                 var wouldReturn = ReviewWouldBookAgainCheck.IsOn;
 
@@ -110,7 +110,7 @@ namespace CyroTec.Pages
                 {
                     existing.Rating           = rating;
                     existing.AudienceReaction = audience;
-                    existing.Professionalism  = profess;
+                    existing.Professionalism  = professionalism;
                     existing.Notes            = notes;
                     existing.WouldBookAgain   = wouldReturn;
                     // The review date is reset on every save, so it records the last edit rather
@@ -124,7 +124,7 @@ namespace CyroTec.Pages
                         BookingId       = _selectedBooking.Id,
                         Rating          = rating,
                         AudienceReaction= audience,
-                        Professionalism = profess,
+                        Professionalism = professionalism,
                         Notes           = notes,
                         WouldBookAgain  = wouldReturn,
                         ReviewDate      = DateTime.Now
@@ -502,13 +502,13 @@ namespace CyroTec.Pages
                     return;
                 }
                 string posterPath;
-                var posterOverrides2 = PosterService.Instance.LoadOverrides(fullBooking.Id);
+                var posterOverrides = PosterService.Instance.LoadOverrides(fullBooking.Id);
                 try
                 {
                     // Email always regenerates the poster, using the saved overrides when there
                     // are any, so the attachment matches the current booking details.
-                    posterPath = posterOverrides2 != null
-                        ? PosterService.Instance.GeneratePoster(fullBooking, posterOverrides2)
+                    posterPath = posterOverrides != null
+                        ? PosterService.Instance.GeneratePoster(fullBooking, posterOverrides)
                         : PosterService.Instance.GeneratePoster(fullBooking);
                 }
                 catch (Exception gEx) { Logger.Error("GigPoster generate", gEx); await ShowErrorDialog("Poster Error", $"Failed to generate poster.\n{gEx.Message}"); return; }

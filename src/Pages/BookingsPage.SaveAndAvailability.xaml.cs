@@ -425,7 +425,7 @@ public sealed partial class BookingsPage : Page
 
         // The caller's suppression state is saved and restored, so a call made while suppression
         // is already on does not turn it off.
-        bool suppress     = _suppressDirtyTracking;
+        bool wasSuppressed = _suppressDirtyTracking;
         _suppressDirtyTracking = true;
 
         List<BandDistanceItem> items;
@@ -470,11 +470,10 @@ public sealed partial class BookingsPage : Page
         // from the new list also ends up unselected.
         if (preserveSelection && previousBandId.HasValue)
         {
-            var match = items.FirstOrDefault(x => x.Band.Id == previousBandId.Value);
-            BandComboBox.SelectedItem = match;
+            BandComboBox.SelectedItem = items.FirstOrDefault(x => x.Band.Id == previousBandId.Value);
         }
 
-        _suppressDirtyTracking      = suppress;
+        _suppressDirtyTracking      = wasSuppressed;
     }
 
     private void UpdateDistanceText()

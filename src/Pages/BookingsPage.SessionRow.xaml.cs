@@ -49,8 +49,7 @@ namespace CyroTec.Pages
                 XamlRoot = XamlRoot,
                 Style = Application.Current.Resources["DefaultContentDialogStyle"] as Style
             };
-            var result = await dialog.ShowAsync();
-            return result == ContentDialogResult.Primary;
+            return await dialog.ShowAsync() == ContentDialogResult.Primary;
         }
     }
 }
