@@ -62,14 +62,13 @@ namespace CyroTec.Pages
                 using var context = Services.DatabaseService.Instance.GetContext();
                 if (context == null) return;
 
-                var bookings = await context.Bookings
+                _allBookings = await context.Bookings
                     .Include(b => b.Band)
                     .Include(b => b.Venue)
                     .Where(b => b.Status == BookingStatus.Cancelled)
                     .OrderByDescending(b => b.CancelledDate ?? b.EnquiryDate)
                     .ToListAsync();
 
-                _allBookings = bookings;
                 _dataLoaded = true;
                 // The current search text is applied again, so a reload keeps the user's filter.
                 ApplyFilter(SearchBox?.Text ?? string.Empty);
@@ -171,8 +170,7 @@ namespace CyroTec.Pages
 
         private void BookingsListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var selected = BookingsListView.SelectedItem;
-            if (selected is BookingRow row)
+            if (BookingsListView.SelectedItem is BookingRow row)
             {
                 // Rows carry only the Id, so the full Booking is looked up in the loaded list.
                 _selectedBooking = _allBookings.FirstOrDefault(b => b.Id == row.Id);

@@ -184,16 +184,16 @@ namespace CyroTec.Pages
                     }
                 });
 
-                var listItem = new StackPanel { Spacing = 2 };
+                var cardsPanel = new StackPanel { Spacing = 2 };
                 foreach (var b in group.OrderBy(b => b.EventDate))
                 {
-                    listItem.Children.Add(BuildBookingCard(b));
+                    cardsPanel.Children.Add(BuildBookingCard(b));
                 }
 
                 var expander = new Expander
                 {
                     Header = header,
-                    Content = listItem,
+                    Content = cardsPanel,
                     IsExpanded = expandAll,
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Stretch
@@ -449,8 +449,7 @@ namespace CyroTec.Pages
         /// </summary>
         private static string FormatTime(TimeSpan ts)
         {
-            var dt = DateTime.Today.Add(ts);
-            return dt.ToString("h:mm tt");
+            return DateTime.Today.Add(ts).ToString("h:mm tt");
         }
 
         /// <summary>

@@ -282,17 +282,17 @@ namespace CyroTec.Pages
             // missing.
             var accent = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["WarningBrush"];
             var white = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.White);
-            var transparent = new Microsoft.UI.Xaml.Media.SolidColorBrush(
+            var subtleBackground = new Microsoft.UI.Xaml.Media.SolidColorBrush(
                 Windows.UI.Color.FromArgb(20, 128, 128, 128));
             var subtleBorder = new Microsoft.UI.Xaml.Media.SolidColorBrush(
                 Windows.UI.Color.FromArgb(60, 128, 128, 128));
 
-            StyleFilterPill(FilterAllButton, _overdueFilter == OverdueFilter.All, accent, white, transparent, subtleBorder);
-            StyleFilterPill(FilterCommissionButton, _overdueFilter == OverdueFilter.Commission, accent, white, transparent, subtleBorder);
-            StyleFilterPill(FilterVenueToArtisteButton, _overdueFilter == OverdueFilter.VenueToArtiste, accent, white, transparent, subtleBorder);
-            StyleFilterPill(FilterVenueToAgentButton, _overdueFilter == OverdueFilter.VenueToAgent, accent, white, transparent, subtleBorder);
-            StyleFilterPill(FilterAgentToArtisteButton, _overdueFilter == OverdueFilter.AgentToArtiste, accent, white, transparent, subtleBorder);
-            StyleFilterPill(FilterSubAgentButton, _overdueFilter == OverdueFilter.SubAgent, accent, white, transparent, subtleBorder);
+            StyleFilterPill(FilterAllButton, _overdueFilter == OverdueFilter.All, accent, white, subtleBackground, subtleBorder);
+            StyleFilterPill(FilterCommissionButton, _overdueFilter == OverdueFilter.Commission, accent, white, subtleBackground, subtleBorder);
+            StyleFilterPill(FilterVenueToArtisteButton, _overdueFilter == OverdueFilter.VenueToArtiste, accent, white, subtleBackground, subtleBorder);
+            StyleFilterPill(FilterVenueToAgentButton, _overdueFilter == OverdueFilter.VenueToAgent, accent, white, subtleBackground, subtleBorder);
+            StyleFilterPill(FilterAgentToArtisteButton, _overdueFilter == OverdueFilter.AgentToArtiste, accent, white, subtleBackground, subtleBorder);
+            StyleFilterPill(FilterSubAgentButton, _overdueFilter == OverdueFilter.SubAgent, accent, white, subtleBackground, subtleBorder);
         }
 
         private static void StyleFilterPill(Button pill, bool isActive,
@@ -315,8 +315,7 @@ namespace CyroTec.Pages
 
         private void BookingsListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var selected = BookingsListView.SelectedItem;
-            if (selected is BookingRow row)
+            if (BookingsListView.SelectedItem is BookingRow row)
             {
                 // The row holds only an Id, so the full booking is looked up in _allBookings. A
                 // row with no match leaves the panel unchanged.

@@ -50,14 +50,13 @@ public sealed partial class BookingsPastPage : Page
             // skipped.
             if (context == null) return;
 
-            var bookings = await context.Bookings
+            _allBookings = await context.Bookings
                 .Include(b => b.Band)
                 .Include(b => b.Venue)
                 .Where(b => b.Status == BookingStatus.Completed)
                 .OrderByDescending(b => b.EventDate)
                 .ToListAsync();
 
-            _allBookings = bookings;
             _dataLoaded = true;
 
             // Reapplies any text typed while loading, so the first list shown already honours the

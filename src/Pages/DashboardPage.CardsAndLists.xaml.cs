@@ -55,12 +55,12 @@ public sealed partial class DashboardPage : Page
             using var context = DatabaseService.Instance.GetContext();
             
             // Calculate financial year boundaries
-            var now = DateTime.Today;
+            var today = DateTime.Today;
             // The financial year runs from 1 April to the following 1 April. In month 2 it began
             // the previous year's April; in month 4 or later it began this year's April.
-            var fyStart = now.Month >= 4 
-                ? new DateTime(now.Year, 4, 1) 
-                : new DateTime(now.Year - 1, 4, 1);
+            var fyStart = today.Month >= 4 
+                ? new DateTime(today.Year, 4, 1) 
+                : new DateTime(today.Year - 1, 4, 1);
             // fyEnd is exclusive, so the query below uses < fyEnd and never counts a 1 April event
             // twice.
             var fyEnd = fyStart.AddYears(1);
@@ -98,7 +98,7 @@ public sealed partial class DashboardPage : Page
             AwaitingConfirmationText.Text = awaitingConfirmation.ToString("N0");
 
             // Outstanding Commission (no sub-agent assigned)
-            var completedBookings = await context.Bookings
+            var unpaidCommissionBookings = await context.Bookings
                 .Include(b => b.BookingSubAgents)
                 .Where(b => !b.CommissionPaid
                          && b.Status != BookingStatus.Cancelled
@@ -108,13 +108,13 @@ public sealed partial class DashboardPage : Page
 
             // The no-sub-agent test runs in memory and relies on the Include above to fill
             // BookingSubAgents for each loaded booking.
-            decimal outstandingCommission = completedBookings
+            decimal outstandingCommission = unpaidCommissionBookings
                 .Where(b => b.BookingSubAgents.Count == 0)
                 .Sum(b => b.CommissionAmount);
             OutstandingCommissionText.Text = $"£{outstandingCommission:N2}";
 
             // Venue Fees Outstanding (not yet paid to artiste, has an assigned artiste)
-            var venuePaidBookings = await context.Bookings
+            var venueUnpaidBookings = await context.Bookings
                 .Include(b => b.BookingSubAgents)
                 .Where(b => !b.VenuePaidArtiste
                          && b.BookingSubAgents.Any()
@@ -123,11 +123,11 @@ public sealed partial class DashboardPage : Page
                          && b.EventDate < DateTime.Today)
                 .ToListAsync();
 
-            decimal venueFeesOutstanding = venuePaidBookings.Sum(b => b.AgreedFee);
+            decimal venueFeesOutstanding = venueUnpaidBookings.Sum(b => b.AgreedFee);
             VenueFeesOutstandingText.Text = $"£{venueFeesOutstanding:N2}";
 
             // This Month Bookings (1st to end of month)
-            var firstOfMonth = new DateTime(now.Year, now.Month, 1);
+            var firstOfMonth = new DateTime(today.Year, today.Month, 1);
             // The upper bound is exclusive, so events on the first of next month are not counted.
             var firstOfNextMonth = firstOfMonth.AddMonths(1);
             int thisMonthBookings = await context.Bookings

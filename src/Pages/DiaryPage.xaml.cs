@@ -627,12 +627,10 @@ namespace CyroTec.Pages
 
         private static string FormatTime(TimeSpan ts)
         {
-            var today = DateTime.Today;
             // The TimeSpan is added to midnight only so it can be formatted as a time of day. A
             // span of 24 hours or more rolls past midnight and shows the wrapped clock time; "h:mm
             // tt" uses the current culture for AM/PM.
-            var dt = today.Add(ts);
-            return dt.ToString("h:mm tt");
+            return DateTime.Today.Add(ts).ToString("h:mm tt");
         }
     }
 }

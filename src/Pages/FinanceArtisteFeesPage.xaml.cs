@@ -19,7 +19,7 @@ public sealed partial class FinanceArtisteFeesPage : Page
 {
     private List<Booking> _allBookings = new();
     private Booking? _selectedBooking;
-    private bool _suppressDateEvents;
+    private bool _suppressEvents;
 
     /// <summary>
     /// Flattened, display-ready view of one booking for the list template. BookingId links it back
@@ -60,7 +60,7 @@ public sealed partial class FinanceArtisteFeesPage : Page
             // The includes load everything the list and detail panel read, because the context is
             // disposed before any of it is displayed. Only Confirmed and Completed bookings are
             // listed, newest event first.
-            var bookings = await context.Bookings
+            _allBookings = await context.Bookings
                 .Include(b => b.Band)
                 .Include(b => b.Venue)
                 .Include(b => b.BookingSubAgents)
@@ -69,7 +69,6 @@ public sealed partial class FinanceArtisteFeesPage : Page
                 .OrderByDescending(b => b.EventDate)
                 .ToListAsync();
 
-            _allBookings = bookings;
             ApplyFilter();
             UpdateSummary();
 
@@ -273,7 +272,7 @@ public sealed partial class FinanceArtisteFeesPage : Page
         // Setting the switch and date picker below raises their change events. The flag makes
         // those handlers return at once, so showing a booking never prompts the user or writes to
         // the database.
-        _suppressDateEvents = true;
+        _suppressEvents = true;
         VenuePaidCheckBox.IsOn = booking.VenuePaidArtiste;
 
         if (booking.VenuePaidArtiste && booking.VenuePaidDate.HasValue)
@@ -286,7 +285,7 @@ public sealed partial class FinanceArtisteFeesPage : Page
             VenuePaidDatePicker.Date = null;
             VenuePaidDatePanel.Visibility = Visibility.Collapsed;
         }
-        _suppressDateEvents = false;
+        _suppressEvents = false;
 
         MarkPaidText.Text = booking.ArtistePaid ? "Mark as Unpaid" : "Mark as Paid";
         MarkPaidIcon.Glyph = booking.ArtistePaid ? "\uE711" : "\uE73E";
@@ -338,7 +337,7 @@ public sealed partial class FinanceArtisteFeesPage : Page
 
     private async void VenuePaidCheckBox_Click(object sender, RoutedEventArgs e)
     {
-        if (_suppressDateEvents || _selectedBooking == null) return;
+        if (_suppressEvents || _selectedBooking == null) return;
 
         var isPaid = VenuePaidCheckBox.IsOn;
         var message = isPaid
@@ -350,9 +349,9 @@ public sealed partial class FinanceArtisteFeesPage : Page
         {
             // Flips the switch back to its previous state after the user declines. The flag stops
             // this programmatic change from re-entering the handler and asking again.
-            _suppressDateEvents = true;
+            _suppressEvents = true;
             VenuePaidCheckBox.IsOn = !isPaid;
-            _suppressDateEvents = false;
+            _suppressEvents = false;
             return;
         }
 
@@ -386,7 +385,7 @@ public sealed partial class FinanceArtisteFeesPage : Page
     private async void VenuePaidDatePicker_DateChanged(CalendarDatePicker sender,
         CalendarDatePickerDateChangedEventArgs args)
     {
-        if (_suppressDateEvents || _selectedBooking == null) return;
+        if (_suppressEvents || _selectedBooking == null) return;
         // A cleared date is not written. Only a chosen date is stored.
         if (!args.NewDate.HasValue) return;
 

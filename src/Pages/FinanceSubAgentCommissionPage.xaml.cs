@@ -139,7 +139,7 @@ namespace CyroTec.Pages
             // The list is materialised with ToList so the deferred Where clauses run once here,
             // not every time the ListView enumerates its source. All rows share the two brushes
             // created above.
-            var displayList = filtered.Select(bs => new SubAgentCommissionRow
+            PaymentsListView.ItemsSource = filtered.Select(bs => new SubAgentCommissionRow
             {
                 Id = bs.Id,
                 EventName = bs.Booking?.EventName ?? "",
@@ -150,8 +150,6 @@ namespace CyroTec.Pages
                 PaidLabel = bs.Paid ? "Paid" : "Unpaid",
                 PaidBackground = bs.Paid ? greenBrush : redBrush
             }).ToList();
-
-            PaymentsListView.ItemsSource = displayList;
         }
 
         private void FilterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

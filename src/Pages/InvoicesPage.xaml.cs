@@ -486,7 +486,7 @@ public sealed partial class InvoicesPage : Page
 	private async void MarkSentButton_Click(object sender, RoutedEventArgs e)
 	{
 		if (_selectedBooking == null) return;
-		await MarkInvoiceAsSent(_selectedBooking, true);
+		await SetInvoiceSentAsync(_selectedBooking, true);
 	}
 
 	private async void EmailInvoiceButton_Click(object sender, RoutedEventArgs e)
@@ -567,7 +567,7 @@ public sealed partial class InvoicesPage : Page
 			await EmailService.Instance.SendInvoiceEmailAsync(booking, pdfPath);
 
 			// Mark as sent
-			await MarkInvoiceAsSent(_selectedBooking, true);
+			await SetInvoiceSentAsync(_selectedBooking, true);
 
 			// Clean up temp file
 			try { File.Delete(pdfPath); } catch { }
@@ -601,11 +601,11 @@ public sealed partial class InvoicesPage : Page
 			return;
 		}
 
-		await MarkInvoiceAsSent(_selectedBooking, isSent);
+		await SetInvoiceSentAsync(_selectedBooking, isSent);
 	}
 
 	/// <summary>Shared helper: persist InvoiceSent + InvoiceSentDate to database and refresh UI.</summary>
-	private async Task MarkInvoiceAsSent(Booking booking, bool sent)
+	private async Task SetInvoiceSentAsync(Booking booking, bool sent)
 	{
 		try
 		{

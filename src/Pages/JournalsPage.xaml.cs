@@ -53,14 +53,14 @@ public sealed partial class JournalsPage : Page
         {
             // The controls are read back by their position in the panel, not by Name, so this
             // order must match the Add calls above.
-            var refText = (TextBox)panel.Children[0];
-            var descText = (TextBox)panel.Children[1];
+            var refBox = (TextBox)panel.Children[0];
+            var descBox = (TextBox)panel.Children[1];
             var datePicker = (CalendarDatePicker)panel.Children[2];
 
             var journal = new Journal
             {
-                Reference = refText.Text,
-                Description = descText.Text,
+                Reference = refBox.Text,
+                Description = descBox.Text,
                 Date = datePicker.Date?.Date ?? DateTime.Now
             };
 
@@ -70,7 +70,7 @@ public sealed partial class JournalsPage : Page
                 await context.SaveChangesAsync();
                 await LoadJournals();
 
-                var newDialog = new ContentDialog
+                var addLinesDialog = new ContentDialog
                 {
                     Title = "Journal Created",
                     Content = "Would you like to add journal lines now?",
@@ -79,8 +79,8 @@ public sealed partial class JournalsPage : Page
                     XamlRoot = this.XamlRoot
                 };
 
-                var addResultLine = await newDialog.ShowAsync();
-                if (addResultLine == ContentDialogResult.Primary)
+                var addLinesResult = await addLinesDialog.ShowAsync();
+                if (addLinesResult == ContentDialogResult.Primary)
                 {
                     await ShowJournalLineDialog(journal.Id);
                 }

@@ -52,14 +52,13 @@ namespace CyroTec.Pages
                     // on 15 Mar 2025 the cutoff is 15 Mar 2024. Cancelled bookings are excluded,
                     // and future dated bookings are included.
                     var cutoff = DateTime.Today.AddMonths(-12);
-                    var counts = await context.BookingSubAgents
+                    _subAgentBookingCounts = await context.BookingSubAgents
                         .Where(bs => bs.Booking.EventDate >= cutoff
                                   && bs.Booking.Status != BookingStatus.Cancelled)
                         .GroupBy(bs => bs.SubAgentId)
                         .Select(g => new { SubAgentId = g.Key, Count = g.Count() })
                         .ToDictionaryAsync(x => x.SubAgentId, x => x.Count);
 
-                    _subAgentBookingCounts = counts;
                     // Sub-agents with no qualifying booking get a count of 0, so they sort last,
                     // ordered by name.
                     _allSubAgents = (await context.SubAgents.ToListAsync())
@@ -75,14 +74,13 @@ namespace CyroTec.Pages
                     // Only Confirmed and Completed bookings count toward the latest date. Future
                     // event dates are included, so "most recent" can be a date that has not
                     // happened yet.
-                    var lastDates = await context.BookingSubAgents
+                    _subAgentLastBookingDates = await context.BookingSubAgents
                         .Where(bs => bs.Booking.Status == BookingStatus.Confirmed
                                   || bs.Booking.Status == BookingStatus.Completed)
                         .GroupBy(bs => bs.SubAgentId)
                         .Select(g => new { SubAgentId = g.Key, LastDate = g.Max(bs => bs.Booking.EventDate) })
                         .ToDictionaryAsync(x => x.SubAgentId, x => x.LastDate);
 
-                    _subAgentLastBookingDates = lastDates;
                     // Sub-agents with no qualifying booking sort as DateTime.MinValue, so they are
                     // placed last.
                     _allSubAgents = (await context.SubAgents.ToListAsync())
@@ -154,7 +152,7 @@ namespace CyroTec.Pages
 
             var listRows = filtered.Select(s =>
             {
-                var bookings = _subAgentBookingCounts.GetValueOrDefault(s.Id, 0);
+                var bookingCount = _subAgentBookingCounts.GetValueOrDefault(s.Id, 0);
                 string badgeLabel = "";
                 bool showBadge = false;
                 Brush badgeBrush = accent;
@@ -163,7 +161,7 @@ namespace CyroTec.Pages
                 // rows with no qualifying booking show no badge.
                 if (showCounts)
                 {
-                    badgeLabel = bookings.ToString();
+                    badgeLabel = bookingCount.ToString();
                     showBadge = true;
                 }
                 else if (showDates && _subAgentLastBookingDates.TryGetValue(s.Id, out var lastDate))
@@ -692,23 +690,23 @@ namespace CyroTec.Pages
                 var result = await dialog.ShowAsync();
                 if (result != ContentDialogResult.Primary) return;
 
-                using var context2 = DatabaseService.Instance.GetContext();
-                if (context2 == null) return;
+                using var deleteContext = DatabaseService.Instance.GetContext();
+                if (deleteContext == null) return;
 
-                var linkedForDelete = await context2.BookingSubAgents
+                var linkedForDelete = await deleteContext.BookingSubAgents
                     .Where(bs => bs.SubAgentId == _selectedSubAgent.Id)
                     .ToListAsync();
                 // Link rows are removed together with the sub-agent in one SaveChangesAsync.
                 // Bookings are only reached through these rows, and this branch only runs when the
                 // earlier query found none. Links added while the dialog was open are cleared here
                 // as well.
-                context2.BookingSubAgents.RemoveRange(linkedForDelete);
+                deleteContext.BookingSubAgents.RemoveRange(linkedForDelete);
 
-                var sa = await context2.SubAgents.FindAsync(_selectedSubAgent.Id);
+                var sa = await deleteContext.SubAgents.FindAsync(_selectedSubAgent.Id);
                 if (sa != null)
                 {
-                    context2.SubAgents.Remove(sa);
-                    await context2.SaveChangesAsync();
+                    deleteContext.SubAgents.Remove(sa);
+                    await deleteContext.SaveChangesAsync();
                     LoadSubAgents();
                     HideDetails();
                     await ShowSuccessDialog("Success", "Sub-agent deleted.");

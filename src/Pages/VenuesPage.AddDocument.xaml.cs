@@ -56,7 +56,7 @@ public sealed partial class VenuesPage : Page
 
             // Math.Max guards against a SelectedIndex of -1 (nothing selected), falling back to
             // the first category instead of indexing out of range.
-            var category = DocCategories[Math.Max(0, categoryCombo.SelectedIndex)].Item2;
+            var category = DocCategories[Math.Max(0, categoryCombo.SelectedIndex)].Cat;
 
             var picker = new FileOpenPicker();
             var hwnd = WindowNative.GetWindowHandle(((App)Application.Current).Window);

@@ -259,19 +259,19 @@ namespace CyroTec.Pages
             if (result != ContentDialogResult.Primary) return;
 
             // Look up the file before deleting the DB row, so we know which path to remove from disk.
-            var items = (DocumentDisplayItem?)null;
+            var row = (DocumentDisplayItem?)null;
             // The display row is read before the database row is deleted because the row is where
             // the on-disk path comes from.
             if (DocsListView.ItemsSource is List<DocumentDisplayItem> list)
-                items = list.FirstOrDefault(d => d.DocumentId == docId);
+                row = list.FirstOrDefault(d => d.DocumentId == docId);
 
             await DatabaseService.Instance.DeleteDocumentAsync(docId);
 
-            if (items != null)
+            if (row != null)
             {
                 // The Exists check keeps a file that was already removed outside the app from
                 // reaching the catch.
-                try { if (System.IO.File.Exists(items.FullPath)) System.IO.File.Delete(items.FullPath); }
+                try { if (System.IO.File.Exists(row.FullPath)) System.IO.File.Delete(row.FullPath); }
                 catch { /* Best-effort; DB row is the source of truth. */ }
             }
 

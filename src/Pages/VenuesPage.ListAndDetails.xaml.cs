@@ -316,24 +316,24 @@ namespace CyroTec.Pages
             if (string.IsNullOrWhiteSpace(NameTextBox.Text))
             { ShowFieldError(NameTextBox, NameErrorText); return; }
 
-            bool hasInvalidPlayingTimes = false;
+            bool hasInvalidTimes = false;
             // Times are compared within a single day. A set that runs past midnight, for example
             // 22:00 to 01:00, fails this check because 01:00 <= 22:00.
             if (PlayingToPicker.Time <= PlayingFromPicker.Time)
             {
                 PlayingTimesErrorText.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-                hasInvalidPlayingTimes = true;
+                hasInvalidTimes = true;
             }
             // Both time rules are checked before returning, so both error texts can show at once.
             // The name check above returns straight away instead.
             if (SetUpByPicker.Time <= ArrivalAfterPicker.Time)
             {
                 ArrivalTimesErrorText.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-                hasInvalidPlayingTimes = true;
+                hasInvalidTimes = true;
             }
             // Nothing has been written to the database yet, so returning here leaves the stored
             // venue unchanged.
-            if (hasInvalidPlayingTimes) return;
+            if (hasInvalidTimes) return;
 
             try
             {
@@ -490,10 +490,10 @@ namespace CyroTec.Pages
                     if (context != null)
                     {
                         // Cascade delete the venue's bookings
-                        var performances = await context.Bookings.Where(p => p.VenueId == id).ToListAsync();
+                        var venueBookings = await context.Bookings.Where(b => b.VenueId == id).ToListAsync();
                         // Bookings are removed in the same SaveChangesAsync as the venue, so
                         // the venue is never deleted while rows still reference its Id.
-                        context.Bookings.RemoveRange(performances);
+                        context.Bookings.RemoveRange(venueBookings);
                         var venue = await context.Venues.FindAsync(id);
                         if (venue != null) context.Venues.Remove(venue);
                         await context.SaveChangesAsync();
