@@ -119,11 +119,11 @@ namespace CyroTec.Services
             message.Body = builder.ToMessageBody();
 
             using var client = new SmtpClient();
-            // UseSsl means implicit TLS from the moment of connection. Otherwise TLS is only used
-            // if the server offers STARTTLS, so the link may stay unencrypted.
+            // UseSsl means implicit TLS from the moment of connection. Otherwise the server must
+            // offer STARTTLS, so the login is never sent over an unencrypted link.
             var security = settings.UseSsl
                 ? SecureSocketOptions.SslOnConnect
-                : SecureSocketOptions.StartTlsWhenAvailable;
+                : SecureSocketOptions.StartTls;
             await client.ConnectAsync(settings.Host, settings.Port, security, ct);
             await client.AuthenticateAsync(settings.Username, settings.Password, ct);
             await client.SendAsync(message, ct);

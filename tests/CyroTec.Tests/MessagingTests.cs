@@ -4,6 +4,7 @@ using CyroTec.Services;
 using CyroTec.Stubs;
 using Microsoft.EntityFrameworkCore;
 using MimeKit;
+using System.Security.Cryptography.X509Certificates;
 using Twilio;
 using Twilio.Clients;
 using Twilio.Http;
@@ -27,6 +28,10 @@ public sealed class MessagingStandIns : IDisposable
         using (var ctx = TestDatabase.Context())
             _saved = ctx.AppSettings.AsNoTracking().Where(s => Categories.Contains(s.Category)).ToList();
 
+        // The app checks the mail server's certificate as it would any other: this user trusts the stand-in's.
+        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
+            root.Add(X509CertificateLoader.LoadCertificate(Smtp.Certificate!.RawData));
+
         TwilioService.Instance.SaveSettings(new TwilioSettings { AccountSid = Twilio.AccountSid, AuthToken = "twilio-token", FromNumber = "+447700900000" });
         // The Twilio library keeps calling api.twilio.com; its HTTP calls are sent to the stand-in.
         TwilioClient.Init(Twilio.AccountSid, "twilio-token");
@@ -34,9 +39,9 @@ public sealed class MessagingStandIns : IDisposable
             httpClient: new SystemNetHttpClient(new System.Net.Http.HttpClient(new ToStandIn(Twilio.BaseAddress)))));
     }
 
-    public void UseSmtp(string host = "127.0.0.1") => EmailService.Instance.SaveSettings(new SmtpSettings
+    public void UseSmtp(string host = "127.0.0.1", int? port = null) => EmailService.Instance.SaveSettings(new SmtpSettings
     {
-        Host = host, Port = Smtp.Port, Username = "agent@example.org", Password = "mail-pass",
+        Host = host, Port = port ?? Smtp.Port, Username = "agent@example.org", Password = "mail-pass",
         FromName = "Test Agency", FromEmail = "agent@example.org"
     });
 
@@ -49,6 +54,8 @@ public sealed class MessagingStandIns : IDisposable
             ctx.SaveChanges();
         }
         AppSettingsService.Instance.ClearCache();
+        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
+            root.Remove(Smtp.Certificate!);
         Smtp.Dispose();
         Twilio.Dispose();
     }
@@ -117,7 +124,7 @@ public class MessagingTests(MessagingStandIns standIns) : IClassFixture<Messagin
     }
 
     [Fact]
-    public async Task An_email_without_an_smtp_host_is_refused()
+    public async Task An_email_without_an_smtp_host_or_without_starttls_is_refused()
     {
         standIns.UseSmtp(host: "");
         var booking = LoadBooking();
@@ -126,6 +133,12 @@ public class MessagingTests(MessagingStandIns standIns) : IClassFixture<Messagin
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => EmailService.Instance.SendBookingConfirmationAsync(booking));
         Assert.StartsWith("SMTP is not configured.", ex.Message);
         Assert.DoesNotContain(standIns.Smtp.Messages, m => m.To.Mailboxes.Any(a => a.Address == booking.Venue.Email));
+
+        // A server that offers no STARTTLS gets no login and no message.
+        using var plain = new SmtpStandIn("agent@example.org", "mail-pass", startTls: false);
+        standIns.UseSmtp(port: plain.Port);
+        await Assert.ThrowsAnyAsync<Exception>(() => EmailService.Instance.SendBookingConfirmationAsync(booking));
+        Assert.Empty(plain.Messages);
     }
 
     [Theory]
