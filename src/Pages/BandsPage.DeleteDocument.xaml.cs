@@ -162,11 +162,6 @@ public sealed partial class BandsPage : Page
 
         try
         {
-            // The folder is deleted before the database row, so if the database step then fails,
-            // the files are already gone while the artiste remains.
-            var folderPath = Path.Combine(AppPaths.ArtisteDocumentsFolder, _selectedBand.Id.ToString());
-            if (Directory.Exists(folderPath)) Directory.Delete(folderPath, true);
-
             using var context = DatabaseService.Instance.GetContext();
             if (context == null) return;
             var band = await context.Bands.FindAsync(_selectedBand.Id);
@@ -175,6 +170,9 @@ public sealed partial class BandsPage : Page
             {
                 context.Bands.Remove(band);
                 await context.SaveChangesAsync();
+                // The folder is deleted only after the database row, so a failed save keeps the files.
+                var folderPath = Path.Combine(AppPaths.ArtisteDocumentsFolder, band.Id.ToString());
+                if (Directory.Exists(folderPath)) Directory.Delete(folderPath, true);
                 // The band list is reloaded and the details panel hidden before the success
                 // message, so the page no longer shows the deleted artiste.
                 LoadBands();

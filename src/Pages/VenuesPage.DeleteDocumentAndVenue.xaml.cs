@@ -182,18 +182,6 @@ namespace CyroTec.Pages
             {
                 try
                 {
-
-                    // Delete the venue's document folder recursively,
-                    // so no orphaned files remain on disk after a permanent delete.
-                    {
-                        // The venue folder is named by the venue id under VenueDocumentsFolder.
-                        var venueFolder = System.IO.Path.Combine(AppPaths.VenueDocumentsFolder, _selectedVenue.Id.ToString());
-                        // The folder is deleted before the database row; a later save failure
-                        // leaves the venue without its files.
-                        if (System.IO.Directory.Exists(venueFolder))
-                            System.IO.Directory.Delete(venueFolder, true);
-                    }
-
                     using var context = DatabaseService.Instance.GetContext();
 
                     var venue = await context.Venues.FindAsync(_selectedVenue.Id);
@@ -203,6 +191,17 @@ namespace CyroTec.Pages
                     {
                         context.Venues.Remove(venue);
                         await context.SaveChangesAsync();
+
+                        // Delete the venue's document folder recursively,
+                        // so no orphaned files remain on disk after a permanent delete.
+                        {
+                            // The venue folder is named by the venue id under VenueDocumentsFolder.
+                            var venueFolder = System.IO.Path.Combine(AppPaths.VenueDocumentsFolder, venue.Id.ToString());
+                            // The folder is deleted only after the database row, so a failed save
+                            // keeps the venue's files.
+                            if (System.IO.Directory.Exists(venueFolder))
+                                System.IO.Directory.Delete(venueFolder, true);
+                        }
                         // The list is reloaded and the details panel hidden before the success
                         // message, so the deleted venue is gone from view when the dialog appears.
                         LoadVenuesAsync();
