@@ -135,9 +135,10 @@ namespace CyroTec.Pages
 
                     if (archiveResult == ContentDialogResult.Primary)
                     {
-                        // Emails go out before SaveChangesAsync. A failed send is shown as a
-                        // warning and archiving still goes ahead. If the save later fails, venues
-                        // may already have been told of cancellations that were never stored.
+                        // The archive is saved before the emails go out, so venues are told only
+                        // of cancellations that were stored. A failed send is shown as a warning.
+                        band.IsActive = false;
+                        await context.SaveChangesAsync();
                         try
                         {
                             await EmailService.Instance
@@ -169,7 +170,8 @@ namespace CyroTec.Pages
                 }
 
                 band.IsActive = false;
-                // The band flag and all booking cancellations are committed in this single save.
+                // The band flag and all booking cancellations are committed in one save: this
+                // one, or on the notify path the one before the emails.
                 await context.SaveChangesAsync();
 
                 // The list is reloaded and the details panel hidden because the archived band no

@@ -85,7 +85,7 @@ public sealed partial class VenuesPage : Page
                 foreach (var booking in futureBookings)
                 {
                     // These bookings were loaded through this same context and are tracked, so
-                    // these edits are written by the single SaveChangesAsync below together with
+                    // these edits are written by one SaveChangesAsync below together with
                     // IsActive.
                     booking.Status = BookingStatus.Cancelled;
                     booking.CancelledDate = DateTime.Now;
@@ -95,6 +95,11 @@ public sealed partial class VenuesPage : Page
 
                 if (warningResult == ContentDialogResult.Primary)
                 {
+                    // The archive is saved before any email goes out, so artistes are told only
+                    // of cancellations that were stored.
+                    venue.IsActive = false;
+                    await context.SaveChangesAsync();
+
                     // Notify affected artistes
                     try
                     {
@@ -106,8 +111,8 @@ public sealed partial class VenuesPage : Page
                     }
                     catch (Exception emailEx)
                     {
-                        // A failed email is caught here so the archive still goes ahead. Without
-                        // this catch the outer handler would return before anything is saved.
+                        // A failed email is caught here so the archive is still reported; it
+                        // has already been saved.
                         await ShowErrorDialog("Email Warning",
                             $"The venue was archived but some notification emails could not be sent:\n\n{emailEx.Message}");
                     }
@@ -132,8 +137,8 @@ public sealed partial class VenuesPage : Page
             }
 
             venue.IsActive = false;
-            // Nothing is written before this point, so any exception up to here leaves the venue
-            // and its bookings unchanged.
+            // Only the notify choice has written anything before this point, so any other
+            // exception up to here leaves the venue and its bookings unchanged.
             await context.SaveChangesAsync();
 
             // The list is reloaded so the archived venue drops out of the active view.
