@@ -25,7 +25,7 @@ namespace CyroTec.Pages
                 // Splitting on '\n' and trimming removes a trailing '\r' from Windows line
                 // endings. A quoted field that spans lines is split into separate rows and will
                 // likely fail the column-count check.
-                var lines = (await FileIO.ReadTextAsync(file)).Split('\n').Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
+                var lines = JoinQuotedLines((await FileIO.ReadTextAsync(file)).Split('\n')).Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
                 // One header line plus at least one data row is required; a header-only file is
                 // rejected before the database is opened.
                 if (lines.Count < 2) { await ShowErrorDialog("Invalid File", "The CSV file is empty or invalid."); return; }
@@ -89,7 +89,7 @@ namespace CyroTec.Pages
                 var file = await PickOpenFileAsync();
                 if (file == null) return;
 
-                var lines = (await FileIO.ReadTextAsync(file)).Split('\n').Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
+                var lines = JoinQuotedLines((await FileIO.ReadTextAsync(file)).Split('\n')).Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
                 if (lines.Count < 2) { await ShowErrorDialog("Invalid File", "The CSV file is empty or invalid."); return; }
 
                 using var ctx = DatabaseService.Instance.GetContext();

@@ -24,7 +24,7 @@ namespace CyroTec.Pages
                 if (file == null) return;
 
                 var csvContent = await FileIO.ReadTextAsync(file);
-                var lines = csvContent.Split('\n').Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
+                var lines = JoinQuotedLines(csvContent.Split('\n')).Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
 
                 if (lines.Count < 2)
                 {
@@ -104,7 +104,7 @@ namespace CyroTec.Pages
                 if (file == null) return;
 
                 var csvContent = await FileIO.ReadTextAsync(file);
-                var lines = csvContent.Split('\n').Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
+                var lines = JoinQuotedLines(csvContent.Split('\n')).Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
 
                 if (lines.Count < 2)
                 {

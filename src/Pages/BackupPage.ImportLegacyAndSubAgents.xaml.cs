@@ -140,7 +140,7 @@ public sealed partial class BackupPage : Page
             var content = await FileIO.ReadTextAsync(file);
             // Splitting on '\n' and trimming also removes '\r' from CRLF files. Blank lines are
             // dropped, so list indices no longer match file line numbers.
-            var lines = content.Split('\n').Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
+            var lines = JoinQuotedLines(content.Split('\n')).Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
 
             // At least a header and one data row are required.
             if (lines.Count < 2)

@@ -26,7 +26,7 @@ public sealed partial class BackupPage : Page
             var content = await FileIO.ReadTextAsync(file);
             // Splitting on '\n' alone relies on Trim to drop a trailing '\r' from Windows line
             // endings; blank lines are removed, so row indices count non-empty lines only.
-            var lines = content.Split('\n').Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
+            var lines = JoinQuotedLines(content.Split('\n')).Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
 
             // The first line is treated as a header, so a file needs at least one data row after
             // it.

@@ -77,7 +77,7 @@ namespace CyroTec.Pages
                 if (file == null) return;
 
                 var csvContent = await Windows.Storage.FileIO.ReadTextAsync(file);
-                var lines = csvContent.Split('\n').Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
+                var lines = JoinQuotedLines(csvContent.Split('\n')).Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
 
                 if (lines.Count < 2)
                 {

@@ -292,7 +292,7 @@ public sealed partial class BackupPage : Page
             var file = await PickOpenFileAsync();
             if (file == null) return;
 
-            var lines = await FileIO.ReadLinesAsync(file);
+            var lines = JoinQuotedLines(await FileIO.ReadLinesAsync(file));
             // Needs a header plus at least one data row; the check runs before any backup is
             // taken.
             if (lines.Count < 2)
@@ -433,7 +433,7 @@ public sealed partial class BackupPage : Page
             var file = await PickOpenFileAsync();
             if (file == null) return;
 
-            var lines = await FileIO.ReadLinesAsync(file);
+            var lines = JoinQuotedLines(await FileIO.ReadLinesAsync(file));
             if (lines.Count < 2)
             {
                 await ShowErrorDialog("Import Failed", "CSV file appears empty or has no data rows.");
@@ -588,7 +588,7 @@ public sealed partial class BackupPage : Page
             var file = await PickOpenFileAsync();
             if (file == null) return;
 
-            var lines = await FileIO.ReadLinesAsync(file);
+            var lines = JoinQuotedLines(await FileIO.ReadLinesAsync(file));
             if (lines.Count < 2)
             {
                 await ShowErrorDialog("Import Failed", "CSV file appears empty or has no data rows.");
@@ -746,6 +746,21 @@ public sealed partial class BackupPage : Page
     private static string FormatDateTimeOrEmpty(DateTime? dateTime)
     {
         return dateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? string.Empty;
+    }
+
+    /// <summary>
+    /// Joins each line to the one before while that one holds an open quoted field, so a quoted
+    /// field may contain line breaks.
+    /// </summary>
+    private static List<string> JoinQuotedLines(IEnumerable<string> lines)
+    {
+        var records = new List<string>();
+        foreach (var line in lines)
+        {
+            if (records.Count > 0 && records[^1].Count(c => c == '"') % 2 != 0) records[^1] += "\n" + line;
+            else records.Add(line);
+        }
+        return records;
     }
 
     /// <summary>
