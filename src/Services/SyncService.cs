@@ -126,6 +126,10 @@ public class SyncService
                 return false;
             }
 
+            // The mark is taken before the pull is asked for, so a change that reaches the server
+            // while this sync runs is still later than it and is pulled next time.
+            var started = DateTime.UtcNow;
+
             // The pull runs before the push. Rows the pull just wrote keep the remote
             // LastModifiedUtc, so any that are later than the last sync mark are sent back in this
             // push.
@@ -137,7 +141,7 @@ public class SyncService
 
             // LastSyncTime only moves on when both pull and push succeed. After a failure, the
             // next run pulls and pushes again from the older mark.
-            LastSyncTime = DateTime.UtcNow;
+            LastSyncTime = started;
             AppSettingsService.Instance.Set("Sync", "LastSyncUtc", LastSyncTime.Value.ToString("o"));
 
             StatusMessage = $"Sync complete — pulled {LastPullCount}, pushed {LastPushCount}";
@@ -286,9 +290,10 @@ public class SyncService
             }
             else
             {
-                // If the body does not parse or reports failure, the push still returns true. The
-                // count falls back to the number of rows sent and the conflict list stays empty.
-                LastPushCount = totalPushing;
+                // A body that reports failure, or no body, fails the push like a failed pull, so
+                // the mark stays and the rows are sent again next time.
+                StatusMessage = $"Push failed: {result?.Message ?? "Unknown error"}";
+                return false;
             }
 
             return true;

@@ -5,6 +5,9 @@ using CyroTec.Models;
 using CyroTec.Services;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using OnlineStandIns;
 
@@ -81,6 +84,37 @@ public class OnlineServicesTests : IClassFixture<StandInsFixture>
 
         Assert.Equal("Cannot reach API server", SyncService.Instance.StatusMessage);
         Assert.Null(_standIns.Sync.Find("bands", band.SyncId));
+    }
+
+    [Fact]
+    public async Task A_push_the_server_rejects_fails_and_the_mark_is_taken_before_the_pull()
+    {
+        // A sync server that pulls nothing and answers a push as told; it notes when the pull came.
+        var pulledAt = DateTime.MaxValue;
+        object pushAnswer = new { success = false, message = "Rejected" };
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var server = builder.Build();
+        server.MapGet("/api/v1/sync/status", () => Results.Json(new { success = true, data = new { } }));
+        server.MapGet("/api/v1/sync/changes", () => { pulledAt = DateTime.UtcNow; return Results.Json(new { success = true, data = new { } }); });
+        server.MapPost("/api/v1/sync/push", () => Results.Json(pushAnswer));
+        await server.StartAsync();
+        AppSettingsService.Instance.Set("Sync", "ApiUrl", server.Urls.First());
+        try
+        {
+            AddBand("Sync rejected");
+            var mark = SyncService.Instance.LastSyncTime;
+            Assert.False(await SyncService.Instance.SyncAsync());
+            Assert.Equal(("Push failed: Rejected", mark), (SyncService.Instance.StatusMessage, SyncService.Instance.LastSyncTime));
+
+            pushAnswer = new { success = true, data = new { created = 1 } };
+            Assert.True(await SyncService.Instance.SyncAsync(), SyncService.Instance.StatusMessage);
+            Assert.InRange(SyncService.Instance.LastSyncTime!.Value, mark ?? DateTime.MinValue, pulledAt);
+        }
+        finally
+        {
+            AppSettingsService.Instance.Set("Sync", "ApiUrl", _standIns.BaseUrl);
+        }
     }
 
     /// <summary>Starts the app's services afresh, as a new process does, on the database there is now.</summary>
