@@ -318,8 +318,15 @@ namespace CyroTec.Pages
             // The Tag carries the full path set by LoadDocuments; UseShellExecute lets Windows
             // open it with the default app for its extension.
             if (sender is not Microsoft.UI.Xaml.Controls.Button btn || btn.Tag is not string path) return;
-            await Task.Run(() => System.Diagnostics.Process.Start(
-                new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }));
+            try
+            {
+                await Task.Run(() => System.Diagnostics.Process.Start(
+                    new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }));
+            }
+            catch (Exception ex)
+            {
+                await ShowErrorDialog("Couldn't Open File", ex.Message);
+            }
         }
 
         private async void DeleteDocButton_Click(object sender, RoutedEventArgs e)
