@@ -23,8 +23,7 @@ namespace CyroTec.Pages
                 if (file == null) return;
 
                 // Splitting on '\n' and trimming removes a trailing '\r' from Windows line
-                // endings. A quoted field that spans lines is split into separate rows and will
-                // likely fail the column-count check.
+                // endings. A quoted field that spans lines is joined back into one row first.
                 var lines = JoinQuotedLines((await FileIO.ReadTextAsync(file)).Split('\n')).Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
                 // One header line plus at least one data row is required; a header-only file is
                 // rejected before the database is opened.
